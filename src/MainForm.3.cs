@@ -135,7 +135,7 @@ namespace MideVio
             };
         }
 
-        private void StartDownload(DetectedMedia media, bool extractAudio, string? qualityOverride = null)
+        private void StartDownload(DetectedMedia media, bool extractAudio = false, string? qualityOverride = null)
         {
             EnsureDownloadService();
 
@@ -631,7 +631,7 @@ namespace MideVio
             var srtPath = MideVio.Services.WhisperService.SanitizeWhisperBase(basePath) + ".srt";
             if (!File.Exists(srtPath))
             {
-                _toast?.ShowWarning(Strings.Translate(""));
+                _toast?.ShowWarning(Strings.Translate("msg.no_srt"));
                 return;
             }
 

@@ -49,6 +49,7 @@ public partial class MainForm
         // added control first, so the panel claims the bottom strip and Fill takes only what
         // remains. Swapping these two Add calls would let the tabs run under the buttons.
         form.Controls.Add(tabs);
+        _dlg = new SettingsDialogHandlers { Owner = this, form = form, tabs = tabs };
 
         // Bottom panel with action buttons
         var bottomPanel = new Panel
@@ -214,6 +215,9 @@ public partial class MainForm
         // valX for tabs 2-6: label at x=14, control at x=190, wide control width=320
         const int uiLabelX = 14, uiValX = 190, uiFormW = 320;
         int groupWidth = 545;
+        _dlg.groupLeft = groupLeft; _dlg.groupWidth = groupWidth; _dlg.uiFont = uiFont; _dlg.hintFont = hintFont;
+        _dlg.statusFont = statusFont; _dlg.settingsTip = settingsTip; _dlg.txtDir = txtDir; _dlg.numConcurrent = numConcurrent;
+        _dlg.chkSubs = chkSubs; _dlg.chkTranscribe = chkTranscribe; _dlg.comboSubLang = comboSubLang; _dlg.comboBrowser = comboBrowser;
 
         // ==================== TAB: TRANSCRIPTION ====================
         var tabTr = CreateTabPanel(Strings.Translate("settings.tab.transcription"));
@@ -292,7 +296,7 @@ public partial class MainForm
         // === Group: OpenRouter ===
         var grpOr = CreateGroupBox(tabTr, Strings.Translate("settings.group.openrouter"), y, 106);
         grpOr.Controls.Add(CreateLabel(Strings.Translate("settings.api_key"), uiLabelX, 28));
-        _txtKey = new TextBox { Text = _settings.OpenRouterApiKey ?? "", Location = new Point(uiValX, 25), Size = new Size(uiFormW, 25), UseSystemPasswordChar = true, PlaceholderText = "sk-or-v1-...", Font = uiFont };
+        _txtKey = new TextBox { Text = _settings.OpenRouterApiKey ?? "", Location = new Point(uiValX, 25), Size = new Size(uiFormW, 25), UseSystemPasswordChar = true, Font = uiFont };
         grpOr.Controls.Add(_txtKey);
         grpOr.Controls.Add(CreateLabel(Strings.Translate("settings.model"), uiLabelX, 62));
         _txtModel = new TextBox { Text = _settings.OpenRouterModel, Location = new Point(uiValX, 59), Size = new Size(uiFormW, 25), Font = uiFont };
@@ -475,7 +479,7 @@ public partial class MainForm
         _btnRedetect.Click += (_, _) =>
         {
             _refreshHardwareTab();
-            _toast.Show(Strings.Translate("settings.toast.hw_redetected"), ToastKind.Info);
+            _toast?.ShowInfo(Strings.Translate("settings.toast.hw_redetected"));
         };
         // The status is refreshed after the await, so it reflects the model state once the
         // download has finished or failed.
@@ -597,7 +601,7 @@ public partial class MainForm
                 // Clipboard.SetText can throw when another process holds the clipboard. Such a
                 // failure leaves the status text unchanged.
                 Clipboard.SetText(_mcpInstallCmd);
-                _status.Text = Strings.Translate("status.mcp_copied");
+                _status.Text = Strings.Translate("status.mcp_cmd_copied");
             }
             catch { /* ignore clipboard errors */ }
         };
@@ -623,19 +627,17 @@ public partial class MainForm
         btnRestoreDefaults.Click += async (_, _) =>
         {
             var msg = Strings.Translate("settings.restore_defaults.confirm");
-            var t = Strings.Translate("settings.restore_defaults.title");
+            var t = Strings.Translate("settings.restore_defaults.confirm_title");
             if (MessageBox.Show(form, msg, t, MessageBoxButtons.OKCancel, MessageBoxIcon.Question) == DialogResult.OK)
             {
-                // The order of these steps matters. The layout is reset first, then its path and
-                // the reset flag are recorded and saved, and the layout is reapplied only after
-                // that, so the saved settings point at the reset layout.
+                // The order of these steps matters. The layout is reset first, then saved, and
+                // reapplied only after that, so the stored file holds the reset layout.
                 _layout.ResetToDefaultPreservingDockExt();
-                _settings.PanelLayoutPath = LayoutManager.LayoutPath;
-                _settings.PanelCustomResetDone = true;
+                _layout.Save();
                 await _settings.SaveAsync();
 
-                _layout.RestoreLayout();
-                _toast.Show(Strings.Translate("settings.toast.restore_ok"), ToastKind.Success);
+                RestoreLayout();
+                _toast?.ShowInfo(Strings.Translate("settings.toast.restore_ok"));
             }
         };
 
@@ -697,16 +699,16 @@ public partial class MainForm
                         // Settings are re-read from App.Current so that Strings.ActiveLang uses
                         // the stored language.
                         _settings = App.Current!.Settings;
-                        MideVio.Services.Strings.ActiveLang = _settings.Language;
+                        MideVio.Services.Strings.SetFromString(_settings.Language);
                         PohUpdateTexts();
                         _status.Text = Strings.Translate("settings.lang.restart");
-                        _toast.Show(Strings.Translate("settings.toast.saved") + "  (" + Strings.Translate("settings.lang.restart") + ")", ToastKind.Success, 3000);
+                        _toast?.Show(Strings.Translate("msg.config_saved") + "  (" + Strings.Translate("settings.lang.restart") + ")", UI.ToastNotifier.Severity.Info, 3000);
                     }
                     catch { /* ignore reload errors */ }
                 }
                 else
                 {
-                    _toast.Show(Strings.Translate("settings.toast.saved"), ToastKind.Success);
+                    _toast?.ShowInfo(Strings.Translate("msg.config_saved"));
                 }
             }
             catch

@@ -206,7 +206,7 @@ public partial class MainForm
         using var ofd = new OpenFileDialog
         {
             Filter = Strings.Translate("filter.media") + " (*.m4a;*.mp3;*.mp4;*.wav;*.ogg;*.flac;*.opus;*.aac;*.mkv;*.webm;*.m4v;*.avi)|*.m4a;*.mp3;*.mp4;*.wav;*.ogg;*.flac;*.opus;*.aac;*.mkv;*.webm;*.m4v;*.avi|" + Strings.Translate("filter.all"),
-            Title = Strings.Translate("transcribe.pick.title")
+            Title = Strings.Translate("transcribe.dialog.title")
         };
         if (ofd.ShowDialog(this) != DialogResult.OK) return;
 
@@ -368,17 +368,17 @@ public partial class MainForm
                 // Settings are reloaded from disk here instead of using the in-memory copy.
                 await ts.EnsureModelAsync(AppSettings.Load(), _ => { }, null, progress, ctsLocal.Token);
                 dl.Status = DownloadStatus.Completed;
-                dl.Phase = Strings.Translate("nllb.download.complete");
+                dl.Phase = Strings.Translate("phase.completed");
             }
             catch (OperationCanceledException)  // Covers both TaskCanceledException and OperationCanceledException
             {
                 dl.Status = DownloadStatus.Cancelled;
-                dl.Phase = Strings.Translate("nllb.download.cancelled");
+                dl.Phase = Strings.Translate("phase.cancelled");
             }
             catch (Exception ex)
             {
                 dl.Status = DownloadStatus.Failed;
-                dl.Phase = Strings.TranslateFormat("nllb.download.failed", ex.Message);
+                dl.Phase = Strings.TranslateFormat("phase.error", ex.Message);
                 Log($"[translator] NLLB download failed: {ex.Message}");
             }
             finally

@@ -141,6 +141,6 @@ internal static class CliRunner
             "  --translate-text --from <iso> --to <iso> --in <a.txt> --out <b.txt>\n" +
             "  --version\n" +
             "Sin argumentos abre la interfaz gráfica.");
-        return 0;
+        return Emit(new { ok = true });
     }
 }

@@ -61,6 +61,21 @@ public class LayoutPersister
         }
     }
 
+    /// <summary>
+    /// Returns the window, splitters and columns to their defaults; tabs, sidebar choices and the
+    /// language are kept.
+    /// </summary>
+    public void ResetToDefaultPreservingDockExt()
+    {
+        var d = new LayoutPersister();
+        WindowX = d.WindowX; WindowY = d.WindowY; WindowWidth = d.WindowWidth; WindowHeight = d.WindowHeight;
+        WindowMaximized = d.WindowMaximized;
+        MainSplitterPercent = d.MainSplitterPercent; RightSplitterPercent = d.RightSplitterPercent; BottomSplitterPercent = d.BottomSplitterPercent;
+        ColTitleWidth = d.ColTitleWidth; ColQualityWidth = d.ColQualityWidth; ColSizeWidth = d.ColSizeWidth;
+        DlColTitleWidth = d.DlColTitleWidth; DlColStatusWidth = d.DlColStatusWidth; DlColProgressWidth = d.DlColProgressWidth;
+        DlColSpeedWidth = d.DlColSpeedWidth; DlColEtaWidth = d.DlColEtaWidth; DlColSizeWidth = d.DlColSizeWidth;
+    }
+
     public string IniPath => _iniPath;
     public string? LastError { get; private set; }
 

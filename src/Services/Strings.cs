@@ -272,6 +272,13 @@ public static class Strings
         ["settings.restore_defaults"]         = "🔄 Restaurar valores por defecto",
         ["settings.restore_defaults.confirm_title"] = "Restaurar valores por defecto",
         ["settings.restore_defaults.applied"] = "Ajustes restaurados. Pulsa Guardar para aplicar.",
+        ["settings.restore_defaults.confirm"] = "Esto devuelve la ventana, los paneles y las columnas a su tamaño por defecto.\n\n¿Continuar?",
+        ["settings.toast.restore_ok"]         = "Diseño de la ventana restaurado",
+        ["settings.toast.hw_redetected"]      = "Hardware re-detectado",
+        ["settings.lang.restart"]             = "Reinicia la app para aplicar el idioma en toda la interfaz",
+        ["settings.saving.error"]             = "No se pudieron guardar los ajustes",
+        ["filter.media"]                      = "Audio/vídeo",
+        ["filter.all"]                        = "Todos los ficheros (*.*)|*.*",
 
         // Settings — sección Mantenimiento
         ["settings.maintenance_section"]                = "── Mantenimiento ──",
@@ -618,6 +625,13 @@ public static class Strings
         ["settings.restore_defaults"]         = "🔄 Restore default values",
         ["settings.restore_defaults.confirm_title"] = "Restore defaults",
         ["settings.restore_defaults.applied"] = "Settings restored. Click Save to apply.",
+        ["settings.restore_defaults.confirm"] = "This returns the window, panels and columns to their default sizes.\n\nContinue?",
+        ["settings.toast.restore_ok"]         = "Window layout restored",
+        ["settings.toast.hw_redetected"]      = "Hardware re-detected",
+        ["settings.lang.restart"]             = "Restart the app to apply the language everywhere",
+        ["settings.saving.error"]             = "The settings could not be saved",
+        ["filter.media"]                      = "Audio/video",
+        ["filter.all"]                        = "All files (*.*)|*.*",
 
         // Settings — Maintenance section
         ["settings.maintenance_section"]                = "── Maintenance ──",

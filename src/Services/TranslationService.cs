@@ -170,7 +170,7 @@ internal sealed class TranslationService : IAsyncDisposable
         Action<int, int>? onProgress,
         Action<string, int>? onPhase,
         Action<string>? log,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var settings = AppSettings.Load();
 
@@ -244,7 +244,7 @@ internal sealed class TranslationService : IAsyncDisposable
     }
 
     public async Task<string> TranslateTextAsync(
-        string srcLang, string tgtLang, string text, Action<string> log, CancellationToken ct)
+        string srcLang, string tgtLang, string text, Action<string> log, CancellationToken ct = default)
     {
         var settings = AppSettings.Load();
         await EnsureTranslatorReady(settings, log, ct);

@@ -252,7 +252,7 @@ internal sealed class OnnxNllbTranslator : IDisposable
 
         int tgtLangId = _tokenizer.GetLangId(tgtLang);
 
-        List<int> generatedTokens = mode == GenerationMode.BeamSearch
+        List<int> generatedTokens = mode == GenerationMode.Beam
             ? GenerateBeam(encoderHidden, attnMaskTensor, srcLen, tgtLangId, beamWidth: 5, ct)
             : GenerateGreedy(encoderHidden, attnMaskTensor, srcLen, tgtLangId, ct);
 
