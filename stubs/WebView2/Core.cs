@@ -1,5 +1,9 @@
 // Stand-in del runtime Edge WebView2 (que no puede ejecutarse aquí): sólo los miembros que
-// llama MideVio. El trabajo se delega en el Chromium headless de Debian vía DevTools.
+// llama MideVio. Cada CoreWebView2 es una pestaña del Chromium headless de Debian, manejada por
+// DevTools; los eventos se lanzan en el hilo de UI del control, como hace WebView2.
+using System.Net.Http;
+using System.Text.Json;
+
 namespace Microsoft.Web.WebView2.Core;
 
 [Flags]
@@ -28,13 +32,50 @@ public sealed class CoreWebView2EnvironmentOptions { }
 
 public sealed class CoreWebView2Environment
 {
-    public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder, string? userDataFolder, CoreWebView2EnvironmentOptions? options)
-        => throw new NotSupportedException("WebView2 stand-in: Chromium not wired yet");
+    internal ChromiumBrowser Browser { get; }
+
+    private CoreWebView2Environment(ChromiumBrowser browser) => Browser = browser;
+
+    /// <summary>Arranca (o reutiliza) el Chromium de esa carpeta de datos.</summary>
+    public static async Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null, string? userDataFolder = null, CoreWebView2EnvironmentOptions? options = null)
+    {
+        userDataFolder ??= Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WebView2");
+        return new CoreWebView2Environment(await ChromiumBrowser.GetAsync(userDataFolder).ConfigureAwait(false));
+    }
 }
 
 public sealed class CoreWebView2Profile
 {
-    public Task ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds kinds) => throw new NotSupportedException();
+    private readonly CoreWebView2 _core;
+
+    internal CoreWebView2Profile(CoreWebView2 core) => _core = core;
+
+    /// <summary>Borra del perfil los tipos de datos pedidos (cookies, caché, almacenamiento, historial).</summary>
+    public async Task ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds kinds)
+    {
+        bool all = kinds.HasFlag(CoreWebView2BrowsingDataKinds.AllProfile) || kinds.HasFlag(CoreWebView2BrowsingDataKinds.AllSite);
+        var s = _core.Session;
+        if (all || kinds.HasFlag(CoreWebView2BrowsingDataKinds.Cookies))
+            await s.SendAsync("Network.clearBrowserCookies").ConfigureAwait(false);
+        if (all || kinds.HasFlag(CoreWebView2BrowsingDataKinds.DiskCache))
+            await s.SendAsync("Network.clearBrowserCache").ConfigureAwait(false);
+
+        var types = new List<string>();
+        if (all || kinds.HasFlag(CoreWebView2BrowsingDataKinds.LocalStorage) || kinds.HasFlag(CoreWebView2BrowsingDataKinds.AllDomStorage)) types.Add("local_storage");
+        if (all || kinds.HasFlag(CoreWebView2BrowsingDataKinds.IndexedDb) || kinds.HasFlag(CoreWebView2BrowsingDataKinds.AllDomStorage)) types.Add("indexeddb");
+        if (all || kinds.HasFlag(CoreWebView2BrowsingDataKinds.WebSql) || kinds.HasFlag(CoreWebView2BrowsingDataKinds.AllDomStorage)) types.Add("websql");
+        if (all || kinds.HasFlag(CoreWebView2BrowsingDataKinds.CacheStorage)) types.Add("cache_storage");
+        if (all || kinds.HasFlag(CoreWebView2BrowsingDataKinds.ServiceWorkers)) types.Add("service_workers");
+        if (all || kinds.HasFlag(CoreWebView2BrowsingDataKinds.FileSystems)) types.Add("file_systems");
+        if (types.Count > 0 && Uri.TryCreate(_core.Source, UriKind.Absolute, out var u) && u.Scheme.StartsWith("http"))
+            await s.SendAsync("Storage.clearDataForOrigin", new { origin = u.GetLeftPart(UriPartial.Authority), storageTypes = string.Join(",", types) }).ConfigureAwait(false);
+
+        if (all || kinds.HasFlag(CoreWebView2BrowsingDataKinds.BrowsingHistory))
+        {
+            await s.SendAsync("Page.resetNavigationHistory").ConfigureAwait(false);
+            await _core.RefreshHistoryAsync().ConfigureAwait(false);
+        }
+    }
 }
 
 public sealed class CoreWebView2DevToolsProtocolEventReceivedEventArgs : EventArgs
@@ -45,6 +86,9 @@ public sealed class CoreWebView2DevToolsProtocolEventReceivedEventArgs : EventAr
 public sealed class CoreWebView2DevToolsProtocolEventReceiver
 {
     public event EventHandler<CoreWebView2DevToolsProtocolEventReceivedEventArgs>? DevToolsProtocolEventReceived;
+
+    internal void Raise(object sender, string json) =>
+        DevToolsProtocolEventReceived?.Invoke(sender, new CoreWebView2DevToolsProtocolEventReceivedEventArgs { ParameterObjectAsJson = json });
 }
 
 public sealed class CoreWebView2NavigationStartingEventArgs : EventArgs { public string Uri { get; internal set; } = ""; }
@@ -59,6 +103,19 @@ public sealed class CoreWebView2NewWindowRequestedEventArgs : EventArgs
 
 public sealed class CoreWebView2
 {
+    private readonly ChromiumBrowser _browser;
+    private readonly SynchronizationContext? _ui;
+    private readonly Dictionary<string, CoreWebView2DevToolsProtocolEventReceiver> _receivers = new();
+    private readonly List<string> _popupTargets = new();
+    private int _popupsToClose;
+    private volatile string _source = "about:blank";
+    private volatile string _title = "";
+    private int _historyIndex;
+    private int[] _historyIds = Array.Empty<int>();
+
+    internal DevToolsSession Session { get; } = new();
+    internal string TargetId { get; }
+
     public event EventHandler<CoreWebView2NavigationStartingEventArgs>? NavigationStarting;
     public event EventHandler<CoreWebView2ContentLoadingEventArgs>? ContentLoading;
     public event EventHandler<CoreWebView2NavigationCompletedEventArgs>? NavigationCompleted;
@@ -67,17 +124,170 @@ public sealed class CoreWebView2
     public event EventHandler<object>? DocumentTitleChanged;
     public event EventHandler<CoreWebView2NewWindowRequestedEventArgs>? NewWindowRequested;
 
-    public string Source => "about:blank";
-    public string DocumentTitle => "";
-    public bool CanGoBack => false;
-    public bool CanGoForward => false;
-    public CoreWebView2Profile Profile { get; } = new();
+    private CoreWebView2(ChromiumBrowser browser, string targetId, SynchronizationContext? ui)
+    {
+        _browser = browser;
+        TargetId = targetId;
+        _ui = ui;
+        Profile = new CoreWebView2Profile(this);
+    }
 
-    public void Navigate(string uri) => throw new NotSupportedException();
-    public void Reload() => throw new NotSupportedException();
-    public void GoBack() => throw new NotSupportedException();
-    public void GoForward() => throw new NotSupportedException();
-    public Task<string> ExecuteScriptAsync(string javaScript) => throw new NotSupportedException();
-    public Task<string> CallDevToolsProtocolMethodAsync(string methodName, string parametersAsJson) => throw new NotSupportedException();
-    public CoreWebView2DevToolsProtocolEventReceiver GetDevToolsProtocolEventReceiver(string eventName) => throw new NotSupportedException();
+    /// <summary>Abre una pestaña nueva en Chromium y se conecta a ella.</summary>
+    internal static async Task<CoreWebView2> CreateAsync(ChromiumBrowser browser, SynchronizationContext? ui)
+    {
+        var target = await browser.HttpAsync(HttpMethod.Put, "/json/new?about:blank").ConfigureAwait(false);
+        var core = new CoreWebView2(browser, target.GetProperty("id").GetString()!, ui);
+        core.Session.EventReceived += core.OnEvent;
+        await core.Session.ConnectAsync(target.GetProperty("webSocketDebuggerUrl").GetString()!).ConfigureAwait(false);
+        await core.Session.SendAsync("Page.enable").ConfigureAwait(false);
+        await core.Session.SendAsync("Target.setDiscoverTargets", new { discover = true }).ConfigureAwait(false);
+        // El título del documento llega por un binding cada vez que cambia.
+        await core.Session.SendAsync("Runtime.enable").ConfigureAwait(false);
+        await core.Session.SendAsync("Runtime.addBinding", new { name = "__mvTitle" }).ConfigureAwait(false);
+        await core.Session.SendAsync("Page.addScriptToEvaluateOnNewDocument", new { source = TitleWatcher }).ConfigureAwait(false);
+        return core;
+    }
+
+    private const string TitleWatcher = @"(function(){
+        var last = null;
+        function report() { var t = document.title; if (t !== last) { last = t; try { window.__mvTitle(t); } catch (e) {} } }
+        new MutationObserver(report).observe(document, { subtree: true, childList: true, characterData: true });
+        document.addEventListener('DOMContentLoaded', report);
+        window.addEventListener('load', report);
+    })();";
+
+    public string Source => _source;
+    public string DocumentTitle => _title;
+    public bool CanGoBack => _historyIndex > 0;
+    public bool CanGoForward => _historyIndex < _historyIds.Length - 1;
+    public CoreWebView2Profile Profile { get; }
+
+    public void Navigate(string uri) => Fire("Page.navigate", new { url = uri });
+    public void Reload() => Fire("Page.reload");
+    public void GoBack() { if (CanGoBack) Fire("Page.navigateToHistoryEntry", new { entryId = _historyIds[_historyIndex - 1] }); }
+    public void GoForward() { if (CanGoForward) Fire("Page.navigateToHistoryEntry", new { entryId = _historyIds[_historyIndex + 1] }); }
+
+    /// <summary>Evalúa el script en la página; el resultado es su valor en JSON ("null" si no tiene).</summary>
+    public async Task<string> ExecuteScriptAsync(string javaScript)
+    {
+        var r = await Session.SendAsync("Runtime.evaluate", new { expression = javaScript, returnByValue = true }).ConfigureAwait(false);
+        if (r.TryGetProperty("exceptionDetails", out _)) return "null";
+        return r.TryGetProperty("result", out var res) && res.TryGetProperty("value", out var v) ? v.GetRawText() : "null";
+    }
+
+    public async Task<string> CallDevToolsProtocolMethodAsync(string methodName, string parametersAsJson)
+    {
+        var r = await Session.SendRawAsync(methodName, parametersAsJson).ConfigureAwait(false);
+        return r.ValueKind == JsonValueKind.Undefined ? "{}" : r.GetRawText();
+    }
+
+    public CoreWebView2DevToolsProtocolEventReceiver GetDevToolsProtocolEventReceiver(string eventName)
+    {
+        lock (_receivers)
+        {
+            if (!_receivers.TryGetValue(eventName, out var r)) _receivers[eventName] = r = new CoreWebView2DevToolsProtocolEventReceiver();
+            return r;
+        }
+    }
+
+    internal async Task RefreshHistoryAsync()
+    {
+        var h = await Session.SendAsync("Page.getNavigationHistory").ConfigureAwait(false);
+        _historyIds = h.GetProperty("entries").EnumerateArray().Select(e => e.GetProperty("id").GetInt32()).ToArray();
+        _historyIndex = h.GetProperty("currentIndex").GetInt32();
+    }
+
+    internal void Close()
+    {
+        Session.Dispose();
+        _ = _browser.HttpAsync(HttpMethod.Put, "/json/close/" + TargetId).ContinueWith(t => _ = t.Exception);
+    }
+
+    private void Fire(string method, object? parameters = null) =>
+        _ = Session.SendAsync(method, parameters).ContinueWith(t => _ = t.Exception);
+
+    private void Raise(Action a)
+    {
+        if (_ui == null) a();
+        else _ui.Post(_ => a(), null);
+    }
+
+    /// <summary>Traduce los eventos de DevTools (hilo del socket) a los de WebView2 (hilo de UI).</summary>
+    private void OnEvent(string method, JsonElement p)
+    {
+        CoreWebView2DevToolsProtocolEventReceiver? receiver;
+        lock (_receivers) _receivers.TryGetValue(method, out receiver);
+        if (receiver != null)
+        {
+            var json = p.ValueKind == JsonValueKind.Undefined ? "{}" : p.GetRawText();
+            Raise(() => receiver.Raise(this, json));
+        }
+
+        switch (method)
+        {
+            case "Page.frameStartedNavigating" when Str(p, "frameId") == TargetId:
+                var type = Str(p, "navigationType");
+                if (type is "sameDocument" or "historySameDocument") break;
+                var starting = new CoreWebView2NavigationStartingEventArgs { Uri = Str(p, "url") };
+                Raise(() => NavigationStarting?.Invoke(this, starting));
+                break;
+            case "Page.frameNavigated" when p.TryGetProperty("frame", out var frame) && Str(frame, "id") == TargetId:
+                _source = Str(frame, "url") + Str(frame, "urlFragment");
+                Raise(() => SourceChanged?.Invoke(this, new CoreWebView2SourceChangedEventArgs()));
+                Raise(() => ContentLoading?.Invoke(this, new CoreWebView2ContentLoadingEventArgs()));
+                AfterHistoryRefresh(() => HistoryChanged?.Invoke(this, EventArgs.Empty));
+                break;
+            case "Page.navigatedWithinDocument" when Str(p, "frameId") == TargetId:
+                _source = Str(p, "url");
+                Raise(() => SourceChanged?.Invoke(this, new CoreWebView2SourceChangedEventArgs()));
+                AfterHistoryRefresh(() => HistoryChanged?.Invoke(this, EventArgs.Empty));
+                break;
+            case "Page.loadEventFired":
+                AfterHistoryRefresh(() => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs()));
+                break;
+            case "Page.windowOpen":
+                var request = new CoreWebView2NewWindowRequestedEventArgs { Uri = Str(p, "url") };
+                Raise(() =>
+                {
+                    NewWindowRequested?.Invoke(this, request);
+                    // Manejada: la ventana que Chromium abrió por su cuenta se cierra.
+                    if (request.Handled) ClosePopups(1);
+                });
+                break;
+            case "Target.targetCreated" when p.TryGetProperty("targetInfo", out var created) && Str(created, "openerId") == TargetId:
+                lock (_popupTargets) _popupTargets.Add(Str(created, "targetId"));
+                ClosePopups(0);
+                break;
+            case "Runtime.bindingCalled" when Str(p, "name") == "__mvTitle":
+                // Sin título, como Chromium, se muestra la dirección.
+                var title = Str(p, "payload") is { Length: > 0 } t ? t : _source;
+                if (title != _title)
+                {
+                    _title = title;
+                    Raise(() => DocumentTitleChanged?.Invoke(this, EventArgs.Empty));
+                }
+                break;
+        }
+    }
+
+    private void AfterHistoryRefresh(Action raise) =>
+        _ = RefreshHistoryAsync().ContinueWith(_ => Raise(raise));
+
+    private void ClosePopups(int more)
+    {
+        lock (_popupTargets)
+        {
+            _popupsToClose += more;
+            while (_popupsToClose > 0 && _popupTargets.Count > 0)
+            {
+                var id = _popupTargets[0];
+                _popupTargets.RemoveAt(0);
+                _popupsToClose--;
+                _ = _browser.HttpAsync(HttpMethod.Put, "/json/close/" + id).ContinueWith(t => _ = t.Exception);
+            }
+        }
+    }
+
+    private static string Str(JsonElement e, string name) =>
+        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString()! : "";
 }

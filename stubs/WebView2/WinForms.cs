@@ -1,4 +1,5 @@
-// Stand-in del control WinForms de WebView2: no pinta nada; la página vive en Chromium headless.
+// Stand-in del control WinForms de WebView2: no pinta nada; la página vive en el Chromium
+// headless de Debian (ver Core.cs).
 using Microsoft.Web.WebView2.Core;
 
 namespace Microsoft.Web.WebView2.WinForms;
@@ -7,8 +8,19 @@ public class WebView2 : System.Windows.Forms.Control
 {
     public CoreWebView2? CoreWebView2 { get; private set; }
 
-    public Uri? Source => CoreWebView2 == null ? null : new Uri(CoreWebView2.Source);
+    public Uri? Source => CoreWebView2 != null && Uri.TryCreate(CoreWebView2.Source, UriKind.Absolute, out var u) ? u : null;
 
-    public Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null)
-        => throw new NotSupportedException();
+    /// <summary>Abre la pestaña de Chromium de este control; sus eventos llegan al hilo que llama.</summary>
+    public async Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null)
+    {
+        if (CoreWebView2 != null) return;
+        environment ??= await CoreWebView2Environment.CreateAsync();
+        CoreWebView2 = await Core.CoreWebView2.CreateAsync(environment.Browser, SynchronizationContext.Current);
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing) CoreWebView2?.Close();
+        base.Dispose(disposing);
+    }
 }

@@ -33,12 +33,12 @@ internal static class Ui
     public static void Run(Action a) => Marshal.Invoke(a);
 
     /// <summary>Espera (sin bloquear el hilo de UI) hasta que la condición, evaluada en él, se cumple.</summary>
-    public static void WaitUntil(Func<bool> condition, int timeoutMs = 20000)
+    public static void WaitUntil(Func<bool> condition, int timeoutMs = 20000, Func<string>? state = null)
     {
         var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
         while (!Run(condition))
         {
-            if (DateTime.UtcNow > end) throw new TimeoutException("condición no cumplida");
+            if (DateTime.UtcNow > end) throw new TimeoutException("condición no cumplida " + (state == null ? "" : Run(state)));
             Thread.Sleep(50);
         }
     }
