@@ -7,6 +7,7 @@ namespace MideVio.Services;
 internal sealed class MediaDetector
 {
     private readonly CoreWebView2 _core;
+    private readonly List<DetectedMedia> _detected = new();
 
     public MediaDetector(CoreWebView2 core) => _core = core;
 
@@ -18,9 +19,16 @@ internal sealed class MediaDetector
 
     public void RefreshSizesForQuality() => throw new NotImplementedException();
 
-    public void Clear() => throw new NotImplementedException();
+    /// <summary>Olvida los medios de esta pestaña (nueva navegación o re-escaneo).</summary>
+    public void Clear()
+    {
+        lock (_detected) _detected.Clear();
+    }
 
     public Task DetectMediaOnPageAsync(bool silent) => throw new NotImplementedException();
 
-    public IEnumerable<DetectedMedia> GetAllDetected() => throw new NotImplementedException();
+    public IEnumerable<DetectedMedia> GetAllDetected()
+    {
+        lock (_detected) return _detected.ToList();
+    }
 }

@@ -56,4 +56,137 @@ public class BrowserTests : IDisposable
         Ui.Run(() => Ui.Call(_form, "RefreshPage"));
         Ui.WaitUntil(() => Eval("typeof window.marker") == "\"undefined\"");
     }
+
+    [Fact]
+    public void APopupOpensAsANewTabAndChromiumsOwnWindowIsClosed()
+    {
+        var target = _web.Page("/target", "<title>Destino</title>");
+        var opener = _web.Page("/opener", $"<title>Origen</title><a id='pop' target='_blank' href='{target}'>x</a>");
+        Go(opener);
+        Ui.WaitUntil(() => TabTitle(0) == "Origen");
+        Eval("document.getElementById('pop').click()");
+        Ui.WaitUntil(() => Ui.Get<TabControl>(_form, "_browserTabs").TabPages.Count == 2 && TabTitle(1) == "Destino", state: State);
+        // The window Chromium opened by itself is closed: only the new tab's page shows the target.
+        var port = File.ReadAllLines(Path.Combine(Ui.DataDir, "EBWebView", "DevToolsActivePort"))[0];
+        Ui.WaitUntil(() =>
+        {
+            using var http = new System.Net.WebClient();
+            var list = http.DownloadString($"http://127.0.0.1:{port}/json/list");
+            return list.Split(new[] { target }, StringSplitOptions.None).Length - 1 == 1;
+        });
+    }
+
+    [Fact]
+    public void StopJsFreezesThePageAndResumeLetsItRunAgain()
+    {
+        var page = _web.Page("/counter", "<title>Contador</title><script>window.n = 0; setInterval(function(){ window.n++; }, 100);</script>");
+        Go(page);
+        Ui.WaitUntil(() => TabTitle(0) == "Contador");
+        Ui.WaitUntil(() => int.Parse(Eval("window.n")) > 2);
+
+        Ui.Run(() => Ui.Call(_form, "StopJavaScriptInCurrentTab"));
+        Ui.WaitUntil(() => Ui.Get<ToolStripStatusLabel>(_form, "_statusLabel").Text == MideVio.Services.Strings.Translate("status.js_paused"));
+        Thread.Sleep(300);
+        var frozen = Eval("window.n");
+        Thread.Sleep(500);
+        Assert.Equal(frozen, Eval("window.n"));
+
+        Ui.Run(() => Ui.Call(_form, "ResumeJavaScriptInCurrentTab"));
+        Ui.WaitUntil(() => Ui.Get<ToolStripStatusLabel>(_form, "_statusLabel").Text == MideVio.Services.Strings.Translate("status.js_resumed"));
+        Ui.WaitUntil(() => int.Parse(Eval("window.n")) > int.Parse(frozen) + 2);
+    }
+
+    [Fact]
+    public void ClearBrowserDataDialogRemovesThePagesCookies()
+    {
+        var page = _web.Page("/cookie", "<title>Galleta</title><script>document.cookie = 'sabor=chocolate; max-age=3600';</script>");
+        Go(page);
+        Ui.WaitUntil(() => TabTitle(0) == "Galleta");
+        Assert.Contains("sabor=chocolate", Eval("document.cookie"));
+
+        // The dialog is modal: it is answered from the message loop once it is open.
+        Ui.Run(() => _form.BeginInvoke(new Action(() => Ui.Call(_form, "ShowClearBrowserDataDialog"))));
+        Ui.WaitUntil(() => Application.OpenForms.Cast<Form>().Any(f => f.Text == MideVio.Services.Strings.Translate("browser.clear.title")));
+        Ui.Run(() =>
+        {
+            var dlg = Application.OpenForms.Cast<Form>().First(f => f.Text == MideVio.Services.Strings.Translate("browser.clear.title"));
+            ((Button)dlg.AcceptButton).PerformClick();
+        });
+        Ui.WaitUntil(() => Ui.Get<TextBox>(_form, "_logBox").Text.Contains("[BROWSER] Limpieza completada."));
+        Assert.Equal("\"\"", Eval("document.cookie"));
+    }
+
+    [Fact]
+    public void TabsCloseByTheirXMiddleClickAndCtrlF4AndTheLastOneIsBlanked()
+    {
+        var tabs = Ui.Get<TabControl>(_form, "_browserTabs");
+        Ui.Run(() => { for (int i = 0; i < 3; i++) Ui.Call(_form, "AddBrowserTab", "about:blank"); });
+        Ui.WaitUntil(() => Ui.Get<System.Collections.IList>(_form, "_detectors").Count == 4);
+
+        Ui.Run(() =>
+        {
+            var close = InvokeStatic<System.Drawing.Rectangle>("TabCloseRect", tabs.GetTabRect(3));
+            Ui.Call(_form, "OnBrowserTabsMouseDown", tabs, new MouseEventArgs(MouseButtons.Left, 1, close.X + 2, close.Y + 2, 0));
+        });
+        Assert.Equal(3, Ui.Run(() => tabs.TabPages.Count));
+        Ui.Run(() =>
+        {
+            var r = tabs.GetTabRect(1);
+            Ui.Call(_form, "OnBrowserTabsMouseDown", tabs, new MouseEventArgs(MouseButtons.Middle, 1, r.X + 5, r.Y + 5, 0));
+        });
+        Assert.Equal(2, Ui.Run(() => tabs.TabPages.Count));
+        Ui.Run(() => Ui.Call(_form, "OnBrowserTabsKeyDown", tabs, new KeyEventArgs(Keys.Control | Keys.F4)));
+        Assert.Equal(1, Ui.Run(() => tabs.TabPages.Count));
+        Assert.Equal(1, Ui.Run(() => Ui.Get<List<WebView2>>(_form, "_webViews").Count));
+
+        var page = _web.Page("/last", "<title>Ultima</title>");
+        Go(page);
+        Ui.WaitUntil(() => TabTitle(0) == "Ultima");
+        Ui.Run(() => Ui.Call(_form, "CloseCurrentTab"));
+        Ui.WaitUntil(() => CurrentCore()!.Source == "about:blank");
+        Assert.Equal(1, Ui.Run(() => tabs.TabPages.Count));
+    }
+
+    [Fact]
+    public void OpenTabsAreRestoredAtTheNextStart()
+    {
+        var a = _web.Page("/a", "<title>Primera</title>");
+        var b = _web.Page("/b", "<title>Segunda</title>");
+        Go(a);
+        Ui.WaitUntil(() => TabTitle(0) == "Primera");
+        Ui.Run(() => Ui.Call(_form, "AddBrowserTab", b));
+        Ui.WaitUntil(() => Ui.Get<TabControl>(_form, "_browserTabs").TabPages.Count == 2 && TabTitle(1) == "Segunda");
+        Ui.Close(_form);
+
+        var again = Ui.StartMainForm();
+        try
+        {
+            Ui.WaitUntil(() => Ui.Get<TabControl>(again, "_browserTabs").TabPages.Count == 2
+                && Ui.Get<TabControl>(again, "_browserTabs").TabPages[0].Text == "Primera"
+                && Ui.Get<TabControl>(again, "_browserTabs").TabPages[1].Text == "Segunda");
+            Assert.Equal(1, Ui.Run(() => Ui.Get<TabControl>(again, "_browserTabs").SelectedIndex));
+        }
+        finally { Ui.Close(again); }
+    }
+
+    private static T InvokeStatic<T>(string name, params object[] args) =>
+        (T)typeof(MainForm).GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, args)!;
+}
+
+public class AddressBarRulesTests
+{
+    private static string Build(string text) =>
+        (string)typeof(MainForm).GetMethod("BuildNavigationUrl", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, new object[] { text })!;
+
+    [Fact]
+    public void SchemesStayHostsGetHttpsAndAnythingElseIsASearch()
+    {
+        Assert.Equal("http://a.b/c", Build("http://a.b/c"));
+        Assert.Equal("about:blank", Build("about:blank"));
+        Assert.Equal("https://youtube.com/watch?v=x", Build("youtube.com/watch?v=x"));
+        Assert.Equal("https://localhost/admin", Build("localhost/admin"));
+        Assert.Equal("https://127.0.0.1:9000", Build("127.0.0.1:9000"));
+        Assert.Equal("https://www.google.com/search?q=gatos%20negros", Build("gatos negros"));
+        Assert.Equal("https://www.google.com/search?q=gatos", Build("gatos"));
+    }
 }
