@@ -137,6 +137,7 @@ public sealed class CoreWebView2
     {
         var target = await browser.HttpAsync(HttpMethod.Put, "/json/new?about:blank").ConfigureAwait(false);
         var core = new CoreWebView2(browser, target.GetProperty("id").GetString()!, ui);
+        browser.AddPage();
         core.Session.EventReceived += core.OnEvent;
         await core.Session.ConnectAsync(target.GetProperty("webSocketDebuggerUrl").GetString()!).ConfigureAwait(false);
         await core.Session.SendAsync("Page.enable").ConfigureAwait(false);
@@ -200,7 +201,8 @@ public sealed class CoreWebView2
     internal void Close()
     {
         Session.Dispose();
-        _ = _browser.HttpAsync(HttpMethod.Put, "/json/close/" + TargetId).ContinueWith(t => _ = t.Exception);
+        _ = _browser.HttpAsync(HttpMethod.Put, "/json/close/" + TargetId)
+            .ContinueWith(_ => _browser.ReleasePageAsync()).Unwrap().ContinueWith(t => _ = t.Exception);
     }
 
     private void Fire(string method, object? parameters = null) =>

@@ -13,14 +13,49 @@ namespace Microsoft.Web.WebView2.Core;
 internal sealed class ChromiumBrowser
 {
     private static readonly ConcurrentDictionary<string, Lazy<Task<ChromiumBrowser>>> Browsers = new(StringComparer.Ordinal);
+    private static readonly ConcurrentDictionary<string, Task> Closing = new(StringComparer.Ordinal);
     private readonly Process _process;
+
+    private readonly string _folder;
+    private int _pages;
 
     public int Port { get; }
 
-    private ChromiumBrowser(Process process, int port)
+    private ChromiumBrowser(Process process, int port, string folder)
     {
         _process = process;
         Port = port;
+        _folder = folder;
+    }
+
+    public void AddPage() => Interlocked.Increment(ref _pages);
+
+    /// <summary>
+    /// Al cerrarse su última pestaña (el programa se cierra), Chromium se cierra de forma ordenada
+    /// para que guarde cookies y sesiones; si no termina a tiempo, se mata.
+    /// </summary>
+    public Task ReleasePageAsync()
+    {
+        if (Interlocked.Decrement(ref _pages) > 0) return Task.CompletedTask;
+        // Un arranque nuevo sobre la misma carpeta espera a que este Chromium haya terminado.
+        var closing = CloseAsync();
+        Closing[_folder] = closing;
+        Browsers.TryRemove(_folder, out _);
+        return closing;
+    }
+
+    private async Task CloseAsync()
+    {
+        try
+        {
+            var version = await HttpAsync(HttpMethod.Get, "/json/version").ConfigureAwait(false);
+            using var session = new DevToolsSession();
+            await session.ConnectAsync(version.GetProperty("webSocketDebuggerUrl").GetString()!).ConfigureAwait(false);
+            _ = session.SendAsync("Browser.close");
+            await Task.Run(() => _process.WaitForExit(5000)).ConfigureAwait(false);
+        }
+        catch { }
+        try { if (!_process.HasExited) _process.Kill(); } catch { }
     }
 
     public static Task<ChromiumBrowser> GetAsync(string userDataFolder) =>
@@ -28,6 +63,7 @@ internal sealed class ChromiumBrowser
 
     private static async Task<ChromiumBrowser> StartAsync(string folder)
     {
+        if (Closing.TryGetValue(folder, out var previous)) await previous.ConfigureAwait(false);
         var profile = Path.Combine(folder, "EBWebView");
         Directory.CreateDirectory(profile);
         var portFile = Path.Combine(profile, "DevToolsActivePort");
@@ -46,7 +82,9 @@ internal sealed class ChromiumBrowser
         process.ErrorDataReceived += (_, _) => { };
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { if (!process.HasExited) process.Kill(); } catch { } };
+        EventHandler end = (_, _) => { try { if (!process.HasExited) process.Kill(); } catch { } };
+        AppDomain.CurrentDomain.ProcessExit += end;
+        AppDomain.CurrentDomain.DomainUnload += end;
 
         for (int i = 0; i < 300; i++)
         {
@@ -54,7 +92,7 @@ internal sealed class ChromiumBrowser
             try
             {
                 var lines = File.ReadAllLines(portFile);
-                if (lines.Length > 0 && int.TryParse(lines[0], out int port)) return new ChromiumBrowser(process, port);
+                if (lines.Length > 0 && int.TryParse(lines[0], out int port)) return new ChromiumBrowser(process, port, folder);
             }
             catch (IOException) { }
             await Task.Delay(100).ConfigureAwait(false);
