@@ -242,6 +242,12 @@ namespace MideVio
                 det.OnMediaUpdated += media => UpdateMediaInList(media);
                 det.OnLog += Log;
                 _detectors.Add(det);
+                // WebRTC (WCS) streams reach the same list through this tab's detector.
+                var wcs = new WcsSniffer(webView.CoreWebView2);
+                wcs.OnWcsDetected += det.Report;
+                wcs.OnLog += Log;
+                // Navigating the tab forgets its old media (BrowserTabContext clears detector and list).
+                webView.CoreWebView2.NavigationStarting += new BrowserTabContext { Owner = this, webView = webView, tabPage = tabPage }.OnNavigationStarting;
 
                 webView.CoreWebView2.NavigationStarting += (sender, e) =>
                 {

@@ -1,0 +1,126 @@
+using System.Diagnostics;
+using MideVio.Models;
+using MideVio.Services;
+
+namespace MideVio.Tests;
+
+/// <summary>La lista lateral de medios a través de las pestañas de MainForm y sus detectores.</summary>
+[Collection("ui")]
+public class MediaDetectionTests : IDisposable
+{
+    private readonly WebServer _web = new();
+    private readonly MainForm _form;
+
+    public MediaDetectionTests()
+    {
+        File.Delete(Path.Combine(Ui.DataDir, "MideVio.ini"));
+        _form = Ui.StartMainForm();
+        Ui.WaitUntil(() => Ui.Get<System.Collections.IList>(_form, "_detectors").Count == 1);
+    }
+
+    public void Dispose()
+    {
+        Ui.Close(_form);
+        _web.Dispose();
+    }
+
+    /// <summary>Un fichero de medio real, hecho con el ffmpeg de Debian.</summary>
+    internal static byte[] MakeMedia(string ext, string args)
+    {
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + "." + ext);
+        using (var p = Process.Start(new ProcessStartInfo("ffmpeg", "-hide_banner -loglevel error -y " + args + " " + path) { UseShellExecute = false })!)
+            p.WaitForExit();
+        var bytes = File.ReadAllBytes(path);
+        File.Delete(path);
+        return bytes;
+    }
+
+    private ListView List => Ui.Get<ListView>(_form, "_mediaList");
+
+    private string[] Rows() => Ui.Run(() => List.Items.Cast<ListViewItem>().Select(i => i.Text + "|" + i.SubItems[1].Text + "|" + i.SubItems[2].Text).ToArray());
+
+    private void Go(string url) => Ui.Run(() =>
+    {
+        Ui.Get<TextBox>(_form, "_urlBar").Text = url;
+        Ui.Call(_form, "NavigateToUrl");
+    });
+
+    [Fact]
+    public void PageMediaAppearOnceWithSizesAndFollowNavigationAndTabs()
+    {
+        var clip = MakeMedia("mp4", "-f lavfi -i testsrc=size=160x120:rate=10 -t 1 -pix_fmt yuv420p");
+        var tone = MakeMedia("mp3", "-f lavfi -i sine=frequency=440 -t 1");
+        _web.Add("/clip.mp4", "video/mp4", clip);
+        _web.Add("/tone.mp3", "audio/mpeg", tone);
+        _web.Add("/other.webm", "video/webm", new byte[4096]);
+        var first = _web.Page("/media", "<title>Medios</title><video src='clip.mp4'></video><audio><source src='tone.mp3'></audio>");
+        var second = _web.Page("/otra", "<title>Otra</title><video src='other.webm'></video>");
+
+        Go(first);
+        Ui.WaitUntil(() => Rows().Length == 2 && Rows().All(r => !r.EndsWith("|")), state: () => string.Join(";", Rows()));
+        var rows = Rows();
+        Assert.Contains(rows, r => r.EndsWith("|" + Size(clip.Length)));
+        Assert.Contains(rows, r => r.EndsWith("|" + Size(tone.Length)));
+        Assert.Equal(Strings.TranslateFormat("sidebar.media_count", 2), Ui.Run(() => Ui.Get<Label>(_form, "_mediaCountLabel").Text));
+        // The later automatic scans report nothing twice.
+        Thread.Sleep(3500);
+        Assert.Equal(2, Rows().Length);
+
+        Go(second);
+        Ui.WaitUntil(() => Rows().SequenceEqual(new[] { "Otra|best|4.0 KB" }), state: () => string.Join(";", Rows()));
+
+        Ui.Run(() => Ui.Call(_form, "AddBrowserTab", first));
+        Ui.WaitUntil(() => Rows().Length == 2 && Rows().All(r => r.StartsWith("Medios|")));
+        Ui.Run(() => Ui.Get<TabControl>(_form, "_browserTabs").SelectedIndex = 0);
+        Assert.Equal("Otra", Assert.Single(Rows()).Split('|')[0]);
+    }
+
+    [Fact]
+    public void ManifestVariantsFollowTheChosenQuality()
+    {
+        _web.Add("/master.m3u8", "application/vnd.apple.mpegurl", System.Text.Encoding.ASCII.GetBytes(
+            "#EXTM3U\n#EXT-X-STREAM-INF:BANDWIDTH=800000,RESOLUTION=640x360\nlow.m3u8\n#EXT-X-STREAM-INF:BANDWIDTH=2500000,RESOLUTION=1280x720\nhigh.m3u8\n"));
+        foreach (var variant in new[] { "/low.m3u8", "/high.m3u8" })
+            _web.Add(variant, "application/vnd.apple.mpegurl", System.Text.Encoding.ASCII.GetBytes("#EXTM3U\n#EXT-X-TARGETDURATION:10\n#EXTINF:10.0,\nseg0.ts\n#EXT-X-ENDLIST\n"));
+        var page = _web.Page("/hls", "<title>Directo</title><video src='master.m3u8'></video>");
+        Go(page);
+        Ui.WaitUntil(() => Rows().Length == 1 && Rows()[0].Split('|')[1] == "720p", 30000, () => string.Join(";", Rows()));
+
+        var updated = new List<DetectedMedia>();
+        Ui.Run(() =>
+        {
+            var det = (MediaDetector)Ui.Get<System.Collections.IList>(_form, "_detectors")[0]!;
+            det.OnMediaUpdated += updated.Add;
+            var combo = AllControls(_form).OfType<ComboBox>().First();
+            combo.SelectedIndex = 4; // 360p
+        });
+        Assert.Equal("360p", Rows()[0].Split('|')[1]);
+        Assert.Same(Ui.Run(() => List.Items[0].Tag), Assert.Single(updated));
+    }
+
+    [Fact]
+    public void AWcsWebRtcPageGetsItsStreamEntry()
+    {
+        using var ws = new WebSocketServer();
+        var page = _web.Page("/wcs", "<title>Camara</title><script>" +
+            $"var s = new WebSocket('{ws.Url}');" +
+            "s.onopen = function() { s.send(JSON.stringify({message:'connection', data:[{appKey:'x'}]}));" +
+            " s.send(JSON.stringify({message:'playStream', data:[{name:'cam1', mediaSessionId:'1'}]})); };</script>");
+        Go(page);
+        Ui.WaitUntil(() => Rows().Any(r => r.StartsWith("WebRTC: cam1|")), state: () => string.Join(";", Rows()));
+        var media = Ui.Run(() => (DetectedMedia)List.Items.Cast<ListViewItem>().First(i => i.Text == "WebRTC: cam1").Tag);
+        Assert.Equal("wcs-webrtc", media.Format);
+        Assert.Equal(ws.Url, media.Extra!["wss_url"]);
+        Assert.Contains("playStream", media.Extra["client_frames"]);
+        Assert.Equal("1", media.Extra["play_index"]);
+
+        // Selecting it shows its address in the status bar.
+        Ui.Run(() => List.Items.Cast<ListViewItem>().First(i => i.Text == "WebRTC: cam1").Selected = true);
+        Assert.Equal(media.Url, Ui.Run(() => Ui.Get<ToolStripStatusLabel>(_form, "_statusLabel").Text));
+    }
+
+    private static string Size(long bytes) => bytes < 1024 * 1024 ? $"{bytes / 1024.0:F1} KB" : $"{bytes / (1024.0 * 1024):F1} MB";
+
+    internal static IEnumerable<Control> AllControls(Control root) =>
+        root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(AllControls(c)));
+}
