@@ -276,7 +276,7 @@ public partial class MainForm : Form
 
             // If download is in progress, the button shows cancel
             if (item.Status == MideVio.Models.DownloadStatus.Downloading ||
-                item.Status == MideVio.Models.DownloadStatus.Preparing ||
+                item.Status is MideVio.Models.DownloadStatus.Preparing or MideVio.Models.DownloadStatus.Converting or MideVio.Models.DownloadStatus.Transcribing or MideVio.Models.DownloadStatus.Translating ||
                 item.Status == MideVio.Models.DownloadStatus.Queued ||
                 item.Status == MideVio.Models.DownloadStatus.Paused)
             {
@@ -323,7 +323,7 @@ public partial class MainForm : Form
             if (item == null) { e.Cancel = true; return; }
 
             bool inProcess = item.Status == MideVio.Models.DownloadStatus.Downloading
-                          || item.Status == MideVio.Models.DownloadStatus.Preparing
+                          || item.Status is MideVio.Models.DownloadStatus.Preparing or MideVio.Models.DownloadStatus.Converting or MideVio.Models.DownloadStatus.Transcribing or MideVio.Models.DownloadStatus.Translating
                           || item.Status == MideVio.Models.DownloadStatus.Queued
                           || item.Status == MideVio.Models.DownloadStatus.Paused;
             bool isStream = item.IsStream;

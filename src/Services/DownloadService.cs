@@ -1,10 +1,25 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Globalization;
+using System.Text;
+using System.Text.RegularExpressions;
 using MideVio.Models;
 
 namespace MideVio.Services;
 
-/// <summary>Cola de descargas con yt-dlp/ffmpeg y su post-proceso (transcripción, traducción).</summary>
+/// <summary>
+/// Cola de descargas: cada elemento espera un hueco (MaxConcurrentDownloads), se descarga con
+/// tools/yt-dlp.exe (ffmpeg de tools/ffmpeg para unir y convertir), o se graba si es un directo
+/// (RTMP con ffmpeg, WCS WebRTC con WcsWebrtcRecordDelegate), y después sigue con la
+/// transcripción y la traducción si se pidieron. Los eventos llegan desde hilos de trabajo.
+/// </summary>
 internal sealed class DownloadService
 {
+    private static readonly string ToolsDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tools");
+    private static readonly Regex ProgressLine = new(@"^\[MVPROG\] (\S+) (\S+) (\S+) (\S+) (\S+)");
+    private static readonly Regex FfmpegProgress = new(@"size=\s*(\d+)\s*[kK]i?B.*?time=\s*(\S+)");
+    private static readonly Regex CookiesFailure = new(@"cookie[s]? database|Failed to decrypt|could not find .* cookies|cookies from browser", RegexOptions.IgnoreCase);
+
     private readonly string _outputDirectory;
     private readonly string? _openRouterApiKey;
     private readonly string _openRouterModel;
@@ -15,6 +30,9 @@ internal sealed class DownloadService
     private readonly string _whisperLanguage;
     private readonly string? _whisperBackendOverride;
     private readonly int _whisperGpuDevice;
+    private readonly SemaphoreSlim _slots;
+    private readonly ConcurrentDictionary<DownloadItem, Process> _running = new();
+    private bool _cookiesFailed;
 
     public DownloadService(string outputDirectory, string? openRouterApiKey, string openRouterModel,
         int maxConcurrentDownloads, string? cookiesFromBrowser, string transcribeBackend,
@@ -24,12 +42,13 @@ internal sealed class DownloadService
         _openRouterApiKey = openRouterApiKey;
         _openRouterModel = openRouterModel;
         _maxConcurrentDownloads = Math.Max(1, maxConcurrentDownloads);
-        _cookiesFromBrowser = cookiesFromBrowser;
+        _cookiesFromBrowser = string.IsNullOrWhiteSpace(cookiesFromBrowser) ? null : cookiesFromBrowser;
         _transcribeBackend = transcribeBackend;
         _whisperModelVariant = whisperModelVariant;
         _whisperLanguage = whisperLanguage;
         _whisperBackendOverride = whisperBackendOverride;
         _whisperGpuDevice = whisperGpuDevice;
+        _slots = new SemaphoreSlim(_maxConcurrentDownloads, _maxConcurrentDownloads);
     }
 
     /// <summary>Graba un directo WCS WebRTC: (handshake, salida, ct, log, progreso) → código de salida.</summary>
@@ -41,15 +60,381 @@ internal sealed class DownloadService
     public event Action<DownloadItem, string>? OnWarning;
     public event Action<string>? OnCookiesUnavailable;
 
-    public static string MapErrorToFriendly(string rawError) => rawError;
+    /// <summary>Convierte un error de yt-dlp/ffmpeg en un texto para el usuario.</summary>
+    public static string MapErrorToFriendly(string rawError)
+    {
+        string raw = rawError ?? "";
+        bool Has(string s) => raw.IndexOf(s, StringComparison.OrdinalIgnoreCase) >= 0;
+        if (Has("No space left on device")) return Strings.Translate("error.disk_full");
+        if (Has("Permission denied") || Has("Access is denied")) return Strings.Translate("error.permission_denied");
+        if (Has("Could not copy") && Has("cookie")) return Strings.Translate("friendly.cookies_db");
+        if (Has("HTTP Error 403") || Has("Forbidden")) return Strings.Translate("friendly.forbidden");
+        if (Has("Sign in") || Has("login required") || Has("not a bot")) return Strings.Translate("friendly.sign_in");
+        if (Has("JavaScript runtime") || Has("JS runtime")) return Strings.Translate("friendly.no_supported_js");
+        if (Has("Unable to extract") || Has("Unsupported URL")) return Strings.Translate("friendly.unable_extract");
+        if (Has("timed out") || Has("Timeout")) return Strings.Translate("friendly.timeout");
+        if (Has("Connection refused") || Has("Network is unreachable") || Has("Name or service not known")
+            || Has("getaddrinfo") || Has("Temporary failure in name resolution")) return Strings.Translate("friendly.network");
+        // Sin un caso conocido: la primera línea, sin el prefijo ni la coletilla de "report this issue".
+        var line = raw.Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.Length > 0) ?? "";
+        if (line.StartsWith("ERROR:")) line = line.Substring(6).Trim();
+        int tail = line.IndexOf("; please report", StringComparison.OrdinalIgnoreCase);
+        return tail > 0 ? line.Substring(0, tail) : line;
+    }
 
-    public Task EnqueueDownloadAsync(DownloadItem item) => throw new NotImplementedException();
+    /// <summary>Encola la descarga; espera un hueco libre si se alcanzó el límite de simultáneas.</summary>
+    public async Task EnqueueDownloadAsync(DownloadItem item)
+    {
+        var ct = FreshToken(item);
+        item.Status = DownloadStatus.Queuing;
+        item.Phase = null;
+        item.ErrorMessage = null;
+        Status(item, "");
+        try
+        {
+            await _slots.WaitAsync(ct).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            Cancelled(item);
+            return;
+        }
+
+        bool finished = false;
+        try
+        {
+            item.RestartElapsed();
+            item.Status = DownloadStatus.Downloading;
+            Directory.CreateDirectory(_outputDirectory);
+            if (item.Format == "wcs-webrtc") await RecordWcsAsync(item, ct).ConfigureAwait(false);
+            else if (item.IsStream) await RecordWithFfmpegAsync(item, ct).ConfigureAwait(false);
+            else await DownloadWithYtDlpAsync(item, ct).ConfigureAwait(false);
+            finished = true;
+        }
+        catch (OperationCanceledException) { Cancelled(item); }
+        catch (Exception ex) { Fail(item, ex.Message); }
+        finally
+        {
+            _running.TryRemove(item, out _);
+            _slots.Release();
+        }
+        if (!finished) return;
+
+        if (item.TranscribeAudio || !string.IsNullOrEmpty(item.TargetLanguage))
+            await PostProcessAsync(item, ct).ConfigureAwait(false);
+        else
+            Complete(item);
+    }
 
     public Task EnqueueTranscribeOnlyAsync(DownloadItem item, CancellationToken ct = default) => throw new NotImplementedException();
 
     public Task StartLocalTranscribe(string path, string? targetLanguage, string? sourceLanguage) => throw new NotImplementedException();
 
-    public void CancelDownload(DownloadItem item) => throw new NotImplementedException();
+    private Task PostProcessAsync(DownloadItem item, CancellationToken ct) => throw new NotImplementedException();
 
-    public void CleanupCompletedCts(IEnumerable<DownloadItem> items) { }
+    /// <summary>
+    /// Detiene el proceso del elemento y libera su hueco. Un directo se para de forma ordenada y
+    /// lo grabado se conserva.
+    /// </summary>
+    public void CancelDownload(DownloadItem item)
+    {
+        try { item.Cts?.Cancel(); } catch (ObjectDisposedException) { }
+        if (_running.TryGetValue(item, out var p)) Stop(item, p);
+    }
+
+    /// <summary>Libera los CancellationTokenSource de los elementos que ya no trabajan.</summary>
+    public void CleanupCompletedCts(IEnumerable<DownloadItem> items)
+    {
+        foreach (var item in items)
+        {
+            if (_running.ContainsKey(item)) continue;
+            item.Cts?.Dispose();
+            item.Cts = null;
+        }
+    }
+
+    // ==================== yt-dlp ====================
+
+    private async Task DownloadWithYtDlpAsync(DownloadItem item, CancellationToken ct)
+    {
+        var useCookies = _cookiesFromBrowser != null && !_cookiesFailed;
+        var result = await RunYtDlpAsync(item, useCookies, ct).ConfigureAwait(false);
+        if (result.code != 0 && useCookies && CookiesFailure.IsMatch(result.errors))
+        {
+            // Sin la BD de cookies del navegador: se avisa y se reintenta sin cookies.
+            _cookiesFailed = true;
+            OnCookiesUnavailable?.Invoke(_cookiesFromBrowser!);
+            Status(item, "[INFO] Cookies de " + _cookiesFromBrowser + " no disponibles; reintentando sin cookies");
+            result = await RunYtDlpAsync(item, false, ct).ConfigureAwait(false);
+        }
+        ct.ThrowIfCancellationRequested();
+        if (result.code != 0)
+            throw new InvalidOperationException(string.IsNullOrWhiteSpace(result.errors) ? "yt-dlp terminó con código " + result.code : result.errors.Trim());
+        if (string.IsNullOrEmpty(item.OutputPath) || !File.Exists(item.OutputPath))
+            throw new InvalidOperationException("yt-dlp no dejó ningún fichero");
+    }
+
+    private async Task<(int code, string errors)> RunYtDlpAsync(DownloadItem item, bool cookies, CancellationToken ct)
+    {
+        var args = new List<string>
+        {
+            "--newline", "--no-colors", "--no-playlist", "--no-mtime",
+            "--progress-template", "download:[MVPROG] %(progress.downloaded_bytes)s %(progress.total_bytes)s %(progress.total_bytes_estimate)s %(progress.speed)s %(progress.eta)s",
+            "--ffmpeg-location", Path.Combine(ToolsDir, "ffmpeg"),
+            "-P", _outputDirectory,
+            "-o", "%(title).150B [%(id)s].%(ext)s",
+        };
+        bool audioOnly = item.AudioOnlyStrict || item.Quality == "audio";
+        args.AddRange(new[] { "-f", audioOnly ? "ba/b" : FormatFor(item.Quality) });
+        if (item.ExtractAudio || audioOnly)
+        {
+            args.AddRange(new[] { "-x", "--audio-format", "mp3" });
+            // Sin "sólo audio" estricto se conserva también el vídeo.
+            if (!item.AudioOnlyStrict && item.Quality != "audio") args.Add("-k");
+        }
+        if (item.DownloadSubtitles)
+        {
+            var lang = string.IsNullOrEmpty(item.SubtitleLanguage) || item.SubtitleLanguage == "auto" ? "all" : item.SubtitleLanguage!;
+            args.AddRange(new[] { "--write-subs", "--write-auto-subs", "--sub-langs", lang, "--convert-subs", "srt" });
+        }
+        if (cookies) args.AddRange(new[] { "--cookies-from-browser", _cookiesFromBrowser! });
+        args.Add(item.Url);
+
+        item.Phase = Strings.Translate("phase.resolving_formats");
+        Status(item, item.Phase);
+        var errors = new StringBuilder();
+        var stderrTail = new Queue<string>();
+        bool subtitlesMissing = false;
+        var exe = Path.Combine(ToolsDir, "yt-dlp.exe");
+        var code = await RunAsync(item, exe, args, line =>
+        {
+            if (ParseYtDlpLine(item, line, audioOnly)) Status(item, item.Phase ?? "");
+        }, line =>
+        {
+            lock (stderrTail) { stderrTail.Enqueue(line); if (stderrTail.Count > 5) stderrTail.Dequeue(); }
+            if (line.StartsWith("ERROR:")) errors.AppendLine(line);
+            else if (line.StartsWith("WARNING:") && line.IndexOf("subtitles", StringComparison.OrdinalIgnoreCase) >= 0) subtitlesMissing = true;
+            if (line.StartsWith("ERROR:") || line.StartsWith("WARNING:")) Status(item, "[stderr] " + line);
+        }, ct).ConfigureAwait(false);
+        if (subtitlesMissing && code == 0)
+            OnWarning?.Invoke(item, Strings.Translate("phase.dl_subs") + ": " + (item.SubtitleLanguage ?? "") + " ✗");
+        // Sin línea ERROR (p. ej. opciones rechazadas), el final de stderr explica el fallo.
+        return (code, errors.Length > 0 || code == 0 ? errors.ToString() : string.Join("\n", stderrTail));
+    }
+
+    private static string FormatFor(string quality) =>
+        quality.EndsWith("p") && int.TryParse(quality.TrimEnd('p'), out var h)
+            ? $"bv*[height<={h}]+ba/b[height<={h}]/b"
+            : "bv*+ba/b";
+
+    /// <summary>
+    /// Lee una línea de yt-dlp: progreso ([MVPROG] descargado total estimado velocidad eta),
+    /// ficheros de destino y fases. Devuelve true si cambió la fase (para escribirla en el log).
+    /// </summary>
+    internal static bool ParseYtDlpLine(DownloadItem item, string line, bool audioOnly)
+    {
+        var m = ProgressLine.Match(line);
+        if (m.Success)
+        {
+            if (long.TryParse(m.Groups[1].Value, out var done)) item.DownloadedBytes = done;
+            if (TryNumber(m.Groups[2].Value, out var total) || TryNumber(m.Groups[3].Value, out total)) item.TotalBytes = (long)total;
+            item.BytesPerSecond = TryNumber(m.Groups[4].Value, out var speed) ? speed : 0;
+            item.YtDlpEta = TryNumber(m.Groups[5].Value, out var eta) ? TimeSpan.FromSeconds(eta) : null;
+            return false;
+        }
+        string? phase = null;
+        if (After(line, "[download] Destination: ") is { } dest)
+        {
+            item.OutputPath = dest;
+            phase = audioOnly || IsAudioFile(dest) ? "phase.dl_audio" : "phase.dl_video";
+        }
+        else if (line.StartsWith("[download] ") && line.EndsWith(" has already been downloaded"))
+            item.OutputPath = line.Substring(11, line.Length - 11 - 28);
+        else if (After(line, "[Merger] Merging formats into ") is { } merged)
+        {
+            item.OutputPath = merged.Trim('"');
+            item.Status = DownloadStatus.Converting;
+            phase = "phase.merge_va";
+        }
+        else if (After(line, "[ExtractAudio] Destination: ") is { } audio)
+        {
+            item.AudioPath = audio;
+            if (audioOnly) item.OutputPath = audio;
+            item.Status = DownloadStatus.Converting;
+            phase = "phase.convert_mp3";
+        }
+        else if (line.StartsWith("[ExtractAudio] Not converting audio ") && line.IndexOf("; file is already", StringComparison.Ordinal) is var end and > 36)
+            item.AudioPath = line.Substring(36, end - 36);
+        else if (line.StartsWith("[info] Writing video subtitles"))
+            phase = "phase.dl_subs";
+        if (phase == null) return false;
+        item.Phase = Strings.Translate(phase);
+        return true;
+    }
+
+    private static string? After(string line, string prefix) => line.StartsWith(prefix) ? line.Substring(prefix.Length).Trim() : null;
+
+    private static bool IsAudioFile(string path) =>
+        Path.GetExtension(path).ToLowerInvariant() is ".mp3" or ".m4a" or ".opus" or ".ogg" or ".wav" or ".aac" or ".weba";
+
+    private static bool TryNumber(string s, out double value) =>
+        double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+
+    // ==================== Directos ====================
+
+    /// <summary>Graba un directo RTMP con ffmpeg hasta que se detiene; lo grabado queda como fichero.</summary>
+    private async Task RecordWithFfmpegAsync(DownloadItem item, CancellationToken ct)
+    {
+        var output = LivePath(item, "mp4");
+        item.OutputPath = output;
+        item.Phase = Strings.Translate("phase.connecting");
+        Status(item, item.Phase);
+        // Sin -nostdin: la "q" por stdin es la parada ordenada. El mp4 fragmentado se puede
+        // reproducir aunque ffmpeg no llegue a cerrarlo.
+        var args = new List<string> { "-hide_banner", "-y", "-i", item.Url, "-c", "copy", "-movflags", "+frag_keyframe+empty_moov", output };
+        var errors = new StringBuilder();
+        int code = await RunAsync(item, Path.Combine(ToolsDir, "ffmpeg", "ffmpeg.exe"), args, _ => { }, line =>
+        {
+            var m = FfmpegProgress.Match(line);
+            if (m.Success)
+            {
+                item.DownloadedBytes = long.Parse(m.Groups[1].Value) * 1024;
+                item.Phase = "● REC " + m.Groups[2].Value;
+            }
+            else if (!line.StartsWith("  ") && !line.StartsWith("frame=")) errors.AppendLine(line);
+        }, ct, live: true).ConfigureAwait(false);
+        KeepRecording(item, output, code, errors.ToString());
+    }
+
+    /// <summary>Graba un directo WCS WebRTC con el grabador que da la interfaz (WebView2 oculto).</summary>
+    private async Task RecordWcsAsync(DownloadItem item, CancellationToken ct)
+    {
+        if (WcsWebrtcRecordDelegate == null) throw new InvalidOperationException("grabador WCS no disponible");
+        var output = LivePath(item, "webm");
+        item.OutputPath = output;
+        item.Phase = Strings.Translate("phase.connecting");
+        Status(item, item.Phase);
+        int code = await WcsWebrtcRecordDelegate(item.Extra, output, ct,
+            line => Status(null, line),
+            progress => { item.Phase = progress; Status(item, ""); }).ConfigureAwait(false);
+        KeepRecording(item, output, code, "grabador WCS: código " + code);
+    }
+
+    /// <summary>Lo grabado cuenta como completado si el fichero tiene datos, se haya parado o no.</summary>
+    private static void KeepRecording(DownloadItem item, string output, int code, string error)
+    {
+        if (File.Exists(output) && new FileInfo(output).Length > 0)
+        {
+            item.DownloadedBytes = item.TotalBytes = new FileInfo(output).Length;
+            return;
+        }
+        throw new InvalidOperationException(error.Trim().Length > 0 ? error.Trim() : "la grabación terminó sin datos (código " + code + ")");
+    }
+
+    private string LivePath(DownloadItem item, string ext)
+    {
+        var name = new string(item.Title.Select(c => Path.GetInvalidFileNameChars().Contains(c) || c == ':' ? '_' : c).ToArray()).Trim();
+        return Path.Combine(_outputDirectory, $"{(name.Length > 0 ? name : "live")} {DateTime.Now:yyyyMMdd-HHmmss}.{ext}");
+    }
+
+    // ==================== Procesos ====================
+
+    /// <summary>
+    /// Ejecuta un proceso hijo registrado para este elemento, con sus líneas de salida y error.
+    /// La cancelación lo termina (un directo, con "q" para que cierre el fichero); en ese caso
+    /// sólo un directo devuelve su código en vez de lanzar OperationCanceledException.
+    /// </summary>
+    private async Task<int> RunAsync(DownloadItem item, string exe, List<string> args, Action<string> onOut, Action<string> onErr,
+        CancellationToken ct, bool live = false)
+    {
+        var psi = new ProcessStartInfo(exe, string.Join(" ", args.Select(Quote)))
+        {
+            UseShellExecute = false,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            RedirectStandardInput = live,
+            CreateNoWindow = true,
+            StandardOutputEncoding = Encoding.UTF8,
+            StandardErrorEncoding = Encoding.UTF8,
+        };
+        Status(item, "[CMD] " + Path.GetFileName(exe) + " " + psi.Arguments);
+        using var p = new Process { StartInfo = psi, EnableRaisingEvents = true };
+        var exited = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        p.OutputDataReceived += (_, e) => { if (e.Data != null) onOut(e.Data); };
+        p.ErrorDataReceived += (_, e) => { if (e.Data != null) onErr(e.Data); };
+        p.Exited += (_, _) => exited.TrySetResult(true);
+        p.Start();
+        ProcessJobObject.Instance.AssignProcess(p);
+        p.BeginOutputReadLine();
+        p.BeginErrorReadLine();
+        _running[item] = p;
+        using (ct.Register(() => Stop(item, p)))
+            await exited.Task.ConfigureAwait(false);
+        p.WaitForExit();
+        _running.TryRemove(item, out _);
+        if (ct.IsCancellationRequested && !live) throw new OperationCanceledException(ct);
+        return p.ExitCode;
+    }
+
+    private static void Stop(DownloadItem item, Process p)
+    {
+        try
+        {
+            if (p.HasExited) return;
+            if (p.StartInfo.RedirectStandardInput)
+            {
+                p.StandardInput.Write("q");
+                p.StandardInput.Flush();
+                if (p.WaitForExit(10000)) return;
+            }
+            p.Kill();
+        }
+        catch { }
+    }
+
+    private static string Quote(string arg) =>
+        arg.Length > 0 && arg.IndexOfAny(new[] { ' ', '"', '\t', '[', ']', '%', '*', '+', '/', '<', '=' }) < 0 ? arg : "\"" + arg.Replace("\"", "\\\"") + "\"";
+
+    // ==================== Estados ====================
+
+    private static CancellationToken FreshToken(DownloadItem item)
+    {
+        try
+        {
+            if (item.Cts != null && !item.Cts.IsCancellationRequested) return item.Cts.Token;
+        }
+        catch (ObjectDisposedException) { }
+        item.Cts = new CancellationTokenSource();
+        return item.Cts.Token;
+    }
+
+    private void Status(DownloadItem? item, string text)
+    {
+        try { OnStatusChanged?.Invoke(item, text); } catch { }
+    }
+
+    private void Complete(DownloadItem item)
+    {
+        item.Phase = null;
+        item.MarkCompleted();
+        Status(item, Strings.Translate("phase.completed"));
+        OnCompleted?.Invoke(item);
+    }
+
+    private void Cancelled(DownloadItem item)
+    {
+        item.Status = DownloadStatus.Cancelled;
+        item.Phase = null;
+        item.StopElapsed();
+        Status(item, Strings.Translate("phase.cancelled"));
+    }
+
+    private void Fail(DownloadItem item, string error)
+    {
+        item.Status = DownloadStatus.Error;
+        item.ErrorMessage = MapErrorToFriendly(error);
+        item.Phase = null;
+        item.StopElapsed();
+        OnError?.Invoke(item, error);
+    }
 }

@@ -85,15 +85,15 @@ public class BrowserTests : IDisposable
         Ui.WaitUntil(() => int.Parse(Eval("window.n")) > 2);
 
         Ui.Run(() => Ui.Call(_form, "StopJavaScriptInCurrentTab"));
-        Ui.WaitUntil(() => Ui.Get<ToolStripStatusLabel>(_form, "_statusLabel").Text == MideVio.Services.Strings.Translate("status.js_paused"));
+        Ui.WaitUntil(() => Ui.Get<ToolStripStatusLabel>(_form, "_statusLabel").Text == MideVio.Services.Strings.Translate("status.js_paused"), state: () => "paused? " + Ui.Get<TextBox>(_form, "_logBox").Text);
         Thread.Sleep(300);
         var frozen = Eval("window.n");
         Thread.Sleep(500);
         Assert.Equal(frozen, Eval("window.n"));
 
         Ui.Run(() => Ui.Call(_form, "ResumeJavaScriptInCurrentTab"));
-        Ui.WaitUntil(() => Ui.Get<ToolStripStatusLabel>(_form, "_statusLabel").Text == MideVio.Services.Strings.Translate("status.js_resumed"));
-        Ui.WaitUntil(() => int.Parse(Eval("window.n")) > int.Parse(frozen) + 2);
+        Ui.WaitUntil(() => Ui.Get<ToolStripStatusLabel>(_form, "_statusLabel").Text == MideVio.Services.Strings.Translate("status.js_resumed"), state: () => "resumed? " + Ui.Get<TextBox>(_form, "_logBox").Text);
+        Ui.WaitUntil(() => int.Parse(Eval("window.n")) > int.Parse(frozen) + 2, state: () => "running? " + Eval("window.n"));
     }
 
     [Fact]

@@ -105,7 +105,7 @@ public class MediaDetectionTests : IDisposable
         var page = _web.Page("/wcs", "<title>Camara</title><script>" +
             $"var s = new WebSocket('{ws.Url}');" +
             "s.onopen = function() { s.send(JSON.stringify({message:'connection', data:[{appKey:'x'}]}));" +
-            " s.send(JSON.stringify({message:'playStream', data:[{name:'cam1', mediaSessionId:'1'}]})); };</script>");
+            " s.send(JSON.stringify({message:'playStream', data:[{name:'cam1', mediaSessionId:'1', sdp:'v=0 oferta'}]})); };</script>");
         Go(page);
         Ui.WaitUntil(() => Rows().Any(r => r.StartsWith("WebRTC: cam1|")), state: () => string.Join(";", Rows()));
         var media = Ui.Run(() => (DetectedMedia)List.Items.Cast<ListViewItem>().First(i => i.Text == "WebRTC: cam1").Tag);
@@ -117,6 +117,24 @@ public class MediaDetectionTests : IDisposable
         // Selecting it shows its address in the status bar.
         Ui.Run(() => List.Items.Cast<ListViewItem>().First(i => i.Text == "WebRTC: cam1").Selected = true);
         Assert.Equal(media.Url, Ui.Run(() => Ui.Get<ToolStripStatusLabel>(_form, "_statusLabel").Text));
+
+        // Downloading it starts the hidden recorder, which replays the handshake on the same socket
+        // server; with no WCS media server behind it nothing arrives and the row says so.
+        var outDir = Path.Combine(Path.GetTempPath(), "mv-wcs-" + Guid.NewGuid().ToString("N"));
+        Ui.Run(() => Ui.Get<AppSettings>(_form, "_settings").OutputDirectory = outDir);
+        int before = ws.Received.Count;
+        Ui.Run(() => Ui.Call(_form, "OnDownloadSelected", null, EventArgs.Empty));
+        var item = Ui.Run(() => Ui.Get<List<DownloadItem>>(_form, "_downloads").Single());
+        Ui.WaitUntil(() => item.Status == DownloadStatus.Error, 40000, () => item.StatusText);
+        lock (ws.Received)
+        {
+            var replay = ws.Received.Skip(before).ToList();
+            Assert.Equal(2, replay.Count);
+            Assert.Contains("\"connection\"", replay[0]);
+            Assert.Contains("m=video", replay[1]);
+        }
+        Assert.Contains("[wcs-webview] no llegó ningún medio", Ui.Get<TextBox>(_form, "_logBox").Text);
+        File.Delete(AppSettings.SettingsPath);
     }
 
     private static string Size(long bytes) => bytes < 1024 * 1024 ? $"{bytes / 1024.0:F1} KB" : $"{bytes / (1024.0 * 1024):F1} MB";

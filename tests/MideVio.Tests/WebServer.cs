@@ -8,7 +8,7 @@ namespace MideVio.Tests;
 internal sealed class WebServer : IDisposable
 {
     private readonly HttpListener _listener = new();
-    private readonly Dictionary<string, (string type, byte[] body)> _routes = new();
+    private readonly Dictionary<string, (string type, byte[] body, int bytesPerSecond)> _routes = new();
 
     public string BaseUrl { get; }
 
@@ -26,9 +26,10 @@ internal sealed class WebServer : IDisposable
 
     public string Page(string path, string html) => Add(path, "text/html; charset=utf-8", Encoding.UTF8.GetBytes(html));
 
-    public string Add(string path, string contentType, byte[] body)
+    /// <summary>Con bytesPerSecond, el cuerpo se envía despacio (descargas que se pueden cancelar).</summary>
+    public string Add(string path, string contentType, byte[] body, int bytesPerSecond = 0)
     {
-        lock (_routes) _routes[path] = (contentType, body);
+        lock (_routes) _routes[path] = (contentType, body, bytesPerSecond);
         return BaseUrl + path;
     }
 
@@ -38,7 +39,7 @@ internal sealed class WebServer : IDisposable
         {
             HttpListenerContext ctx;
             try { ctx = await _listener.GetContextAsync(); } catch { return; }
-            (string type, byte[] body) route;
+            (string type, byte[] body, int bytesPerSecond) route;
             bool found;
             lock (_routes) found = _routes.TryGetValue(ctx.Request.Url!.AbsolutePath, out route);
             try
@@ -47,7 +48,12 @@ internal sealed class WebServer : IDisposable
                 ctx.Response.ContentType = found ? route.type : "text/plain";
                 var body = found ? route.body : Encoding.UTF8.GetBytes("not found");
                 ctx.Response.ContentLength64 = body.Length;
-                await ctx.Response.OutputStream.WriteAsync(body, 0, body.Length);
+                int step = found && route.bytesPerSecond > 0 ? Math.Max(1, route.bytesPerSecond / 10) : body.Length;
+                for (int sent = 0; sent < body.Length; sent += step)
+                {
+                    await ctx.Response.OutputStream.WriteAsync(body, sent, Math.Min(step, body.Length - sent));
+                    if (step < body.Length) await Task.Delay(100);
+                }
                 ctx.Response.Close();
             }
             catch { }
