@@ -236,7 +236,8 @@ public partial class MainForm
         {
             // An empty target becomes null, which passes "same as source" to the service.
             var tgt = string.IsNullOrEmpty(targetLanguage) ? null : targetLanguage;
-            await _downloadService!.StartLocalTranscribe(path, tgt, sourceLanguage);
+            EnsureDownloadService();
+            await _downloadService!.StartLocalTranscribe(path, tgt, sourceLanguage, item);
         }
         catch (Exception ex)
         {

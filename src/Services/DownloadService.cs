@@ -31,6 +31,7 @@ internal sealed class DownloadService
     private readonly string? _whisperBackendOverride;
     private readonly int _whisperGpuDevice;
     private readonly SemaphoreSlim _slots;
+    private readonly SemaphoreSlim _transcribeLock = new(1, 1);
     private readonly ConcurrentDictionary<DownloadItem, Process> _running = new();
     private bool _cookiesFailed;
 
@@ -126,11 +127,198 @@ internal sealed class DownloadService
             Complete(item);
     }
 
-    public Task EnqueueTranscribeOnlyAsync(DownloadItem item, CancellationToken ct = default) => throw new NotImplementedException();
+    /// <summary>
+    /// Transcribe (y traduce, si hay TargetLanguage) el fichero local OutputPath, sin descargar.
+    /// Con SubtitlePath sólo traduce ese .srt. Una transcripción cada vez.
+    /// </summary>
+    public async Task EnqueueTranscribeOnlyAsync(DownloadItem item, CancellationToken ct = default)
+    {
+        if (!ct.CanBeCanceled) ct = FreshToken(item);
+        item.Status = DownloadStatus.Queuing;
+        Status(item, "");
+        try
+        {
+            await _transcribeLock.WaitAsync(ct).ConfigureAwait(false);
+            try
+            {
+                item.RestartElapsed();
+                if (!string.IsNullOrEmpty(item.SubtitlePath))
+                    await TranslateStepAsync(item, item.SubtitlePath!, ct).ConfigureAwait(false);
+                else
+                    await TranscribeStepsAsync(item, item.OutputPath ?? "", ct).ConfigureAwait(false);
+            }
+            finally { _transcribeLock.Release(); }
+            Complete(item);
+        }
+        catch (OperationCanceledException) { Cancelled(item); }
+        catch (Exception ex) { Fail(item, ex.Message); }
+    }
 
-    public Task StartLocalTranscribe(string path, string? targetLanguage, string? sourceLanguage) => throw new NotImplementedException();
+    /// <summary>Transcribe un fichero local; con item, esa fila del grid sigue el progreso.</summary>
+    public Task StartLocalTranscribe(string path, string? targetLanguage, string? sourceLanguage, DownloadItem? item = null)
+    {
+        item ??= new DownloadItem { Title = Path.GetFileName(path), MediaType = MediaType.Local };
+        item.OutputPath = path;
+        item.IsTranscribeOnly = true;
+        item.TranscribeAudio = true;
+        item.SourceLanguage = string.IsNullOrEmpty(sourceLanguage) || sourceLanguage == "auto" ? null : sourceLanguage;
+        item.TargetLanguage = string.IsNullOrEmpty(targetLanguage) ? null : targetLanguage;
+        return EnqueueTranscribeOnlyAsync(item);
+    }
 
-    private Task PostProcessAsync(DownloadItem item, CancellationToken ct) => throw new NotImplementedException();
+    /// <summary>Tras la descarga: transcripción del audio (o del fichero) y traducción.</summary>
+    private async Task PostProcessAsync(DownloadItem item, CancellationToken ct)
+    {
+        try
+        {
+            await _transcribeLock.WaitAsync(ct).ConfigureAwait(false);
+            try { await TranscribeStepsAsync(item, item.AudioPath ?? item.OutputPath ?? "", ct).ConfigureAwait(false); }
+            finally { _transcribeLock.Release(); }
+            Complete(item);
+        }
+        catch (OperationCanceledException) { Cancelled(item); }
+        catch (Exception ex) { Fail(item, ex.Message); }
+    }
+
+    // ==================== Transcripción y traducción ====================
+
+    private async Task TranscribeStepsAsync(DownloadItem item, string media, CancellationToken ct)
+    {
+        if (!File.Exists(media)) throw new FileNotFoundException(Strings.Translate("error.no_local_file"), media);
+        var srt = await TranscribeAsync(item, media, ct).ConfigureAwait(false);
+        var source = item.SourceLanguage ?? (_whisperLanguage != "auto" ? _whisperLanguage : null);
+        if (!string.IsNullOrEmpty(item.TargetLanguage) && !string.Equals(item.TargetLanguage, source, StringComparison.OrdinalIgnoreCase))
+            await TranslateStepAsync(item, srt, ct).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Pasa el medio a WAV de 16 kHz mono (ffmpeg) y lo transcribe con Whisper local o con
+    /// OpenRouter; deja &lt;base&gt;.srt y &lt;base&gt;.txt junto al medio y devuelve el .srt.
+    /// </summary>
+    private async Task<string> TranscribeAsync(DownloadItem item, string media, CancellationToken ct)
+    {
+        var baseOut = WhisperService.SanitizeWhisperBase(media);
+        var lang = item.SourceLanguage ?? _whisperLanguage;
+        var tempDir = Path.Combine(Path.GetTempPath(), "MideVio");
+        Directory.CreateDirectory(tempDir);
+        var wav = Path.Combine(tempDir, $"whisper-{Guid.NewGuid():N}.wav");
+        try
+        {
+            item.Status = DownloadStatus.Transcribing;
+            item.TotalBytes = 100;
+            item.DownloadedBytes = 0;
+            item.Phase = Strings.Translate("phase.prepare_wav");
+            Status(item, item.Phase);
+            var ffmpegErrors = new StringBuilder();
+            int code = await RunAsync(item, Path.Combine(ToolsDir, "ffmpeg", "ffmpeg.exe"),
+                new List<string> { "-hide_banner", "-loglevel", "error", "-nostdin", "-y", "-i", media, "-vn", "-ar", "16000", "-ac", "1", "-c:a", "pcm_s16le", wav },
+                _ => { }, l => ffmpegErrors.AppendLine(l), ct).ConfigureAwait(false);
+            if (code != 0) throw new InvalidOperationException("ffmpeg: " + ffmpegErrors.ToString().Trim());
+
+            if (_transcribeBackend == "openrouter")
+            {
+                item.Phase = Strings.Translate("phase.transcribe");
+                Status(item, item.Phase + " (OpenRouter)");
+                var srtText = await OpenRouterTranscribeAsync(wav, lang, ct).ConfigureAwait(false);
+                File.WriteAllText(baseOut + ".srt", srtText, new UTF8Encoding(false));
+                File.WriteAllLines(baseOut + ".txt", SrtText(srtText), new UTF8Encoding(false));
+            }
+            else
+            {
+                var whisper = WhisperService.Instance;
+                var engine = WhisperService.EnginePath();
+                if (!whisper.IsReady(_whisperModelVariant) || engine == null)
+                    throw new InvalidOperationException(Strings.Translate("phase.loading_whisper_model") + ": Whisper " + _whisperModelVariant + " no está instalado");
+                item.Phase = Strings.Translate("phase.transcribe_local");
+                Status(item, item.Phase);
+                var args = new List<string> { "-m", WhisperService.ModelPath(_whisperModelVariant), "-f", wav, "-l", lang, "-of", baseOut, "-osrt", "-otxt", "-pp",
+                    "-t", Math.Max(1, Environment.ProcessorCount - 1).ToString(CultureInfo.InvariantCulture) };
+                if (whisper.InstalledBuild() == WhisperService.HwBackend.Cuda) args.AddRange(new[] { "-dev", _whisperGpuDevice.ToString(CultureInfo.InvariantCulture) });
+                var errors = new StringBuilder();
+                code = await RunAsync(item, engine, args, l => ParseWhisperProgress(item, l), l =>
+                {
+                    ParseWhisperProgress(item, l);
+                    if (l.IndexOf("error", StringComparison.OrdinalIgnoreCase) >= 0) errors.AppendLine(l);
+                }, ct).ConfigureAwait(false);
+                if (code != 0 || !File.Exists(baseOut + ".srt"))
+                    throw new InvalidOperationException("whisper: " + (errors.Length > 0 ? errors.ToString().Trim() : "código " + code));
+            }
+            item.DownloadedBytes = 100;
+            Status(item, "[OK] " + baseOut + ".srt");
+            return baseOut + ".srt";
+        }
+        finally
+        {
+            try { File.Delete(wav); } catch { }
+        }
+    }
+
+    /// <summary>Línea de progreso de whisper.cpp: "... progress = 42%".</summary>
+    internal static void ParseWhisperProgress(DownloadItem item, string line)
+    {
+        var m = Regex.Match(line, @"progress\s*=\s*(\d+)%");
+        if (!m.Success) return;
+        item.DownloadedBytes = Math.Min(100, int.Parse(m.Groups[1].Value));
+        item.Phase = $"{Strings.Translate("phase.transcribe_local")} ({item.DownloadedBytes}%)";
+    }
+
+    /// <summary>Transcripción por la API de chat de OpenRouter (audio en base64); la respuesta es un SRT.</summary>
+    private async Task<string> OpenRouterTranscribeAsync(string wav, string lang, CancellationToken ct)
+    {
+        var prompt = "Transcribe this audio" + (lang == "auto" ? "" : " (language: " + lang + ")") +
+                     ". Reply only with the transcription as SubRip (SRT) subtitles with timestamps.";
+        var json = System.Text.Json.JsonSerializer.Serialize(new
+        {
+            model = _openRouterModel,
+            messages = new object[]
+            {
+                new
+                {
+                    role = "user",
+                    content = new object[]
+                    {
+                        new { type = "text", text = prompt },
+                        new { type = "input_audio", input_audio = new { data = Convert.ToBase64String(File.ReadAllBytes(wav)), format = "wav" } },
+                    },
+                },
+            },
+        });
+        var (status, body) = await HostMirror.PostJsonAsync("https://openrouter.ai/api/v1/chat/completions", json, _openRouterApiKey ?? "", ct).ConfigureAwait(false);
+        using var doc = System.Text.Json.JsonDocument.Parse(body);
+        if (status != 200)
+        {
+            var message = doc.RootElement.TryGetProperty("error", out var err) && err.TryGetProperty("message", out var m) ? m.GetString() : body;
+            throw new InvalidOperationException($"OpenRouter {status}: {message}");
+        }
+        var content = doc.RootElement.GetProperty("choices")[0].GetProperty("message").GetProperty("content").GetString() ?? "";
+        // Algunos modelos envuelven el SRT en un bloque ```.
+        return Regex.Replace(content.Trim(), @"^```[a-z]*\s*|\s*```$", "").Trim() + "\n";
+    }
+
+    /// <summary>Las líneas de texto de un SRT, sin números ni tiempos.</summary>
+    private static IEnumerable<string> SrtText(string srt) =>
+        srt.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0 && !l.Contains("-->") && !l.All(char.IsDigit));
+
+    /// <summary>Traduce el .srt a &lt;base&gt;.&lt;tgt&gt;.srt/.txt con TranslationService.</summary>
+    private async Task TranslateStepAsync(DownloadItem item, string srt, CancellationToken ct)
+    {
+        var tgt = item.TargetLanguage ?? throw new InvalidOperationException("falta el idioma de destino");
+        var src = item.SourceLanguage ?? (_whisperLanguage != "auto" ? _whisperLanguage : "en");
+        var baseOut = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(srt))!, Path.GetFileNameWithoutExtension(srt));
+        item.Status = DownloadStatus.Translating;
+        item.TotalBytes = 100;
+        item.DownloadedBytes = 0;
+        item.Phase = Strings.TranslateFormat("phase.translate", tgt);
+        Status(item, item.Phase);
+        var (outSrt, outTxt) = await TranslationService.Instance.TranslateSrtAsync(src, tgt, srt, baseOut + "." + tgt + ".srt", baseOut + "." + tgt + ".txt",
+            (done, total) => { if (total > 0) { item.DownloadedBytes = 100L * done / total; Status(item, ""); } },
+            (phase, pct) => { item.Phase = pct > 0 ? $"{phase} ({pct}%)" : phase; Status(item, ""); },
+            line => Status(null, line), ct).ConfigureAwait(false);
+        if (outSrt == null) throw new InvalidOperationException(Strings.Translate("msg.no_srt"));
+        item.TranslationSrtPath = outSrt;
+        item.TranslationTxtPath = outTxt;
+        Status(item, "[OK] " + outSrt);
+    }
 
     /// <summary>
     /// Detiene el proceso del elemento y libera su hueco. Un directo se para de forma ordenada y

@@ -1,0 +1,124 @@
+using System.Diagnostics;
+using MideVio.Models;
+using MideVio.Services;
+
+namespace MideVio.Tests;
+
+/// <summary>Whisper (stand-in sobre pocketsphinx) y OpenRouter (espejo) a través de DownloadService.</summary>
+[Collection("ui")]
+public class TranscriptionTests : IDisposable
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "mv-tr-" + Guid.NewGuid().ToString("N"));
+
+    public TranscriptionTests()
+    {
+        _ = Mirror.Url;
+        Directory.CreateDirectory(_dir);
+        WhisperService.Instance.RemoveBinary();
+    }
+
+    public void Dispose()
+    {
+        WhisperService.Instance.RemoveBinary();
+        File.Delete(AppSettings.SettingsPath);
+    }
+
+    /// <summary>Voz real: espeak-ng dice la frase en un WAV.</summary>
+    internal static string Speech(string dir, string text)
+    {
+        var wav = Path.Combine(dir, "voz.wav");
+        using var p = Process.Start(new ProcessStartInfo("espeak-ng", $"-w \"{wav}\" \"{text}\"") { UseShellExecute = false })!;
+        p.WaitForExit();
+        return wav;
+    }
+
+    private static void Install(string variant = "q5_0")
+    {
+        var seen = new List<int>();
+        WhisperService.Instance.EnsureInstalledAsync(variant, WhisperService.Instance.DetectBackend(null), (_, pct) => seen.Add(pct), CancellationToken.None).Wait();
+        Assert.Contains(100, seen);
+    }
+
+    [Fact]
+    public void InstallFromTheMirrorThenRemoveAndACancelledInstallLeavesNothing()
+    {
+        var cancelled = new CancellationTokenSource();
+        cancelled.Cancel();
+        Assert.ThrowsAny<OperationCanceledException>(() =>
+        {
+            try { WhisperService.Instance.EnsureInstalledAsync("q8_0", WhisperService.HwBackend.Cpu, (_, _) => { }, cancelled.Token).Wait(); }
+            catch (AggregateException e) { throw e.InnerException!; }
+        });
+        Assert.False(WhisperService.Instance.IsReady("q8_0"));
+
+        Install();
+        Assert.Equal(WhisperService.HwBackend.Cpu, WhisperService.Instance.InstalledBuild());
+        Assert.True(WhisperService.Instance.IsReady("q5_0"));
+        Assert.False(WhisperService.Instance.IsReady("f16"));
+        WhisperService.Instance.RemoveBinary();
+        Assert.Null(WhisperService.Instance.InstalledBuild());
+        Assert.False(WhisperService.Instance.IsReady("q5_0"));
+    }
+
+    [Fact]
+    public void AutoTranscribeAfterADownloadLeavesSrtAndTxtBesideTheAudio()
+    {
+        Install();
+        using var web = new WebServer();
+        var url = web.Add("/voz.wav", "audio/wav", File.ReadAllBytes(Speech(_dir, "hello world this is a test")));
+        var form = Ui.StartMainForm();
+        try
+        {
+            var item = Ui.Run(() =>
+            {
+                Ui.Get<AppSettings>(form, "_settings").OutputDirectory = _dir;
+                Ui.Get<CheckBox>(form, "_autoTranscribeCheck").Checked = true; // Whisper is ready: no install prompt
+                Ui.Call(form, "StartDownload", new DetectedMedia { Url = url, Title = "Voz" }, false, null);
+                return Ui.Get<List<DownloadItem>>(form, "_downloads").Single();
+            });
+            Ui.WaitUntil(() => item.Status is DownloadStatus.Completed or DownloadStatus.Error, 90000);
+            Assert.True(item.Status == DownloadStatus.Completed, item.ErrorMessage);
+            var srt = WhisperService.SanitizeWhisperBase(item.OutputPath!) + ".srt";
+            var cues = File.ReadAllText(srt);
+            Assert.Matches(@"^1\n\d\d:\d\d:\d\d,\d{3} --> \d\d:\d\d:\d\d,\d{3}\n\w+", cues);
+            Assert.NotEmpty(File.ReadAllText(Path.ChangeExtension(srt, ".txt")).Trim());
+            Assert.Empty(Directory.GetFiles(Path.Combine(Path.GetTempPath(), "MideVio"), "whisper-*.wav"));
+        }
+        finally
+        {
+            Ui.Run(() => Ui.Get<CheckBox>(form, "_autoTranscribeCheck").Checked = false);
+            Ui.Close(form);
+        }
+    }
+
+    private static DownloadService Service(string backend, string? key, string dir) =>
+        new(dir, key, "openai/whisper-large-v3", 1, null, backend, "q5_0", "auto", null, 0);
+
+    [Fact]
+    public void OpenRouterTranscribesThroughTheMirrorAndAnEmptyKeyFailsWithItsError()
+    {
+        var wav = Speech(_dir, "hello world this is a test");
+        var item = new DownloadItem { Title = "Voz" };
+        Service("openrouter", "sk-or-local", _dir).StartLocalTranscribe(wav, null, "auto", item).Wait(60000);
+        Assert.True(item.Status == DownloadStatus.Completed, item.ErrorMessage);
+        Assert.Matches(@"^1\n\d\d:\d\d:\d\d,\d{3} --> ", File.ReadAllText(Path.ChangeExtension(wav, ".srt")));
+
+        var failed = new DownloadItem { Title = "Sin clave" };
+        string? raw = null;
+        var service = Service("openrouter", "", _dir);
+        service.OnError += (_, e) => raw = e;
+        service.StartLocalTranscribe(wav, null, "auto", failed).Wait(60000);
+        Assert.Equal(DownloadStatus.Error, failed.Status);
+        Assert.Contains("401", raw);
+    }
+
+    [Fact]
+    public void WithoutTheEngineTheRowFailsAndSaysWhy()
+    {
+        var wav = Speech(_dir, "hello");
+        var item = new DownloadItem { Title = "Voz" };
+        Service("local", null, _dir).StartLocalTranscribe(wav, null, "auto", item).Wait(60000);
+        Assert.Equal(DownloadStatus.Error, item.Status);
+        Assert.Contains("no está instalado", item.ErrorMessage);
+    }
+}
