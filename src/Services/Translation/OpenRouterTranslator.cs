@@ -1,8 +1,30 @@
+using System.Text.Json;
+
 namespace MideVio.Services.Translation;
 
-/// <summary>Traducción online con la API de chat de OpenRouter.</summary>
+/// <summary>Traducción online con la API de chat de OpenRouter (una llamada por texto).</summary>
 internal static class OpenRouterTranslator
 {
-    public static Task<string?> TranslateAsync(string srcLang, string tgtLang, string text, string apiKey, string model, CancellationToken ct)
-        => throw new NotImplementedException();
+    /// <summary>El texto traducido, o null si la llamada falla (quien llama conserva el original).</summary>
+    public static async Task<string?> TranslateAsync(string srcLang, string tgtLang, string text, string apiKey, string model, CancellationToken ct)
+    {
+        var json = JsonSerializer.Serialize(new
+        {
+            model,
+            messages = new object[]
+            {
+                new { role = "system", content = $"Translate the user's text from {srcLang} to {tgtLang}. Reply with the translation only." },
+                new { role = "user", content = text },
+            },
+        });
+        try
+        {
+            var (status, body) = await HostMirror.PostJsonAsync("https://openrouter.ai/api/v1/chat/completions", json, apiKey, ct).ConfigureAwait(false);
+            if (status != 200) return null;
+            using var doc = JsonDocument.Parse(body);
+            return doc.RootElement.GetProperty("choices")[0].GetProperty("message").GetProperty("content").GetString()?.Trim();
+        }
+        catch (OperationCanceledException) { throw; }
+        catch { return null; }
+    }
 }
