@@ -67,7 +67,8 @@ public partial class MainForm
         _layoutSaveTimer.Tick += (_, _) => { _layoutSaveTimer.Stop(); SaveLayout(); };
         _gridRefreshTimer = new System.Windows.Forms.Timer { Interval = 500 };
         _gridRefreshTimer.Tick += (_, _) => RefreshDownloadGrid();
-        FormClosed += (_, _) => _toast?.Dispose();
+        // OnFormClosing already saved the layout; a pending debounced save must not run afterwards.
+        FormClosed += (_, _) => { _layoutSaveTimer.Stop(); _toast?.Dispose(); };
         WireLayoutAutosave();
     }
 
@@ -275,11 +276,115 @@ public partial class MainForm
         return Task.CompletedTask;
     }
 
-    private Task DownloadWhisperModelAsync() => throw new NotImplementedException();
+    /// <summary>Botón "descargar Whisper" de Ajustes: instala la variante elegida en el combo.</summary>
+    private async Task DownloadWhisperModelAsync()
+    {
+        var variant = _comboWhModel.SelectedIndex switch { 1 => "q8_0", 2 => "f16", _ => "q5_0" };
+        if (WhisperService.Instance.IsReady(variant))
+        {
+            if (MessageBox.Show(_settingsForm, Strings.TranslateFormat("dlg.whisper_reinstall.msg", variant), "Whisper",
+                    MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+            WhisperService.Instance.RemoveBinary();
+            File.Delete(WhisperService.ModelPath(variant));
+        }
+        try { await InstallWhisperInteractiveAsync(variant); }
+        catch (OperationCanceledException) { Log("[whisper] instalación cancelada"); }
+        catch (Exception ex)
+        {
+            Log($"[whisper] instalación falló: {ex.Message}");
+            _toast?.ShowError($"Whisper: {ex.Message}");
+        }
+    }
 
-    private Task InstallDenoAsync() => throw new NotImplementedException();
+    /// <summary>Descarga la release de Deno y la deja en tools/deno/ (progreso en el botón).</summary>
+    private async Task InstallDenoAsync()
+    {
+        var dlg = _dlg;
+        var zip = Path.Combine(Path.GetTempPath(), "MideVio", "deno.zip");
+        try
+        {
+            await HostMirror.DownloadFileAsync("https://github.com/denoland/deno/releases/latest/download/deno-x86_64-pc-windows-msvc.zip", zip,
+                (done, total) => dlg.SetInstallJsProgress("Deno", total > 0 ? (int)(done * 100 / total.Value) : 0), CancellationToken.None);
+            if (Directory.Exists(JsRuntime.ToolsDenoDir)) Directory.Delete(JsRuntime.ToolsDenoDir, true);
+            System.IO.Compression.ZipFile.ExtractToDirectory(zip, JsRuntime.ToolsDenoDir);
+            // Un zip no guarda el permiso de ejecución de Unix.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                Process.Start(new ProcessStartInfo("chmod", "+x \"" + JsRuntime.AppLocalPath + "\"") { UseShellExecute = false })?.WaitForExit();
+            Log("[deno] runtime JS instalado en " + JsRuntime.ToolsDenoDir);
+            _toast?.ShowInfo(Strings.Translate("toast.jsruntime_ready"));
+        }
+        catch (Exception ex)
+        {
+            Log("[ERROR] No se pudo instalar Deno: " + ex.Message);
+            _toast?.ShowError("Deno: " + ex.Message);
+        }
+        finally
+        {
+            try { File.Delete(zip); } catch { }
+            if (!dlg.btnInstallJs.IsDisposed) dlg.btnInstallJs.Text = Strings.Translate("ytdlp.jsruntime.install");
+        }
+    }
 
-    private Task RunYtDlpUpdateAsync(bool force) => throw new NotImplementedException();
+    /// <summary>
+    /// force: false ejecuta "yt-dlp -U" y enseña lo que contesta; force: true vuelve a descargar
+    /// yt-dlp.exe (sobre el fichero que hay, que conserva sus permisos) y enseña la versión nueva.
+    /// </summary>
+    private async Task RunYtDlpUpdateAsync(bool force)
+    {
+        var dlg = _dlg;
+        var exe = dlg.ytdlpExePath;
+        dlg.btnUpdateYtdlp.Enabled = dlg.btnRedownloadYtdlp.Enabled = false;
+        dlg.lblYtdlpVersion.Text = Strings.Translate("ytdlp.version.updating");
+        Log("[yt-dlp] " + Strings.Translate("ytdlp.updating"));
+        string message;
+        try
+        {
+            if (force)
+            {
+                var part = Path.Combine(Path.GetTempPath(), "MideVio", "yt-dlp.exe");
+                await HostMirror.DownloadFileAsync("https://github.com/yt-dlp/yt-dlp/releases/latest/download/yt-dlp.exe", part,
+                    (done, total) => BeginInvoke(new Action(() =>
+                    {
+                        if (!dlg.btnRedownloadYtdlp.IsDisposed && total > 0) dlg.btnRedownloadYtdlp.Text = $"{done * 100 / total.Value}%";
+                    })), CancellationToken.None);
+                using (var target = new FileStream(exe, FileMode.Create, FileAccess.Write))
+                using (var source = File.OpenRead(part))
+                    await source.CopyToAsync(target);
+                File.Delete(part);
+                message = Strings.Translate("ytdlp.update_ok");
+            }
+            else
+            {
+                var before = await Task.Run(() => GetYtDlpVersion(exe));
+                var (code, output) = await Task.Run(() =>
+                {
+                    using var p = Process.Start(new ProcessStartInfo(exe, "-U") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true })!;
+                    var err = p.StandardError.ReadToEndAsync();
+                    var text = p.StandardOutput.ReadToEnd() + err.Result;
+                    p.WaitForExit();
+                    return (p.ExitCode, text.Trim());
+                });
+                var lastLine = output.Split('\n').Select(l => l.Trim()).LastOrDefault(l => l.Length > 0) ?? "";
+                message = code != 0 || lastLine.StartsWith("ERROR")
+                    ? Strings.TranslateFormat("ytdlp.update_failed", lastLine)
+                    : lastLine.IndexOf("up to date", StringComparison.OrdinalIgnoreCase) >= 0
+                        ? Strings.TranslateFormat("ytdlp.already_latest", before)
+                        : Strings.Translate("ytdlp.update_ok");
+            }
+        }
+        catch (Exception ex)
+        {
+            message = Strings.TranslateFormat("ytdlp.update_failed", ex.Message);
+        }
+        Log("[yt-dlp] " + message);
+        SetStatusMessage(message);
+        if (!dlg.btnUpdateYtdlp.IsDisposed)
+        {
+            dlg.btnUpdateYtdlp.Enabled = dlg.btnRedownloadYtdlp.Enabled = true;
+            dlg.btnRedownloadYtdlp.Text = Strings.Translate("ytdlp.btn.redownload");
+        }
+        await Task.Run(() => dlg.RefreshYtDlpVersion());
+    }
 
     /// <summary>
     /// Lo inverso de SettingsDialogHandlers.LoadSettings: cada control vuelve a _settings, que se
