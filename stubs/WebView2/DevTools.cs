@@ -71,7 +71,7 @@ internal sealed class ChromiumBrowser
         var exe = Environment.GetEnvironmentVariable("MIDEVIO_CHROMIUM") ?? "chromium";
         var psi = new ProcessStartInfo(exe,
             "--headless --no-sandbox --disable-gpu --disable-quic --no-first-run --disable-background-networking " +
-            "--disable-component-update --disable-sync --disable-popup-blocking --disable-features=BackForwardCache,LocalNetworkAccessChecks --remote-debugging-port=0 --user-data-dir=\"" + profile + "\" about:blank")
+            "--disable-component-update --disable-sync --disable-popup-blocking --disable-background-timer-throttling --disable-renderer-backgrounding --disable-backgrounding-occluded-windows --disable-features=BackForwardCache,LocalNetworkAccessChecks --remote-debugging-port=0 --user-data-dir=\"" + profile + "\" about:blank")
         {
             UseShellExecute = false,
             RedirectStandardOutput = true,

@@ -81,8 +81,8 @@ public class BrowserTests : IDisposable
     {
         var page = _web.Page("/counter", "<title>Contador</title><script>window.n = 0; setInterval(function(){ window.n++; }, 100);</script>");
         Go(page);
-        Ui.WaitUntil(() => TabTitle(0) == "Contador");
-        Ui.WaitUntil(() => int.Parse(Eval("window.n")) > 2);
+        Ui.WaitUntil(() => TabTitle(0) == "Contador", state: State);
+        Ui.WaitUntil(() => int.Parse(Eval("window.n")) > 2, state: () => "counter " + Eval("window.n"));
 
         Ui.Run(() => Ui.Call(_form, "StopJavaScriptInCurrentTab"));
         Ui.WaitUntil(() => Ui.Get<ToolStripStatusLabel>(_form, "_statusLabel").Text == MideVio.Services.Strings.Translate("status.js_paused"), state: () => "paused? " + Ui.Get<TextBox>(_form, "_logBox").Text);
