@@ -142,7 +142,7 @@ public class DownloadTests : IDisposable
         probe.Stop();
         var rtmp = $"rtmp://127.0.0.1:{port}/live/cam1";
         using var source = Process.Start(new ProcessStartInfo("ffmpeg",
-            $"-hide_banner -loglevel error -re -f lavfi -i testsrc=size=320x240:rate=25 -t 60 -pix_fmt yuv420p -c:v libx264 -preset ultrafast -f flv -listen 1 {rtmp}")
+            $"-hide_banner -loglevel quiet -re -f lavfi -i testsrc=size=320x240:rate=25 -t 60 -pix_fmt yuv420p -c:v libx264 -preset ultrafast -f flv -listen 1 {rtmp}")
             { UseShellExecute = false, RedirectStandardInput = true })!;
         try
         {
