@@ -595,7 +595,7 @@ public partial class MainForm
     /// <summary>
     /// Uses 1024-based units, e.g. 1536 gives "1.5 KB" and 3221225472 gives "3.00 GB".
     /// </summary>
-    private static string FormatBytes(long bytes)
+    internal static string FormatBytes(long bytes)
     {
         if (bytes < 1024) return $"{bytes} B";
         if (bytes < 1024 * 1024) return $"{bytes / 1024.0:F1} KB";

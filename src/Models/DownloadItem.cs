@@ -105,7 +105,7 @@ public class DownloadItem : IDisposable
     }
 
     public string SpeedText => Status == DownloadStatus.Downloading && BytesPerSecond > 0 && TotalBytes != 100
-        ? FormatBytes((long)BytesPerSecond) + "/s" : "";
+        ? MainForm.FormatBytes((long)BytesPerSecond) + "/s" : "";
 
     /// <summary>Prefiere la ETA que informa yt-dlp; si no, la estima con la velocidad.</summary>
     public string ETA
@@ -119,7 +119,7 @@ public class DownloadItem : IDisposable
         }
     }
 
-    public string FileSizeText => TotalBytes > 0 && TotalBytes != 100 ? FormatBytes(TotalBytes) : "";
+    public string FileSizeText => TotalBytes > 0 && TotalBytes != 100 ? MainForm.FormatBytes(TotalBytes) : "";
 
     public void RestartElapsed() => _elapsed.Restart();
 
@@ -147,10 +147,4 @@ public class DownloadItem : IDisposable
 
     private static string FormatTime(TimeSpan t) =>
         t.TotalHours >= 1 ? $"{(int)t.TotalHours}:{t.Minutes:00}:{t.Seconds:00}" : $"{t.Minutes}:{t.Seconds:00}";
-
-    private static string FormatBytes(long bytes) =>
-        bytes < 1024 ? $"{bytes} B"
-        : bytes < 1024 * 1024 ? $"{bytes / 1024.0:F1} KB"
-        : bytes < 1024L * 1024 * 1024 ? $"{bytes / (1024.0 * 1024):F1} MB"
-        : $"{bytes / (1024.0 * 1024 * 1024):F2} GB";
 }

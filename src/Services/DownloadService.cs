@@ -327,7 +327,7 @@ internal sealed class DownloadService
     public void CancelDownload(DownloadItem item)
     {
         try { item.Cts?.Cancel(); } catch (ObjectDisposedException) { }
-        if (_running.TryGetValue(item, out var p)) Stop(item, p);
+        if (_running.TryGetValue(item, out var p)) Stop(p);
     }
 
     /// <summary>Libera los CancellationTokenSource de los elementos que ya no trabajan.</summary>
@@ -556,7 +556,7 @@ internal sealed class DownloadService
         p.BeginOutputReadLine();
         p.BeginErrorReadLine();
         _running[item] = p;
-        using (ct.Register(() => Stop(item, p)))
+        using (ct.Register(() => Stop(p)))
             await exited.Task.ConfigureAwait(false);
         p.WaitForExit();
         _running.TryRemove(item, out _);
@@ -564,7 +564,7 @@ internal sealed class DownloadService
         return p.ExitCode;
     }
 
-    private static void Stop(DownloadItem item, Process p)
+    private static void Stop(Process p)
     {
         try
         {

@@ -27,11 +27,7 @@ public class BrowserTests : IDisposable
 
     private string Eval(string js) => Ui.Run(() => CurrentCore()!.ExecuteScriptAsync(js)).Result;
 
-    private void Go(string url) => Ui.Run(() =>
-    {
-        Ui.Get<TextBox>(_form, "_urlBar").Text = url;
-        Ui.Call(_form, "NavigateToUrl");
-    });
+    private void Go(string url) => Ui.Navigate(_form, url);
 
     private string State() => $"tab='{TabTitle(0)}' url='{Ui.Get<TextBox>(_form, "_urlBar").Text}' src='{CurrentCore()?.Source}' back={CurrentCore()?.CanGoBack}";
 

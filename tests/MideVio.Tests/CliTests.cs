@@ -5,7 +5,7 @@ namespace MideVio.Tests;
 /// <summary>El modo consola tal como lo arranca un usuario: mono MideVio.exe --…</summary>
 public class CliTests
 {
-    private static (int code, string stdout) RunExe(params string[] args)
+    internal static (int code, string stdout) RunExe(params string[] args)
     {
         var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MideVio.exe");
         var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))

@@ -39,11 +39,7 @@ public class MediaDetectionTests : IDisposable
 
     private string[] Rows() => Ui.Run(() => List.Items.Cast<ListViewItem>().Select(i => i.Text + "|" + i.SubItems[1].Text + "|" + i.SubItems[2].Text).ToArray());
 
-    private void Go(string url) => Ui.Run(() =>
-    {
-        Ui.Get<TextBox>(_form, "_urlBar").Text = url;
-        Ui.Call(_form, "NavigateToUrl");
-    });
+    private void Go(string url) => Ui.Navigate(_form, url);
 
     [Fact]
     public void PageMediaAppearOnceWithSizesAndFollowNavigationAndTabs()

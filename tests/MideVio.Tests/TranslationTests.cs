@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using MideVio.Models;
 using MideVio.Services;
 using MideVio.Services.Translation;
@@ -121,37 +120,26 @@ public class TranslationTests : IDisposable
         Assert.True(File.Exists(Path.Combine(_dir, "clip.en.txt")));
     }
 
-    private static (int code, string stdout) Cli(params string[] args)
-    {
-        var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MideVio.exe");
-        using var p = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
-            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
-        var stdout = p.StandardOutput.ReadToEnd();
-        p.StandardError.ReadToEnd();
-        p.WaitForExit();
-        return (p.ExitCode, stdout.Trim());
-    }
-
     [Fact]
     public void ConsoleCommandsTranslateFilesAndFailOnAnEmptySrt()
     {
         EnsureModel();
         UseSettings(s => s.TranslationBackend = "cpu");
         var srt = WriteSrt();
-        var (code, stdout) = Cli("--translate-srt", "--from", "es", "--to", "en", "--in", srt);
+        var (code, stdout) = CliTests.RunExe("--translate-srt", "--from", "es", "--to", "en", "--in", srt);
         Assert.Equal(0, code);
         Assert.Contains("\"ok\":true", stdout);
         Assert.True(File.Exists(Path.Combine(_dir, "clip.en.srt")) && File.Exists(Path.Combine(_dir, "clip.en.txt")), stdout);
 
         var txt = Path.Combine(_dir, "frase.txt");
         File.WriteAllText(txt, "el perro come pan");
-        (code, stdout) = Cli("--translate-text", "--from", "es", "--to", "en", "--in", txt, "--out", Path.Combine(_dir, "frase.en.txt"));
+        (code, stdout) = CliTests.RunExe("--translate-text", "--from", "es", "--to", "en", "--in", txt, "--out", Path.Combine(_dir, "frase.en.txt"));
         Assert.Equal(0, code);
         Assert.Equal("el perro come pan", File.ReadAllText(Path.Combine(_dir, "frase.en.txt")));
 
         var empty = Path.Combine(_dir, "vacio.srt");
         File.WriteAllText(empty, "");
-        (code, stdout) = Cli("--translate-srt", "--from", "es", "--to", "en", "--in", empty);
+        (code, stdout) = CliTests.RunExe("--translate-srt", "--from", "es", "--to", "en", "--in", empty);
         Assert.Equal(1, code);
         Assert.Contains("\"ok\":false", stdout);
     }

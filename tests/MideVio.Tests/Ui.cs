@@ -56,6 +56,13 @@ internal static class Ui
         return form;
     }
 
+    /// <summary>Escribe la dirección en la barra y navega, como Enter.</summary>
+    public static void Navigate(MainForm form, string url) => Run(() =>
+    {
+        Get<TextBox>(form, "_urlBar").Text = url;
+        Call(form, "NavigateToUrl");
+    });
+
     public static void Close(MainForm form) => Run(() => { form.Close(); form.Dispose(); });
 
     public static T Get<T>(object target, string name)
