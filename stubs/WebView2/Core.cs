@@ -165,8 +165,17 @@ public sealed class CoreWebView2
 
     public void Navigate(string uri) => Fire("Page.navigate", new { url = uri });
     public void Reload() => Fire("Page.reload");
-    public void GoBack() { if (CanGoBack) Fire("Page.navigateToHistoryEntry", new { entryId = _historyIds[_historyIndex - 1] }); }
-    public void GoForward() { if (CanGoForward) Fire("Page.navigateToHistoryEntry", new { entryId = _historyIds[_historyIndex + 1] }); }
+    public void GoBack() => _ = StepHistoryAsync(-1).ContinueWith(t => _ = t.Exception);
+    public void GoForward() => _ = StepHistoryAsync(1).ContinueWith(t => _ = t.Exception);
+
+    /// <summary>Va a la entrada vecina del historial que Chromium tiene ahora, no de la última copia leída.</summary>
+    private async Task StepHistoryAsync(int step)
+    {
+        await RefreshHistoryAsync().ConfigureAwait(false);
+        int i = _historyIndex + step;
+        if (i >= 0 && i < _historyIds.Length)
+            await Session.SendAsync("Page.navigateToHistoryEntry", new { entryId = _historyIds[i] }).ConfigureAwait(false);
+    }
 
     /// <summary>Evalúa el script en la página; el resultado es su valor en JSON ("null" si no tiene).</summary>
     public async Task<string> ExecuteScriptAsync(string javaScript)
@@ -201,8 +210,7 @@ public sealed class CoreWebView2
     internal void Close()
     {
         Session.Dispose();
-        _ = _browser.HttpAsync(HttpMethod.Put, "/json/close/" + TargetId)
-            .ContinueWith(_ => _browser.ReleasePageAsync()).Unwrap().ContinueWith(t => _ = t.Exception);
+        _ = _browser.ReleasePageAsync(TargetId).ContinueWith(t => _ = t.Exception);
     }
 
     private void Fire(string method, object? parameters = null) =>

@@ -31,12 +31,13 @@ internal sealed class ChromiumBrowser
     public void AddPage() => Interlocked.Increment(ref _pages);
 
     /// <summary>
-    /// Al cerrarse su última pestaña (el programa se cierra), Chromium se cierra de forma ordenada
-    /// para que guarde cookies y sesiones; si no termina a tiempo, se mata.
+    /// Cierra la pestaña. Al cerrarse la última (el programa se cierra), Chromium se cierra de forma
+    /// ordenada para que guarde cookies y sesiones; si no termina a tiempo, se mata. La cuenta baja
+    /// al momento, para que un arranque que llega justo después no reutilice este Chromium.
     /// </summary>
-    public Task ReleasePageAsync()
+    public Task ReleasePageAsync(string targetId)
     {
-        if (Interlocked.Decrement(ref _pages) > 0) return Task.CompletedTask;
+        if (Interlocked.Decrement(ref _pages) > 0) return HttpAsync(HttpMethod.Put, "/json/close/" + targetId);
         // Un arranque nuevo sobre la misma carpeta espera a que este Chromium haya terminado.
         var closing = CloseAsync();
         Closing[_folder] = closing;
