@@ -44,7 +44,7 @@ public class BrowserTests : IDisposable
         Ui.WaitUntil(() => TabTitle(0) == "Pagina dos" && Ui.Get<TextBox>(_form, "_urlBar").Text == two, state: State);
 
         Ui.Run(() => Ui.Call(_form, "GoBack"));
-        Ui.WaitUntil(() => Ui.Get<TextBox>(_form, "_urlBar").Text == one && TabTitle(0) == "Pagina uno" && Ui.Get<Button>(_form, "_forwardButton").Enabled, state: State);
+        Ui.WaitUntil(() => Ui.Get<TextBox>(_form, "_urlBar").Text == one && TabTitle(0) == "Pagina uno" && CurrentCore()!.CanGoForward, state: State);
         Ui.Run(() => Ui.Call(_form, "GoForward"));
         Ui.WaitUntil(() => Ui.Get<TextBox>(_form, "_urlBar").Text == two);
 
