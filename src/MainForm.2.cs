@@ -238,16 +238,22 @@ namespace MideVio
                 // Each tab gets its own detector. Media found in one tab therefore stays in that
                 // tab's detector rather than a shared list.
                 det.CurrentQuality = _selectedQuality;
-                det.OnMediaDetected += media => AddMediaToList(media);
+                // Finds reach the shared list only while this tab is shown; the others stay in its detector.
+                det.OnMediaDetected += media => BeginInvoke(new Action(() => { if (webView == CurrentWebView()) AddMediaToList(media); }));
                 det.OnMediaUpdated += media => UpdateMediaInList(media);
                 det.OnLog += Log;
                 _detectors.Add(det);
                 // WebRTC (WCS) streams reach the same list through this tab's detector.
                 var wcs = new WcsSniffer(webView.CoreWebView2);
-                wcs.OnWcsDetected += det.Report;
+                wcs.OnWcsDetected += det.ReportStream;
                 wcs.OnLog += Log;
                 // Navigating the tab forgets its old media (BrowserTabContext clears detector and list).
-                webView.CoreWebView2.NavigationStarting += new BrowserTabContext { Owner = this, webView = webView, tabPage = tabPage }.OnNavigationStarting;
+                // The same context also injects the ad-block script, reports the load and keeps Back/Forward in step.
+                var tabContext = new BrowserTabContext { Owner = this, webView = webView, tabPage = tabPage };
+                webView.CoreWebView2.NavigationStarting += tabContext.OnNavigationStarting;
+                webView.CoreWebView2.ContentLoading += tabContext.OnContentLoading;
+                webView.CoreWebView2.NavigationCompleted += tabContext.OnNavigationCompleted;
+                webView.CoreWebView2.SourceChanged += tabContext.OnSourceChanged;
 
                 webView.CoreWebView2.NavigationStarting += (sender, e) =>
                 {
@@ -283,6 +289,7 @@ namespace MideVio
 
                             function track(url, title, type) {
                                 if (!url) return;
+                                try { url = new URL(url, location.href).href; } catch(e) {}
                                 if (window.__pdhKnown.has(url)) return;
                                 window.__pdhKnown.add(url);
                                 let len = -1;
@@ -513,6 +520,9 @@ namespace MideVio
             _webViews.RemoveAt(idx);
             _detectors.RemoveAt(idx);
             _browserTabs.TabPages.RemoveAt(idx);
+            // Mono raises no SelectedIndexChanged when the selected index stays the same.
+            UpdateUrlBar();
+            RefreshMediaListForCurrentTab();
         }
 
         /// <summary>

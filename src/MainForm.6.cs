@@ -143,6 +143,7 @@ namespace MideVio
 
             internal void UpdateNavButtons()
             {
+                if (webView != Owner.CurrentWebView()) return;
                 Owner._backButton.Enabled = webView.CoreWebView2?.CanGoBack ?? false;
                 Owner._forwardButton.Enabled = webView.CoreWebView2?.CanGoForward ?? false;
             }
@@ -171,7 +172,7 @@ namespace MideVio
             internal void UpdateStatusAfterLoad()
             {
                 var url = webView.Source?.ToString() ?? "";
-                Owner._urlBar.Text = url;
+                if (webView == Owner.CurrentWebView()) Owner._urlBar.Text = url;
                 // URLs longer than 100 characters are cut to the first 100 plus "...", keeping the
                 // status bar readable.
                 Owner.SetStatusMessage(Strings.TranslateFormat("status.loaded", url.Length > 100 ? url[..100] + "..." : url));

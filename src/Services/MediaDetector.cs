@@ -40,7 +40,14 @@ internal sealed class MediaDetector
     private readonly Dictionary<DetectedMedia, List<FormatInfo>> _formats = new();
     private readonly HashSet<string> _pagesRead = new();
 
-    public MediaDetector(CoreWebView2 core) => _core = core;
+    // Flujos que informó el WcsSniffer en la página actual: un re-escaneo los vuelve a listar.
+    private readonly List<DetectedMedia> _streams = new();
+
+    public MediaDetector(CoreWebView2 core)
+    {
+        _core = core;
+        core.NavigationStarting += (_, _) => { lock (_detected) _streams.Clear(); };
+    }
 
     public string CurrentQuality { get; set; } = "best";
 
@@ -84,12 +91,22 @@ internal sealed class MediaDetector
         OnMediaDetected?.Invoke(media);
     }
 
+    /// <summary>Un flujo del WcsSniffer: se informa ahora y en cada re-escaneo de esta página.</summary>
+    public void ReportStream(DetectedMedia media)
+    {
+        lock (_detected) _streams.Add(media);
+        Report(media);
+    }
+
     /// <summary>
     /// Escanea la página. Con silent (sondeo en segundo plano) no escribe en el log si no hay nada
     /// nuevo.
     /// </summary>
     public async Task DetectMediaOnPageAsync(bool silent)
     {
+        List<DetectedMedia> streams;
+        lock (_detected) streams = _streams.ToList();
+        foreach (var stream in streams) Report(stream);
         var found = new List<DetectedMedia>();
         var page = _core.Source;
         using (var doc = JsonDocument.Parse(await _core.ExecuteScriptAsync(ScanScript)))

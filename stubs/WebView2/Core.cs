@@ -67,8 +67,9 @@ public sealed class CoreWebView2Profile
         if (all || kinds.HasFlag(CoreWebView2BrowsingDataKinds.CacheStorage)) types.Add("cache_storage");
         if (all || kinds.HasFlag(CoreWebView2BrowsingDataKinds.ServiceWorkers)) types.Add("service_workers");
         if (all || kinds.HasFlag(CoreWebView2BrowsingDataKinds.FileSystems)) types.Add("file_systems");
-        if (types.Count > 0 && Uri.TryCreate(_core.Source, UriKind.Absolute, out var u) && u.Scheme.StartsWith("http"))
-            await s.SendAsync("Storage.clearDataForOrigin", new { origin = u.GetLeftPart(UriPartial.Authority), storageTypes = string.Join(",", types) }).ConfigureAwait(false);
+        // Como WebView2, todo el perfil: cada origen que sus páginas han abierto.
+        foreach (var origin in types.Count > 0 ? _core.Browser.Origins() : Array.Empty<string>())
+            await s.SendAsync("Storage.clearDataForOrigin", new { origin, storageTypes = string.Join(",", types) }).ConfigureAwait(false);
 
         if (all || kinds.HasFlag(CoreWebView2BrowsingDataKinds.BrowsingHistory))
         {
@@ -111,9 +112,11 @@ public sealed class CoreWebView2
     private volatile string _source = "about:blank";
     private volatile string _title = "";
     private int _historyIndex;
+    private int _blankEntryId = -1;
     private int[] _historyIds = Array.Empty<int>();
 
     internal DevToolsSession Session { get; } = new();
+    internal ChromiumBrowser Browser => _browser;
     internal string TargetId { get; }
 
     public event EventHandler<CoreWebView2NavigationStartingEventArgs>? NavigationStarting;
@@ -141,6 +144,8 @@ public sealed class CoreWebView2
         core.Session.EventReceived += core.OnEvent;
         await core.Session.ConnectAsync(target.GetProperty("webSocketDebuggerUrl").GetString()!).ConfigureAwait(false);
         await core.Session.SendAsync("Page.enable").ConfigureAwait(false);
+        var blank = await core.Session.SendAsync("Page.getNavigationHistory").ConfigureAwait(false);
+        core._blankEntryId = blank.GetProperty("entries")[0].GetProperty("id").GetInt32();
         await core.Session.SendAsync("Target.setDiscoverTargets", new { discover = true }).ConfigureAwait(false);
         // El título del documento llega por un binding cada vez que cambia.
         await core.Session.SendAsync("Runtime.enable").ConfigureAwait(false);
@@ -200,11 +205,19 @@ public sealed class CoreWebView2
         }
     }
 
-    internal async Task RefreshHistoryAsync()
+    /// <summary>Lee el historial; true si su entrada actual ya es la página mostrada.</summary>
+    internal async Task<bool> RefreshHistoryAsync()
     {
         var h = await Session.SendAsync("Page.getNavigationHistory").ConfigureAwait(false);
-        _historyIds = h.GetProperty("entries").EnumerateArray().Select(e => e.GetProperty("id").GetInt32()).ToArray();
-        _historyIndex = h.GetProperty("currentIndex").GetInt32();
+        var entries = h.GetProperty("entries").EnumerateArray().ToList();
+        var ids = entries.Select(e => e.GetProperty("id").GetInt32()).ToList();
+        int index = h.GetProperty("currentIndex").GetInt32();
+        bool current = Str(entries[index], "url") == _source;
+        // La página en blanco con la que Chromium abre la pestaña no cuenta: WebView2 empieza sin historial.
+        if (ids.Count > 1 && ids[0] == _blankEntryId) { ids.RemoveAt(0); index--; }
+        _historyIds = ids.ToArray();
+        _historyIndex = index;
+        return current;
     }
 
     internal void Close()
@@ -241,15 +254,18 @@ public sealed class CoreWebView2
                 var starting = new CoreWebView2NavigationStartingEventArgs { Uri = Str(p, "url") };
                 Raise(() => NavigationStarting?.Invoke(this, starting));
                 break;
-            case "Page.frameNavigated" when p.TryGetProperty("frame", out var frame) && Str(frame, "id") == TargetId:
-                _source = Str(frame, "url") + Str(frame, "urlFragment");
-                Raise(() => SourceChanged?.Invoke(this, new CoreWebView2SourceChangedEventArgs()));
+            case "Page.frameNavigated" when p.TryGetProperty("frame", out var frame):
+                _browser.AddOrigin(Str(frame, "securityOrigin"));
+                if (Str(frame, "id") != TargetId) break;
+                // Una carga fallida deja la dirección pedida, no la página de error de Chromium.
+                _source = Str(frame, "unreachableUrl") is { Length: > 0 } unreachable ? unreachable : Str(frame, "url") + Str(frame, "urlFragment");
                 Raise(() => ContentLoading?.Invoke(this, new CoreWebView2ContentLoadingEventArgs()));
+                AfterHistoryRefresh(() => SourceChanged?.Invoke(this, new CoreWebView2SourceChangedEventArgs()));
                 AfterHistoryRefresh(() => HistoryChanged?.Invoke(this, EventArgs.Empty));
                 break;
             case "Page.navigatedWithinDocument" when Str(p, "frameId") == TargetId:
                 _source = Str(p, "url");
-                Raise(() => SourceChanged?.Invoke(this, new CoreWebView2SourceChangedEventArgs()));
+                AfterHistoryRefresh(() => SourceChanged?.Invoke(this, new CoreWebView2SourceChangedEventArgs()));
                 AfterHistoryRefresh(() => HistoryChanged?.Invoke(this, EventArgs.Empty));
                 break;
             case "Page.loadEventFired":
@@ -281,7 +297,21 @@ public sealed class CoreWebView2
     }
 
     private void AfterHistoryRefresh(Action raise) =>
-        _ = RefreshHistoryAsync().ContinueWith(_ => Raise(raise));
+        _ = SyncHistoryAsync().ContinueWith(_ => Raise(raise));
+
+    /// <summary>
+    /// Chromium puede anunciar una navegación antes de apuntarla en su historial, o mientras cambia
+    /// de página ("Not attached to an active page"): se relee hasta verla.
+    /// </summary>
+    private async Task SyncHistoryAsync()
+    {
+        for (int i = 0; i < 20; i++)
+        {
+            try { if (await RefreshHistoryAsync().ConfigureAwait(false)) return; }
+            catch (InvalidOperationException) { }
+            await Task.Delay(50).ConfigureAwait(false);
+        }
+    }
 
     private void ClosePopups(int more)
     {

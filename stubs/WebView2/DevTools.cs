@@ -30,6 +30,28 @@ internal sealed class ChromiumBrowser
 
     public void AddPage() => Interlocked.Increment(ref _pages);
 
+    private readonly HashSet<string> _origins = new(StringComparer.Ordinal);
+    private Task _lastInit = Task.CompletedTask;
+
+    /// <summary>Orígenes http(s) que han abierto las páginas de este Chromium (para borrar sus datos).</summary>
+    public void AddOrigin(string origin)
+    {
+        if (origin.StartsWith("http")) lock (_origins) _origins.Add(origin);
+    }
+
+    public string[] Origins() { lock (_origins) return _origins.ToArray(); }
+
+    /// <summary>Las inicializaciones de pestañas terminan en el orden en que se pidieron, como en WebView2.</summary>
+    public Task<T> InOrderAsync<T>(Task<T> init)
+    {
+        lock (_origins)
+        {
+            var inOrder = _lastInit.ContinueWith(_ => init, TaskScheduler.Default).Unwrap();
+            _lastInit = inOrder.ContinueWith(_ => { }, TaskScheduler.Default);
+            return inOrder;
+        }
+    }
+
     /// <summary>
     /// Cierra la pestaña. Al cerrarse la última (el programa se cierra), Chromium se cierra de forma
     /// ordenada para que guarde cookies y sesiones; si no termina a tiempo, se mata. La cuenta baja

@@ -15,7 +15,7 @@ public class WebView2 : System.Windows.Forms.Control
     {
         if (CoreWebView2 != null) return;
         environment ??= await CoreWebView2Environment.CreateAsync();
-        CoreWebView2 = await Core.CoreWebView2.CreateAsync(environment.Browser, SynchronizationContext.Current);
+        CoreWebView2 = await environment.Browser.InOrderAsync(Core.CoreWebView2.CreateAsync(environment.Browser, SynchronizationContext.Current));
     }
 
     protected override void Dispose(bool disposing)

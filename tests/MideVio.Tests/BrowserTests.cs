@@ -54,6 +54,32 @@ public class BrowserTests : IDisposable
     }
 
     [Fact]
+    public void TheTabContextHidesAdsReportsTheLoadAndKeepsBackAndForwardInStep()
+    {
+        var one = _web.Page("/ads", "<title>Anuncios</title><ins id='ad' class='adsbygoogle'>anuncio</ins>");
+        var two = _web.Page("/two", "<title>Pagina dos</title>");
+        var back = Ui.Get<Button>(_form, "_backButton");
+        var forward = Ui.Get<Button>(_form, "_forwardButton");
+        Ui.Run(() => Ui.Call(_form, "AddBrowserTab", one));
+        Ui.WaitUntil(() => Ui.Get<System.Collections.IList>(_form, "_detectors").Count == 2 && CurrentCore()?.Source == one);
+        Ui.WaitUntil(() => Eval("getComputedStyle(document.getElementById('ad')).display") == "\"none\"", state: State);
+        Assert.Equal("true", Eval("!!document.getElementById('__pdh_adblock')"));
+        Ui.WaitUntil(() => Ui.Get<ToolStripStatusLabel>(_form, "_statusLabel").Text == MideVio.Services.Strings.TranslateFormat("status.loaded", one));
+        // The first page of a tab has nothing behind it.
+        Ui.WaitUntil(() => !back.Enabled && !forward.Enabled, state: State);
+
+        Go(two);
+        Ui.WaitUntil(() => back.Enabled && !forward.Enabled, state: () => State() + $" b={back.Enabled} f={forward.Enabled} fw={CurrentCore()!.CanGoForward}");
+        Ui.Run(() => Ui.Call(_form, "GoBack"));
+        Ui.WaitUntil(() => forward.Enabled && Ui.Get<TextBox>(_form, "_urlBar").Text == one, state: State);
+
+        // A failed load keeps the address that was asked for.
+        var dead = "http://127.0.0.1:1/nada";
+        Go(dead);
+        Ui.WaitUntil(() => CurrentCore()!.Source == dead && Ui.Get<TextBox>(_form, "_urlBar").Text == dead, state: State);
+    }
+
+    [Fact]
     public void APopupOpensAsANewTabAndChromiumsOwnWindowIsClosed()
     {
         var target = _web.Page("/target", "<title>Destino</title>");
@@ -93,9 +119,13 @@ public class BrowserTests : IDisposable
     }
 
     [Fact]
-    public void ClearBrowserDataDialogRemovesThePagesCookies()
+    public void ClearBrowserDataDialogRemovesThePagesCookiesAndEveryOriginsStorage()
     {
-        var page = _web.Page("/cookie", "<title>Galleta</title><script>document.cookie = 'sabor=chocolate; max-age=3600';</script>");
+        using var other = new WebServer();
+        var stored = other.Page("/store", "<title>Otro origen</title><script>localStorage.setItem('k', 'v');</script>");
+        var page = _web.Page("/cookie", "<title>Galleta</title><script>document.cookie = 'sabor=chocolate; max-age=3600'; localStorage.setItem('k', 'v');</script>");
+        Go(stored);
+        Ui.WaitUntil(() => TabTitle(0) == "Otro origen");
         Go(page);
         Ui.WaitUntil(() => TabTitle(0) == "Galleta");
         Assert.Contains("sabor=chocolate", Eval("document.cookie"));
@@ -106,10 +136,16 @@ public class BrowserTests : IDisposable
         Ui.Run(() =>
         {
             var dlg = Application.OpenForms.Cast<Form>().First(f => f.Text == MideVio.Services.Strings.Translate("browser.clear.title"));
+            dlg.Controls.OfType<CheckBox>().First(c => c.Text == MideVio.Services.Strings.Translate("browser.clear.storage")).Checked = true;
             ((Button)dlg.AcceptButton).PerformClick();
         });
         Ui.WaitUntil(() => Ui.Get<TextBox>(_form, "_logBox").Text.Contains("[BROWSER] Limpieza completada."));
         Assert.Equal("\"\"", Eval("document.cookie"));
+        Assert.Equal("null", Eval("localStorage.getItem('k')"));
+        var empty = other.Page("/empty", "<title>Vacio</title>");
+        Go(empty);
+        Ui.WaitUntil(() => TabTitle(0) == "Vacio");
+        Assert.Equal("null", Eval("localStorage.getItem('k')"));
     }
 
     [Fact]
@@ -134,6 +170,13 @@ public class BrowserTests : IDisposable
         Ui.Run(() => Ui.Call(_form, "OnBrowserTabsKeyDown", tabs, new KeyEventArgs(Keys.Control | Keys.F4)));
         Assert.Equal(1, Ui.Run(() => tabs.TabPages.Count));
         Assert.Equal(1, Ui.Run(() => Ui.Get<List<WebView2>>(_form, "_webViews").Count));
+
+        // Closing the selected first tab shows the next tab's address.
+        var next = _web.Page("/next", "<title>Siguiente</title>");
+        Ui.Run(() => Ui.Call(_form, "AddBrowserTab", next));
+        Ui.WaitUntil(() => tabs.TabPages.Count == 2 && TabTitle(1) == "Siguiente");
+        Ui.Run(() => { tabs.SelectedIndex = 0; Ui.Call(_form, "CloseCurrentTab"); });
+        Assert.Equal(next, Ui.Run(() => Ui.Get<TextBox>(_form, "_urlBar").Text));
 
         var page = _web.Page("/last", "<title>Ultima</title>");
         Go(page);

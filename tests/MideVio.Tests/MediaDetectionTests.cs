@@ -72,6 +72,33 @@ public class MediaDetectionTests : IDisposable
     }
 
     [Fact]
+    public void RelativeFetchAddressesAreResolvedAndABackgroundTabsFindsStayInItsTab()
+    {
+        var clip = MakeMedia("mp4", "-f lavfi -i testsrc=size=160x120:rate=10 -t 1 -pix_fmt yuv420p");
+        _web.Add("/sub/clip.mp4", "video/mp4", clip);
+        _web.Add("/late.webm", "video/webm", new byte[2048]);
+        var fetching = _web.Page("/sub/fetch", "<title>Fetch</title><script>setTimeout(function(){ fetch('clip.mp4'); }, 1000);</script>");
+        var late = _web.Page("/late", "<title>Tarde</title><script>setTimeout(function(){ var v = document.createElement('video'); v.src = '/late.webm'; document.body.appendChild(v); }, 1000);</script>");
+
+        Go(fetching);
+        Ui.WaitUntil(() => Ui.Run(() => List.Items.Count == 1 && List.Items[0].SubItems[2].Text != ""), state: () => string.Join(";", Rows()));
+        Assert.Equal(_web.BaseUrl + "/sub/clip.mp4", Ui.Run(() => List.Items[0].SubItems[3].Text));
+        Assert.Equal(Size(clip.Length), Ui.Run(() => List.Items[0].SubItems[2].Text));
+
+        // Tab B finds its video while tab A is shown: A's list stays as it was.
+        var tabs = Ui.Get<TabControl>(_form, "_browserTabs");
+        Ui.Run(() => Ui.Call(_form, "AddBrowserTab", late));
+        Ui.WaitUntil(() => Ui.Get<System.Collections.IList>(_form, "_detectors").Count == 2);
+        Ui.Run(() => tabs.SelectedIndex = 0);
+        var b = (MediaDetector)Ui.Get<System.Collections.IList>(_form, "_detectors")[1]!;
+        Ui.WaitUntil(() => b.GetAllDetected().Any(), 15000);
+        Thread.Sleep(300);
+        Assert.Equal("Fetch", Assert.Single(Rows()).Split('|')[0]);
+        Ui.Run(() => tabs.SelectedIndex = 1);
+        Assert.Equal("Tarde", Assert.Single(Rows()).Split('|')[0]);
+    }
+
+    [Fact]
     public void ManifestVariantsFollowTheChosenQuality()
     {
         _web.Add("/master.m3u8", "application/vnd.apple.mpegurl", System.Text.Encoding.ASCII.GetBytes(
@@ -109,6 +136,10 @@ public class MediaDetectionTests : IDisposable
         Assert.Equal(ws.Url, media.Extra!["wss_url"]);
         Assert.Contains("playStream", media.Extra["client_frames"]);
         Assert.Equal("1", media.Extra["play_index"]);
+
+        // Refresh rescans the page and keeps the stream the sniffer found on it.
+        Ui.Run(() => Ui.Call(_form, "DetectMediaAsync"));
+        Ui.WaitUntil(() => Ui.Get<Button>(_form, "_refreshMediaButton").Enabled && Rows().Any(r => r.StartsWith("WebRTC: cam1|")), state: () => string.Join(";", Rows()));
 
         // Selecting it shows its address in the status bar.
         Ui.Run(() => List.Items.Cast<ListViewItem>().First(i => i.Text == "WebRTC: cam1").Selected = true);
