@@ -191,13 +191,14 @@ namespace MideVio
                 Strings.Translate("dlg.stop_all.title"),
                 MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
             if (result == DialogResult.Cancel) return;
-            bool deletePartials = result == DialogResult.Yes;
+            bool keepPartials = result == DialogResult.Yes;
 
             int cancelled = 0;
             foreach (var dl in inFlight)
             {
                 try
                 {
+                    dl.DiscardPartials = !keepPartials;
                     dl.Status = DownloadStatus.Cancelling;
                     dl.Phase = Strings.Translate("phase.cancelling");
                     UpdateDownloadInGrid(dl);
@@ -211,7 +212,7 @@ namespace MideVio
                 }
             }
 
-            Log($"[COLA] Detenidas {cancelled} descarga(s). {(deletePartials ? "Archivos parciales conservados." : "Cancelación limpia.")}");
+            Log($"[COLA] Detenidas {cancelled} descarga(s). {(keepPartials ? "Archivos parciales conservados." : "Cancelación limpia: archivos parciales borrados.")}");
             SetStatusMessage(Strings.TranslateFormat("dlg.stop_all.stopped", cancelled));
         }
 

@@ -351,7 +351,11 @@ public partial class MainForm
                 using (var source = File.OpenRead(part))
                     await source.CopyToAsync(target);
                 File.Delete(part);
-                message = Strings.Translate("ytdlp.update_ok");
+                // Un fichero nuevo no trae el permiso de ejecución de Unix.
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                    Process.Start(new ProcessStartInfo("chmod", "+x \"" + exe + "\"") { UseShellExecute = false })?.WaitForExit();
+                var version = await Task.Run(() => GetYtDlpVersion(exe));
+                message = version.StartsWith("?") ? Strings.TranslateFormat("ytdlp.update_failed", version) : Strings.Translate("ytdlp.update_ok");
             }
             else
             {

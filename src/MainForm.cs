@@ -145,7 +145,7 @@ public partial class MainForm : Form
         _refreshMediaButton = CreateStyledButton(MideVio.Services.Strings.Translate("btn.refresh_media"), async (_, _) => await DetectMediaAsync());
         _downloadSelectedButton = CreateStyledButton(MideVio.Services.Strings.Translate("btn.download_or_queue"), OnDownloadSelected, Color.FromArgb(0, 122, 204), Color.White);
         _stopAllButton = CreateStyledButton(MideVio.Services.Strings.Translate("btn.stop_all"), OnStopAllDownloads, Color.FromArgb(170, 50, 50), Color.White);
-        var transcribeLocalButton = CreateStyledButton(MideVio.Services.Strings.Translate("btn.transcribe_local"), OnTranscribeLocalFile);
+        var transcribeLocalButton = CreateStyledButton(MideVio.Services.Strings.Translate("btn.transcribe_local"), (_, _) => TranscribeFiles());
         actionPanel.Controls.AddRange(new Control[] { _refreshMediaButton, _downloadSelectedButton, _stopAllButton, transcribeLocalButton });
 
         var sidebarTopPart = new TableLayoutPanel
@@ -254,8 +254,8 @@ public partial class MainForm : Form
             BackgroundColor = Color.White,
             BorderStyle = BorderStyle.None,
             AllowUserToResizeRows = false,
-            DefaultCellStyle = new DataGridViewCellStyle { Font = new Font("Segoe UI", 8.5f) },
-            ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle { Font = new Font("Segoe UI", 8.5f, FontStyle.Bold), BackColor = Color.FromArgb(230, 230, 230) },
+            DefaultCellStyle = new DataGridViewCellStyle { Font = new Font("Segoe UI", 8.5f), ForeColor = SystemColors.ControlText },
+            ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle { Font = new Font("Segoe UI", 8.5f, FontStyle.Bold), BackColor = Color.FromArgb(230, 230, 230), ForeColor = SystemColors.ControlText },
             EnableHeadersVisualStyles = false
         };
         _downloadGrid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Title", HeaderText = MideVio.Services.Strings.Translate("col.title"), Width = _layout.DlColTitleWidth });

@@ -56,6 +56,8 @@ public class DownloadItem : IDisposable
     public string? Phase { get; set; }
     public string? ErrorMessage { get; set; }
     public CancellationTokenSource? Cts { get; set; }
+    /// <summary>Al cancelarse, sus ficheros a medias se borran ("Detener todo" → No).</summary>
+    public bool DiscardPartials { get; set; }
 
     public string? OutputPath { get; set; }
     public string? AudioPath { get; set; }

@@ -30,10 +30,14 @@ internal sealed class DownloadService
     private readonly string _whisperLanguage;
     private readonly string? _whisperBackendOverride;
     private readonly int _whisperGpuDevice;
-    private readonly SemaphoreSlim _slots;
+    // Los huecos son de todo el programa: una cola recreada (ajustes guardados) cuenta las
+    // descargas de la anterior que siguen en marcha.
+    private static readonly SemaphoreSlim _slots = new(0);
+    private static int _slotCount;
     private readonly SemaphoreSlim _transcribeLock = new(1, 1);
     private readonly ConcurrentDictionary<DownloadItem, Process> _running = new();
-    private bool _cookiesFailed;
+    // Orden de arranque de las descargas y momento de la última pregunta por las cookies.
+    private long _sequence, _cookiesAskedAt;
 
     public DownloadService(string outputDirectory, string? openRouterApiKey, string openRouterModel,
         int maxConcurrentDownloads, string? cookiesFromBrowser, string transcribeBackend,
@@ -49,7 +53,13 @@ internal sealed class DownloadService
         _whisperLanguage = whisperLanguage;
         _whisperBackendOverride = whisperBackendOverride;
         _whisperGpuDevice = whisperGpuDevice;
-        _slots = new SemaphoreSlim(_maxConcurrentDownloads, _maxConcurrentDownloads);
+        lock (_slots)
+        {
+            if (_maxConcurrentDownloads > _slotCount) _slots.Release(_maxConcurrentDownloads - _slotCount);
+            // Con un límite menor, los huecos sobrantes se retiran según van quedando libres.
+            for (int i = _maxConcurrentDownloads; i < _slotCount; i++) _ = _slots.WaitAsync();
+            _slotCount = _maxConcurrentDownloads;
+        }
     }
 
     /// <summary>Graba un directo WCS WebRTC: (handshake, salida, ct, log, progreso) → código de salida.</summary>
@@ -345,13 +355,20 @@ internal sealed class DownloadService
 
     private async Task DownloadWithYtDlpAsync(DownloadItem item, CancellationToken ct)
     {
-        var useCookies = _cookiesFromBrowser != null && !_cookiesFailed;
+        long started = Interlocked.Increment(ref _sequence);
+        var useCookies = _cookiesFromBrowser != null;
         var result = await RunYtDlpAsync(item, useCookies, ct).ConfigureAwait(false);
         if (result.code != 0 && useCookies && CookiesFailure.IsMatch(result.errors))
         {
-            // Sin la BD de cookies del navegador: se avisa y se reintenta sin cookies.
-            _cookiesFailed = true;
-            OnCookiesUnavailable?.Invoke(_cookiesFromBrowser!);
+            // Sin la BD de cookies del navegador: se avisa (una vez para las descargas que fallan
+            // a la vez) y se reintenta sin cookies; la siguiente descarga vuelve a probarlas.
+            bool ask;
+            lock (_slots)
+            {
+                ask = _cookiesAskedAt < started;
+                if (ask) _cookiesAskedAt = Interlocked.Increment(ref _sequence);
+            }
+            if (ask) OnCookiesUnavailable?.Invoke(_cookiesFromBrowser!);
             Status(item, "[INFO] Cookies de " + _cookiesFromBrowser + " no disponibles; reintentando sin cookies");
             result = await RunYtDlpAsync(item, false, ct).ConfigureAwait(false);
         }
@@ -437,7 +454,10 @@ internal sealed class DownloadService
             phase = audioOnly || IsAudioFile(dest) ? "phase.dl_audio" : "phase.dl_video";
         }
         else if (line.StartsWith("[download] ") && line.EndsWith(" has already been downloaded"))
+        {
             item.OutputPath = line.Substring(11, line.Length - 11 - 28);
+            if (File.Exists(item.OutputPath)) item.DownloadedBytes = item.TotalBytes = new FileInfo(item.OutputPath).Length;
+        }
         else if (After(line, "[Merger] Merging formats into ") is { } merged)
         {
             item.OutputPath = merged.Trim('"');
@@ -545,6 +565,7 @@ internal sealed class DownloadService
             StandardOutputEncoding = Encoding.UTF8,
             StandardErrorEncoding = Encoding.UTF8,
         };
+        JsRuntime.PutFirstOnPath(psi);
         Status(item, "[CMD] " + Path.GetFileName(exe) + " " + psi.Arguments);
         using var p = new Process { StartInfo = psi, EnableRaisingEvents = true };
         var exited = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -611,10 +632,26 @@ internal sealed class DownloadService
 
     private void Cancelled(DownloadItem item)
     {
+        if (item.DiscardPartials) DeletePartials(item);
+        item.DiscardPartials = false;
         item.Status = DownloadStatus.Cancelled;
         item.Phase = null;
         item.StopElapsed();
         Status(item, Strings.Translate("phase.cancelled"));
+    }
+
+    /// <summary>Borra los ficheros a medias de yt-dlp (.part, .ytdl) de la descarga: "nombre [id].…".</summary>
+    private static void DeletePartials(DownloadItem item)
+    {
+        var name = Path.GetFileName(item.OutputPath ?? "");
+        int id = name.LastIndexOf(']');
+        if (id < 0) return;
+        var dir = Path.GetDirectoryName(item.OutputPath)!;
+        foreach (var file in Directory.GetFiles(dir, name.Substring(0, id + 1) + ".*"))
+        {
+            if (file.EndsWith(".part") || file.EndsWith(".ytdl") || file.Contains(".part-Frag"))
+                try { File.Delete(file); } catch (IOException) { }
+        }
     }
 
     private void Fail(DownloadItem item, string error)

@@ -18,13 +18,15 @@ internal sealed class HiddenWcsRecorder : IDisposable
 
     private const string RecorderScript = @"(function(cfg){
         var rec = window.__mvRec = { chunks: [], bytes: 0, state: 'connecting', error: '' };
-        var pc = new RTCPeerConnection(), stream = new MediaStream(), recorder = null, ws = null;
+        var pc = new RTCPeerConnection(), stream = new MediaStream(), recorder = null, ws = null, expected = 0;
         pc.addTransceiver('video', { direction: 'recvonly' });
         pc.addTransceiver('audio', { direction: 'recvonly' });
-        pc.ontrack = function(e) {
-            stream.addTrack(e.track);
-            if (recorder) return;
+        pc.ontrack = function(e) { stream.addTrack(e.track); start(); };
+        // Con todas las pistas que envía el servidor: añadir otra a un MediaRecorder en marcha lo detiene.
+        function start() {
+            if (recorder || !expected || stream.getTracks().length < expected) return;
             recorder = new MediaRecorder(stream);
+            recorder.onerror = function(ev) { rec.state = 'error'; rec.error = 'MediaRecorder: ' + (ev.error ? ev.error.name + ': ' + ev.error.message : 'error'); };
             recorder.ondataavailable = function(ev) {
                 if (!ev.data || !ev.data.size) return;
                 var r = new FileReader();
@@ -33,7 +35,7 @@ internal sealed class HiddenWcsRecorder : IDisposable
             };
             recorder.start(1000);
             rec.state = 'recording';
-        };
+        }
         window.__mvRecStop = function() {
             try { if (recorder && recorder.state !== 'inactive') recorder.stop(); } catch (e) {}
             try { if (ws) ws.close(); pc.close(); } catch (e) {}
@@ -51,7 +53,10 @@ internal sealed class HiddenWcsRecorder : IDisposable
             };
             ws.onmessage = function(e) {
                 var sdp = (String(e.data).match(/""(v=0[^""]*)""/) || [])[1];
-                if (sdp) pc.setRemoteDescription({ type: 'answer', sdp: JSON.parse('""' + sdp + '""') }).catch(function(err) { rec.error = String(err); });
+                if (sdp) pc.setRemoteDescription({ type: 'answer', sdp: JSON.parse('""' + sdp + '""') }).then(function() {
+                    expected = pc.getTransceivers().filter(function(t) { return t.currentDirection === 'recvonly' || t.currentDirection === 'sendrecv'; }).length;
+                    start();
+                }).catch(function(err) { rec.error = String(err); });
             };
             ws.onerror = function() { rec.error = 'websocket error'; };
             ws.onclose = function() { if (rec.state !== 'recording') rec.state = 'closed'; };
@@ -111,7 +116,7 @@ internal sealed class HiddenWcsRecorder : IDisposable
                     }
                 }
                 if (bytes > 0) OnProgress?.Invoke($"● REC {bytes / 1024} KB");
-                if (stop) break;
+                if (stop || lastState == "error") break;
                 if (bytes == 0 && DateTime.UtcNow - started > NoMediaTimeout) break;
                 try { await Task.Delay(500, ct); } catch (OperationCanceledException) { }
             }

@@ -13,6 +13,12 @@ internal static class JsRuntime
 
     public static bool IsInstalled => File.Exists(AppLocalPath);
 
+    /// <summary>Con Deno instalado, su carpeta va primero en el PATH del proceso: yt-dlp busca ahí su runtime JS.</summary>
+    public static void PutFirstOnPath(ProcessStartInfo psi)
+    {
+        if (IsInstalled) psi.EnvironmentVariables["PATH"] = ToolsDenoDir + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+    }
+
     public static string? FindOnSystemPath()
     {
         foreach (var dir in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))

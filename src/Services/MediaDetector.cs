@@ -225,6 +225,7 @@ internal sealed class MediaDetector
                     RedirectStandardError = true,
                     CreateNoWindow = true,
                 };
+                JsRuntime.PutFirstOnPath(psi);
                 using var p = Process.Start(psi)!;
                 ProcessJobObject.Instance.AssignProcess(p);
                 var errTask = p.StandardError.ReadToEndAsync();

@@ -96,6 +96,57 @@ public class DownloadTests : IDisposable
         Assert.Equal(Strings.Translate("action.retry"), Cell(first, "Action"));
     }
 
+    /// <summary>Contesta Sí o No a la pregunta abierta con ese título.</summary>
+    private static void Answer(string titleKey, bool yes)
+    {
+        Ui.WaitUntil(() => Application.OpenForms.Cast<Form>().Any(f => f.Text == Strings.Translate(titleKey)));
+        Ui.Run(() => MediaDetectionTests.AllControls(Application.OpenForms.Cast<Form>().First(f => f.Text == Strings.Translate(titleKey)))
+            .OfType<Button>().First(b => b.Text.Replace("&", "") == (yes ? "Yes" : "No")).PerformClick());
+    }
+
+    /// <summary>Pulsa "Detener todo" y contesta su pregunta (Sí conserva los parciales, No los borra).</summary>
+    private void StopAll(bool keep)
+    {
+        Ui.Run(() => _form.BeginInvoke(new Action(() => Ui.Call(_form, "OnStopAllDownloads", null, EventArgs.Empty))));
+        Answer("dlg.stop_all.title", keep);
+    }
+
+    private string[] Partials() => Directory.GetFiles(_out, "*.part").Select(Path.GetFileName).ToArray()!;
+
+    [Fact]
+    public void StopAllDiscardsThePartialFilesOnNoAndKeepsThemOnYes()
+    {
+        var a = Start(_web.Add("/a.mp4", "video/mp4", Clip, bytesPerSecond: 4000), "a");
+        var b = Start(_web.Add("/b.mp4", "video/mp4", Clip, bytesPerSecond: 4000), "b");
+        Ui.WaitUntil(() => a.DownloadedBytes > 0 && b.DownloadedBytes > 0 && Partials().Length == 2, 30000, () => $"{a.Status} {a.DownloadedBytes} {b.Status} {b.DownloadedBytes} " + string.Join(",", Directory.GetFiles(_out)));
+        StopAll(keep: false);
+        Ui.WaitUntil(() => a.Status == DownloadStatus.Cancelled && b.Status == DownloadStatus.Cancelled, 20000);
+        Assert.Empty(Partials());
+
+        var c = Start(_web.Add("/c.mp4", "video/mp4", Clip, bytesPerSecond: 4000), "c");
+        Ui.WaitUntil(() => c.DownloadedBytes > 0 && Partials().Length == 1, 30000);
+        StopAll(keep: true);
+        Ui.WaitUntil(() => c.Status == DownloadStatus.Cancelled, 20000);
+        Assert.Single(Partials());
+    }
+
+    [Fact]
+    public void TheConcurrencyLimitHoldsWhenTheServiceIsRecreated()
+    {
+        Settings(s => s.MaxConcurrentDownloads = 2);
+        var items = new List<DownloadItem>();
+        for (int i = 0; i < 2; i++) items.Add(Start(_web.Add($"/r{i}.mp4", "video/mp4", Clip, bytesPerSecond: 4000), "r" + i));
+        Ui.WaitUntil(() => items.All(d => d.DownloadedBytes > 0), 30000);
+        // Saving the settings drops the service; the next downloads get a new one.
+        Settings(s => { });
+        for (int i = 2; i < 4; i++) items.Add(Start(_web.Add($"/r{i}.mp4", "video/mp4", Clip, bytesPerSecond: 4000), "r" + i));
+        Thread.Sleep(2000);
+        Assert.Equal(2, items.Count(d => d.Status == DownloadStatus.Downloading));
+        Assert.All(items.Skip(2), d => Assert.Equal(DownloadStatus.Queuing, d.Status));
+        Ui.Run(() => items.ForEach(d => Ui.Call(_form, "CancelDownloadItem", d)));
+        Ui.WaitUntil(() => items.All(d => d.Status == DownloadStatus.Cancelled), 20000);
+    }
+
     [Fact]
     public void AFailingUrlGivesAnErrorRowWithItsReasonAndCanBeRetried()
     {
@@ -127,10 +178,50 @@ public class DownloadTests : IDisposable
         var reported = new List<string>();
         service.OnCookiesUnavailable += reported.Add;
         var url = _web.Add("/cookies.mp4", "video/mp4", Clip);
-        var item = new DownloadItem { Url = url, Title = "Galletas", Quality = "best" };
-        service.EnqueueDownloadAsync(item).Wait(60000);
+        // Two downloads failing together ask once; both go on without cookies.
+        var items = new[] { "Galletas", "Rosquillas" }.Select(t => new DownloadItem { Url = _web.Add("/" + t + ".mp4", "video/mp4", Clip), Title = t, Quality = "best" }).ToList();
+        var both = items.Select(service.EnqueueDownloadAsync).ToArray();
+        Answer("cookies.unavailable.title", yes: false);
+        Task.WaitAll(both, 60000);
         Assert.Equal(new[] { "firefox" }, reported);
-        Assert.Equal(DownloadStatus.Completed, item.Status);
+        Assert.All(items, i => Assert.Equal(DownloadStatus.Completed, i.Status));
+        // Answered "No": the next download tries the cookies first again.
+        var next = new DownloadItem { Url = url, Title = "Barquillos", Quality = "best" };
+        var again = service.EnqueueDownloadAsync(next);
+        Answer("cookies.unavailable.title", yes: false);
+        again.Wait(60000);
+        Assert.Equal(new[] { "firefox", "firefox" }, reported);
+        Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f.Text == Strings.Translate("cookies.unavailable.title"));
+        Assert.Equal(DownloadStatus.Completed, next.Status);
+    }
+
+    [Fact]
+    public void WithDenoInstalledYtDlpFindsItsFolderFirstOnThePath()
+    {
+        var tools = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tools");
+        var exe = Path.Combine(tools, "yt-dlp.exe");
+        var deno = Path.Combine(tools, "deno", "deno.exe");
+        bool madeDeno = !File.Exists(deno);
+        Directory.CreateDirectory(Path.GetDirectoryName(deno)!);
+        if (madeDeno) File.WriteAllText(deno, "");
+        var seen = Path.Combine(_out, "path.txt");
+        Directory.CreateDirectory(_out);
+        File.Move(exe, exe + ".real");
+        try
+        {
+            // A wrapper in yt-dlp's place notes its PATH and runs the real one.
+            File.WriteAllText(exe, $"#!/bin/sh\necho \"$PATH\" > \"{seen}\"\nexec \"{exe}.real\" \"$@\"\n");
+            Process.Start("chmod", $"+x \"{exe}\"")!.WaitForExit();
+            var item = Start(_web.Add("/deno.mp4", "video/mp4", Clip), "Deno");
+            Ui.WaitUntil(() => item.Status == DownloadStatus.Completed, 60000, () => item.StatusText + " " + item.ErrorMessage);
+            Assert.StartsWith(Path.Combine(tools, "deno") + Path.PathSeparator, File.ReadAllText(seen));
+        }
+        finally
+        {
+            File.Delete(exe);
+            File.Move(exe + ".real", exe);
+            if (madeDeno) File.Delete(deno);
+        }
     }
 
     [Fact]
@@ -194,8 +285,14 @@ public class DownloadRulesTests
         Assert.True(DownloadService.ParseYtDlpLine(item, "[ExtractAudio] Destination: /o/v [x].mp3", false));
         Assert.Equal("/o/v [x].mp3", item.AudioPath);
         Assert.Equal("/o/v [x].mp4", item.OutputPath);
-        DownloadService.ParseYtDlpLine(item, "[download] /o/w [y].mp4 has already been downloaded", false);
-        Assert.Equal("/o/w [y].mp4", item.OutputPath);
+        // A file already there counts whole.
+        var done = Path.GetTempFileName();
+        File.WriteAllBytes(done, new byte[1234]);
+        DownloadService.ParseYtDlpLine(item, $"[download] {done} has already been downloaded", false);
+        Assert.Equal(done, item.OutputPath);
+        Assert.Equal(1234, item.DownloadedBytes);
+        Assert.Equal(1234, item.TotalBytes);
+        File.Delete(done);
     }
 
     [Fact]

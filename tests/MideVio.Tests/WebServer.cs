@@ -39,25 +39,31 @@ internal sealed class WebServer : IDisposable
         {
             HttpListenerContext ctx;
             try { ctx = await _listener.GetContextAsync(); } catch { return; }
-            (string type, byte[] body, int bytesPerSecond) route;
-            bool found;
-            lock (_routes) found = _routes.TryGetValue(ctx.Request.Url!.AbsolutePath, out route);
-            try
-            {
-                ctx.Response.StatusCode = found ? 200 : 404;
-                ctx.Response.ContentType = found ? route.type : "text/plain";
-                var body = found ? route.body : Encoding.UTF8.GetBytes("not found");
-                ctx.Response.ContentLength64 = body.Length;
-                int step = found && route.bytesPerSecond > 0 ? Math.Max(1, route.bytesPerSecond / 10) : body.Length;
-                for (int sent = 0; sent < body.Length; sent += step)
-                {
-                    await ctx.Response.OutputStream.WriteAsync(body, sent, Math.Min(step, body.Length - sent));
-                    if (step < body.Length) await Task.Delay(100);
-                }
-                ctx.Response.Close();
-            }
-            catch { }
+            // Each request on its own: a slow body does not hold up the others.
+            _ = Task.Run(() => ServeAsync(ctx));
         }
+    }
+
+    private async Task ServeAsync(HttpListenerContext ctx)
+    {
+        (string type, byte[] body, int bytesPerSecond) route;
+        bool found;
+        lock (_routes) found = _routes.TryGetValue(ctx.Request.Url!.AbsolutePath, out route);
+        try
+        {
+            ctx.Response.StatusCode = found ? 200 : 404;
+            ctx.Response.ContentType = found ? route.type : "text/plain";
+            var body = found ? route.body : Encoding.UTF8.GetBytes("not found");
+            ctx.Response.ContentLength64 = body.Length;
+            int step = found && route.bytesPerSecond > 0 ? Math.Max(1, route.bytesPerSecond / 10) : body.Length;
+            for (int sent = 0; sent < body.Length; sent += step)
+            {
+                await ctx.Response.OutputStream.WriteAsync(body, sent, Math.Min(step, body.Length - sent));
+                if (step < body.Length) await Task.Delay(100);
+            }
+            ctx.Response.Close();
+        }
+        catch { }
     }
 
     public void Dispose() { try { _listener.Stop(); } catch { } }
