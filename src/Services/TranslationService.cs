@@ -183,7 +183,7 @@ internal sealed class TranslationService : IAsyncDisposable
 
         var genMode = string.Equals(settings.TranslationGenerationMode, "beam", StringComparison.OrdinalIgnoreCase)
             ? GenerationMode.Beam : GenerationMode.Greedy;
-        _ = Math.Max(2, Math.Min(10, settings.TranslationBeamWidth));
+        var beamWidth = Math.Max(2, Math.Min(10, settings.TranslationBeamWidth));
 
         onPhase?.Invoke(Strings.Translate("phase.loading_nllb_model"), 0);
 
@@ -200,7 +200,7 @@ internal sealed class TranslationService : IAsyncDisposable
                     srcLang, tgtLang, texts[i],
                     settings.OpenRouterApiKey ?? "",
                     settings.TranslationOpenRouterModel, ct);
-                // When the online call returns null, the source line is kept, so the output always
+                // When the online reply is empty, the source line is kept, so the output always
                 // has one line per segment.
                 translated.Add(tr ?? texts[i]);
                 onProgress?.Invoke(i + 1, texts.Count);
@@ -216,10 +216,11 @@ internal sealed class TranslationService : IAsyncDisposable
                 genMode,
                 batchSize,
                 onProgress,
-                ct);
+                ct, beamWidth);
         }
 
-        Directory.CreateDirectory(Path.GetDirectoryName(outSrt)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outSrt))!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outTxt))!);
         using (var srtW = new StreamWriter(outSrt, false, System.Text.Encoding.UTF8))
         using (var txtW = new StreamWriter(outTxt, false, System.Text.Encoding.UTF8))
         {

@@ -5,11 +5,14 @@ namespace MideVio.Tests;
 /// <summary>El modo consola tal como lo arranca un usuario: mono MideVio.exe --…</summary>
 public class CliTests
 {
-    internal static (int code, string stdout) RunExe(params string[] args)
+    internal static (int code, string stdout) RunExe(params string[] args) => RunExeIn(Directory.GetCurrentDirectory(), args);
+
+    internal static (int code, string stdout) RunExeIn(string folder, params string[] args)
     {
         var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MideVio.exe");
         var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
         {
+            WorkingDirectory = folder,
             UseShellExecute = false,
             RedirectStandardOutput = true,
             RedirectStandardError = true

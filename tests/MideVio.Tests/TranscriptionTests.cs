@@ -91,6 +91,54 @@ public class TranscriptionTests : IDisposable
         }
     }
 
+    /// <summary>Contesta el primer diálogo abierto con ese título.</summary>
+    private static Form Dialog(string titleKey)
+    {
+        Ui.WaitUntil(() => Application.OpenForms.Cast<Form>().Any(f => f.Text == Strings.Translate(titleKey)), 30000);
+        return Ui.Run(() => Application.OpenForms.Cast<Form>().First(f => f.Text == Strings.Translate(titleKey)));
+    }
+
+    private static void Click(Form dialog, string text) => Ui.Run(() =>
+        MediaDetectionTests.AllControls(dialog).OfType<Button>().First(b => b.Text.Replace("&", "") == text).PerformClick());
+
+    [Fact]
+    public void TranscribeLocalVideoOffersTheInstallFirstThenTranscribesEveryPickedFile()
+    {
+        var dir = Path.Combine(_dir, "picked");
+        Directory.CreateDirectory(dir);
+        foreach (var name in new[] { "uno.wav", "dos.wav" })
+            File.Copy(Speech(_dir, "hello world"), Path.Combine(dir, name));
+        var form = Ui.StartMainForm();
+        try
+        {
+            var button = Ui.Run(() => MediaDetectionTests.AllControls(form).OfType<Button>().First(b => b.Text == Strings.Translate("btn.transcribe_local")));
+            Ui.Run(() => form.BeginInvoke(new Action(button.PerformClick)));
+            // The file dialog: go to the folder, pick both files, open.
+            var files = Dialog("transcribe.dialog.title");
+            Ui.Run(() =>
+            {
+                MediaDetectionTests.AllControls(files).OfType<ComboBox>().First(c => c.Name == "fileNameComboBox" || c.DropDownStyle == ComboBoxStyle.DropDown).Text = dir;
+                Click(files, "Open");
+            });
+            Ui.WaitUntil(() => MediaDetectionTests.AllControls(files).OfType<ListView>().First().Items.Count == 2);
+            Ui.Run(() =>
+            {
+                foreach (ListViewItem item in MediaDetectionTests.AllControls(files).OfType<ListView>().First().Items) item.Selected = true;
+                Click(files, "Open");
+            });
+            Click(Dialog("transcribe.lang.title"), Strings.Translate("btn.ok"));
+            // Whisper is missing: the install is offered first.
+            Click(Dialog("dlg.whisper_install.title"), "Yes");
+            Ui.WaitUntil(() => Ui.Get<List<DownloadItem>>(form, "_downloads").Count(d => d.IsTranscribeOnly) == 2, 60000);
+            var rows = Ui.Run(() => Ui.Get<List<DownloadItem>>(form, "_downloads").Where(d => d.IsTranscribeOnly).ToList());
+            Ui.WaitUntil(() => rows.All(d => d.Status is DownloadStatus.Completed or DownloadStatus.Error), 90000);
+            Assert.All(rows, d => Assert.True(d.Status == DownloadStatus.Completed, d.ErrorMessage));
+            foreach (var name in new[] { "uno", "dos" })
+                Assert.True(File.Exists(Path.Combine(dir, name + ".srt")) && File.Exists(Path.Combine(dir, name + ".txt")), name);
+        }
+        finally { Ui.Close(form); }
+    }
+
     private static DownloadService Service(string backend, string? key, string dir) =>
         new(dir, key, "openai/whisper-large-v3", 1, null, backend, "q5_0", "auto", null, 0);
 

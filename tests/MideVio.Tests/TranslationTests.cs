@@ -92,15 +92,16 @@ public class TranslationTests : IDisposable
     }
 
     [Fact]
-    public void OpenRouterTranslatesThroughTheMirrorAndKeepsTheLineWithoutAKey()
+    public void OpenRouterTranslatesThroughTheMirrorAndFailsWithItsErrorWithoutAKey()
     {
         UseSettings(s => { s.TranslationBackend = "openrouter"; s.OpenRouterApiKey = "sk-or-local"; });
         Assert.Equal("hello World", TranslationService.Instance.TranslateTextAsync("es", "en", "hola mundo", _ => { }).Result);
 
         UseSettings(s => { s.TranslationBackend = "openrouter"; s.OpenRouterApiKey = ""; });
-        var srt = WriteSrt();
-        var (outSrt, _) = TranslationService.Instance.TranslateSrtAsync("es", "en", srt, Path.Combine(_dir, "k.srt"), Path.Combine(_dir, "k.txt"), null, null, _ => { }).Result;
-        Assert.Contains("hola mundo", File.ReadAllText(outSrt!));
+        var (code, stdout) = CliTests.RunExe("--translate-srt", "--from", "es", "--to", "en", "--in", WriteSrt());
+        Assert.Equal(1, code);
+        Assert.Contains("\"ok\":false", stdout);
+        Assert.Contains("401", stdout);
     }
 
     [Fact]
@@ -125,11 +126,12 @@ public class TranslationTests : IDisposable
     {
         EnsureModel();
         UseSettings(s => s.TranslationBackend = "cpu");
-        var srt = WriteSrt();
-        var (code, stdout) = CliTests.RunExe("--translate-srt", "--from", "es", "--to", "en", "--in", srt);
+        WriteSrt();
+        // Bare names in the current folder, and a text output in a folder still to be made.
+        var (code, stdout) = CliTests.RunExeIn(_dir, "--translate-srt", "--from", "es", "--to", "en", "--in", "clip.srt", "--out-txt", "sub/dir/v.txt");
         Assert.Equal(0, code);
         Assert.Contains("\"ok\":true", stdout);
-        Assert.True(File.Exists(Path.Combine(_dir, "clip.en.srt")) && File.Exists(Path.Combine(_dir, "clip.en.txt")), stdout);
+        Assert.True(File.Exists(Path.Combine(_dir, "clip.en.srt")) && File.Exists(Path.Combine(_dir, "sub", "dir", "v.txt")), stdout);
 
         var txt = Path.Combine(_dir, "frase.txt");
         File.WriteAllText(txt, "el perro come pan");

@@ -148,9 +148,9 @@ internal sealed class OnnxNllbTranslator : IDisposable
     }
 
     public Task<string> TranslateAsync(string srcLang, string tgtLang, string text,
-        GenerationMode mode, CancellationToken ct)
+        GenerationMode mode, CancellationToken ct, int beamWidth = 5)
     {
-        return Task.Run(() => TranslateCore(srcLang, tgtLang, text, mode, ct), ct);
+        return Task.Run(() => TranslateCore(srcLang, tgtLang, text, mode, ct, beamWidth), ct);
     }
 
     /// <summary>
@@ -161,7 +161,7 @@ internal sealed class OnnxNllbTranslator : IDisposable
     public async Task<List<string>> TranslateBatchAsync(
         string srcLang, string tgtLang,
         IEnumerable<string> texts, GenerationMode mode, int batchSize,
-        Action<int, int>? onProgress, CancellationToken ct)
+        Action<int, int>? onProgress, CancellationToken ct, int beamWidth = 5)
     {
         var list = texts.ToList();
         if (list.Count == 0) return [];
@@ -178,7 +178,7 @@ internal sealed class OnnxNllbTranslator : IDisposable
             {
                 ct.ThrowIfCancellationRequested();
                 var segSw = Stopwatch.StartNew();
-                results.Add(await TranslateAsync(srcLang, tgtLang, list[i], mode, ct));
+                results.Add(await TranslateAsync(srcLang, tgtLang, list[i], mode, ct, beamWidth));
                 segSw.Stop();
                 onProgress?.Invoke(i + 1, list.Count);
                 // Logs the first 10 segments, then every 10th, then the last, so long runs do not
@@ -224,7 +224,7 @@ internal sealed class OnnxNllbTranslator : IDisposable
     //  Translation core (encoder + decoder loop)
     // ------------------------------------------------------------
 
-    private string TranslateCore(string srcLang, string tgtLang, string text, GenerationMode mode, CancellationToken ct)
+    private string TranslateCore(string srcLang, string tgtLang, string text, GenerationMode mode, CancellationToken ct, int beamWidth)
     {
         // Blank input returns an empty string without running the model.
         if (string.IsNullOrWhiteSpace(text)) return string.Empty;
@@ -253,7 +253,7 @@ internal sealed class OnnxNllbTranslator : IDisposable
         int tgtLangId = _tokenizer.GetLangId(tgtLang);
 
         List<int> generatedTokens = mode == GenerationMode.Beam
-            ? GenerateBeam(encoderHidden, attnMaskTensor, srcLen, tgtLangId, beamWidth: 5, ct)
+            ? GenerateBeam(encoderHidden, attnMaskTensor, srcLen, tgtLangId, beamWidth, ct)
             : GenerateGreedy(encoderHidden, attnMaskTensor, srcLen, tgtLangId, ct);
 
         return _tokenizer.Decode(generatedTokens);
