@@ -448,7 +448,7 @@ namespace MideVio
                 {
                     UseShellExecute = true
                 };
-                Process.Start(psi);
+                Process.Start(ForDesktop(psi, dl.OutputPath));
             }
             catch (Exception ex)
             {
@@ -469,7 +469,7 @@ namespace MideVio
                         UseShellExecute = false,
                     };
                     Log($"[DBLCLK] Lanzando: explorer.exe {psi.Arguments}");
-                    Process.Start(psi);
+                    Process.Start(ForDesktop(psi, Path.GetDirectoryName(dl.OutputPath)!));
                     return;
                 }
                 var dir = !string.IsNullOrEmpty(dl.OutputPath) ? Path.GetDirectoryName(dl.OutputPath) : null;
@@ -478,12 +478,12 @@ namespace MideVio
                 if (!string.IsNullOrEmpty(dir) && Directory.Exists(dir))
                 {
                     Log($"[DBLCLK] Fichero no existe; abriendo carpeta '{dir}'");
-                    Process.Start(new ProcessStartInfo
+                    Process.Start(ForDesktop(new ProcessStartInfo
                     {
                         FileName = "explorer.exe",
                         Arguments = "\"" + dir + "\"",
                         UseShellExecute = false,
-                    });
+                    }, dir));
                 }
                 else
                 {
@@ -510,7 +510,7 @@ namespace MideVio
             }
             try
             {
-                Process.Start(new ProcessStartInfo("explorer.exe", dir) { UseShellExecute = true });
+                Process.Start(ForDesktop(new ProcessStartInfo("explorer.exe", dir) { UseShellExecute = true }, dir));
             }
             catch (Exception ex) { Log($"[ERROR] No se pudo abrir carpeta: {ex.Message}"); }
         }

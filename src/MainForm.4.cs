@@ -611,16 +611,8 @@ public partial class MainForm
 
         // Open MCP folder button
         var btnOpenMcp = new Button { Text = Strings.Translate("settings.mcp_open_folder"), Location = new Point(groupLeft, y), Size = new Size(220, 27), Enabled = scriptFound };
-        btnOpenMcp.Click += (_, _) =>
-        {
-            // Checked again even though the button is only enabled when a script was found.
-            if (!string.IsNullOrEmpty(_mcpScriptPath))
-            {
-                // UseShellExecute lets the shell open the directory path, which shows the folder
-                // in Explorer.
-                Process.Start(new ProcessStartInfo(Path.GetDirectoryName(_mcpScriptPath)!) { UseShellExecute = true });
-            }
-        };
+        // The dialog's own handler opens the folder and logs a failure instead of throwing.
+        btnOpenMcp.Click += _dlg.OnOpenMcpFolderClick;
         tabMcp.Controls.Add(btnOpenMcp);
 
         // Wire delayed button handlers

@@ -465,11 +465,11 @@ public partial class MainForm : Form
         {
             try
             {
-                Process.Start(new ProcessStartInfo
+                Process.Start(ForDesktop(new ProcessStartInfo
                 {
                     FileName = Path.GetDirectoryName(mcpScriptPath) ?? "",
                     UseShellExecute = true
-                });
+                }, Path.GetDirectoryName(mcpScriptPath) ?? ""));
             }
             catch (Exception ex)
             {

@@ -13,6 +13,15 @@ public partial class MainForm
     /// Opens the persisted debug log with the shell's default handler; a missing file only logs an
     /// info line instead of failing.
     /// </summary>
+    /// <summary>
+    /// On Unix there is no explorer.exe and UseShellExecute opens no data file or folder: the
+    /// target is handed to the desktop's opener (xdg-open). On Windows the start info stays as is.
+    /// </summary>
+    private static ProcessStartInfo ForDesktop(ProcessStartInfo windows, string target) =>
+        Environment.OSVersion.Platform == PlatformID.Unix
+            ? new ProcessStartInfo("xdg-open", "\"" + target + "\"") { UseShellExecute = false }
+            : windows;
+
     private void OpenDebugLog()
     {
         try
@@ -25,7 +34,7 @@ public partial class MainForm
             }
             // UseShellExecute is required so the .log file opens through its file association
             // rather than being run as an executable.
-            Process.Start(new ProcessStartInfo { FileName = DebugLogPath, UseShellExecute = true });
+            Process.Start(ForDesktop(new ProcessStartInfo { FileName = DebugLogPath, UseShellExecute = true }, DebugLogPath));
         }
         catch (Exception ex)
         {
@@ -189,9 +198,9 @@ public partial class MainForm
         if (_logBox.Lines.Length > LogMaxLines)
         {
             var lines = _logBox.Lines;
-            // Example: with LogMaxLines = 500 and 503 lines, this joins lines 3 through 502,
-            // dropping the 3 oldest.
-            var kept = string.Join(Environment.NewLine, lines, lines.Length - LogMaxLines, LogMaxLines);
+            // Lines ends with the empty entry after the last newline. Example: with LogMaxLines =
+            // 500 and 503 lines (502 real ones), this joins lines 2 through 501, dropping the 2 oldest.
+            var kept = string.Join(Environment.NewLine, lines, lines.Length - 1 - LogMaxLines, LogMaxLines);
             _logBox.Text = kept + Environment.NewLine;
             // Reassigning Text moves the caret to the start, so it is put back at the end before
             // ScrollToCaret.

@@ -72,4 +72,44 @@ public class StartupTests
         }
         finally { Ui.Close(form); }
     }
+
+    [Fact]
+    public void TheLogPanelKeepsItsLastLinesWithoutBlanksAndOpenLogGoesToTheDesktopOpener()
+    {
+        // A stand-in xdg-open first on the PATH notes what it was given.
+        var bin = Path.Combine(Path.GetTempPath(), "mv-open-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(bin);
+        var seen = Path.Combine(bin, "seen.txt");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$@\" > \"{seen}\"\n");
+        System.Diagnostics.Process.Start("chmod", $"+x \"{bin}/xdg-open\"")!.WaitForExit();
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+        var form = Ui.StartMainForm();
+        try
+        {
+            int cap = (int)typeof(MainForm).GetField("LogMaxLines", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
+            var lines = Ui.Run(() =>
+            {
+                // A full panel, then a few more lines: each one pushes out the oldest.
+                var box = Ui.Get<TextBox>(form, "_logBox");
+                box.Text = string.Concat(Enumerable.Range(0, cap).Select(i => "linea " + i + Environment.NewLine));
+                for (int i = cap; i < cap + 3; i++) Ui.Call(form, "Log", "linea " + i);
+                return box.Lines;
+            });
+            Assert.Equal("", lines[^1]);
+            Assert.Equal(cap, lines.Length - 1);
+            Assert.DoesNotContain("", lines.Take(cap));
+            Assert.Equal("linea 3", lines[0]);
+            Assert.EndsWith("linea " + (cap + 2), lines[cap - 1]);
+
+            Ui.Run(() => Ui.Call(form, "OpenDebugLog"));
+            Ui.WaitUntil(() => File.Exists(seen), 10000);
+            Assert.Equal(Path.Combine(Ui.DataDir, "debug.log"), File.ReadAllText(seen).Trim());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+            Ui.Close(form);
+        }
+    }
 }
