@@ -1,0 +1,1 @@
+# Stand-in del paquete "mcp": ver mcp/__init__.py.
