@@ -254,7 +254,7 @@ public partial class MainForm : Form
             BackgroundColor = Color.White,
             BorderStyle = BorderStyle.None,
             AllowUserToResizeRows = false,
-            DefaultCellStyle = new DataGridViewCellStyle { Font = new Font("Segoe UI", 8.5f), ForeColor = SystemColors.ControlText },
+            DefaultCellStyle = new DataGridViewCellStyle { Font = new Font("Segoe UI", 8.5f), ForeColor = SystemColors.ControlText, SelectionBackColor = SystemColors.Highlight, SelectionForeColor = SystemColors.HighlightText },
             ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle { Font = new Font("Segoe UI", 8.5f, FontStyle.Bold), BackColor = Color.FromArgb(230, 230, 230), ForeColor = SystemColors.ControlText },
             EnableHeadersVisualStyles = false
         };

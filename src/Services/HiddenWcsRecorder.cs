@@ -35,6 +35,17 @@ internal sealed class HiddenWcsRecorder : IDisposable
             };
             recorder.start(1000);
             rec.state = 'recording';
+            // Una pista de audio que no entrega nada (Chromium headless puede no reproducirla) retiene
+            // toda la grabación: sin datos en unos segundos, se graba sólo el vídeo.
+            setTimeout(function() {
+                if (rec.bytes || !stream.getAudioTracks().length || !stream.getVideoTracks().length) return;
+                recorder.ondataavailable = recorder.onerror = null;
+                recorder.stop();
+                recorder = null;
+                stream = new MediaStream(stream.getVideoTracks());
+                expected = 1;
+                start();
+            }, 5000);
         }
         window.__mvRecStop = function() {
             try { if (recorder && recorder.state !== 'inactive') recorder.stop(); } catch (e) {}
