@@ -220,10 +220,14 @@ public sealed class CoreWebView2
         return current;
     }
 
+    /// <summary>
+    /// Cierra la pestaña y espera a que Chromium lo haya hecho (con la última, a que termine), para
+    /// que nada de Chromium siga en marcha cuando el programa termina.
+    /// </summary>
     internal void Close()
     {
         Session.Dispose();
-        _ = _browser.ReleasePageAsync(TargetId).ContinueWith(t => _ = t.Exception);
+        try { _browser.ReleasePageAsync(TargetId).Wait(6000); } catch (AggregateException) { }
     }
 
     private void Fire(string method, object? parameters = null) =>
