@@ -38,6 +38,7 @@ internal sealed class DownloadService
     private readonly ConcurrentDictionary<DownloadItem, Process> _running = new();
     // Orden de arranque de las descargas y momento de la última pregunta por las cookies.
     private long _sequence, _cookiesAskedAt;
+    private readonly object _cookiesLock = new();
 
     public DownloadService(string outputDirectory, string? openRouterApiKey, string openRouterModel,
         int maxConcurrentDownloads, string? cookiesFromBrowser, string transcribeBackend,
@@ -363,7 +364,7 @@ internal sealed class DownloadService
             // Sin la BD de cookies del navegador: se avisa (una vez para las descargas que fallan
             // a la vez) y se reintenta sin cookies; la siguiente descarga vuelve a probarlas.
             bool ask;
-            lock (_slots)
+            lock (_cookiesLock)
             {
                 ask = _cookiesAskedAt < started;
                 if (ask) _cookiesAskedAt = Interlocked.Increment(ref _sequence);

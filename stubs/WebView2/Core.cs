@@ -264,13 +264,11 @@ public sealed class CoreWebView2
                 // Una carga fallida deja la dirección pedida, no la página de error de Chromium.
                 _source = Str(frame, "unreachableUrl") is { Length: > 0 } unreachable ? unreachable : Str(frame, "url") + Str(frame, "urlFragment");
                 Raise(() => ContentLoading?.Invoke(this, new CoreWebView2ContentLoadingEventArgs()));
-                AfterHistoryRefresh(() => SourceChanged?.Invoke(this, new CoreWebView2SourceChangedEventArgs()));
-                AfterHistoryRefresh(() => HistoryChanged?.Invoke(this, EventArgs.Empty));
+                AfterHistoryRefresh(RaiseSourceAndHistoryChanged);
                 break;
             case "Page.navigatedWithinDocument" when Str(p, "frameId") == TargetId:
                 _source = Str(p, "url");
-                AfterHistoryRefresh(() => SourceChanged?.Invoke(this, new CoreWebView2SourceChangedEventArgs()));
-                AfterHistoryRefresh(() => HistoryChanged?.Invoke(this, EventArgs.Empty));
+                AfterHistoryRefresh(RaiseSourceAndHistoryChanged);
                 break;
             case "Page.loadEventFired":
                 AfterHistoryRefresh(() => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs()));
@@ -298,6 +296,13 @@ public sealed class CoreWebView2
                 }
                 break;
         }
+    }
+
+    /// <summary>Una sola lectura del historial sirve a los dos eventos de una navegación.</summary>
+    private void RaiseSourceAndHistoryChanged()
+    {
+        SourceChanged?.Invoke(this, new CoreWebView2SourceChangedEventArgs());
+        HistoryChanged?.Invoke(this, EventArgs.Empty);
     }
 
     private void AfterHistoryRefresh(Action raise) =>

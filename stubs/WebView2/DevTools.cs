@@ -31,6 +31,7 @@ internal sealed class ChromiumBrowser
     public void AddPage() => Interlocked.Increment(ref _pages);
 
     private readonly HashSet<string> _origins = new(StringComparer.Ordinal);
+    private readonly object _initLock = new();
     private Task _lastInit = Task.CompletedTask;
 
     /// <summary>Orígenes http(s) que han abierto las páginas de este Chromium (para borrar sus datos).</summary>
@@ -44,7 +45,7 @@ internal sealed class ChromiumBrowser
     /// <summary>Las inicializaciones de pestañas terminan en el orden en que se pidieron, como en WebView2.</summary>
     public Task<T> InOrderAsync<T>(Task<T> init)
     {
-        lock (_origins)
+        lock (_initLock)
         {
             var inOrder = _lastInit.ContinueWith(_ => init, TaskScheduler.Default).Unwrap();
             _lastInit = inOrder.ContinueWith(_ => { }, TaskScheduler.Default);
