@@ -347,8 +347,9 @@ namespace MideVio
             if (srcLang is null) return; // el usuario canceló
 
             // Whisper is installed first if missing; the size figures shown depend on the variant,
-            // with 547 for any variant not listed.
-            if (!WhisperService.Instance.IsReady(_settings.WhisperModelVariant))
+            // with 547 for any variant not listed. The OpenRouter transcribe backend runs remotely,
+            // so no local install is offered.
+            if (_settings.TranscribeBackend != "openrouter" && !WhisperService.Instance.IsReady(_settings.WhisperModelVariant))
             {
                 var r = MessageBox.Show(this,
                     Strings.TranslateFormat("dlg.whisper_install.msg",

@@ -10,10 +10,6 @@ namespace MideVio;
 public partial class MainForm
 {
     /// <summary>
-    /// Opens the persisted debug log with the shell's default handler; a missing file only logs an
-    /// info line instead of failing.
-    /// </summary>
-    /// <summary>
     /// On Unix there is no explorer.exe and UseShellExecute opens no data file or folder: the
     /// target is handed to the desktop's opener (xdg-open). On Windows the start info stays as is.
     /// </summary>
@@ -22,6 +18,10 @@ public partial class MainForm
             ? new ProcessStartInfo("xdg-open", "\"" + target + "\"") { UseShellExecute = false }
             : windows;
 
+    /// <summary>
+    /// Opens the persisted debug log with the shell's default handler; a missing file only logs an
+    /// info line instead of failing.
+    /// </summary>
     private void OpenDebugLog()
     {
         try
@@ -199,12 +199,14 @@ public partial class MainForm
         {
             var lines = _logBox.Lines;
             // Lines ends with the empty entry after the last newline. Example: with LogMaxLines =
-            // 500 and 503 lines (502 real ones), this joins lines 2 through 501, dropping the 2 oldest.
-            var kept = string.Join(Environment.NewLine, lines, lines.Length - 1 - LogMaxLines, LogMaxLines);
-            _logBox.Text = kept + Environment.NewLine;
-            // Reassigning Text moves the caret to the start, so it is put back at the end before
-            // ScrollToCaret.
-            _logBox.SelectionStart = _logBox.Text.Length;
+            // 500 and 503 lines (502 real ones), this cuts lines 0 and 1, the 2 oldest. Only they
+            // are cut: reassigning Text lays out every line again (close to 1 s under Mono).
+            _logBox.Select(0, _logBox.GetFirstCharIndexFromLine(lines.Length - 1 - LogMaxLines));
+            _logBox.SelectedText = "";
+            // The cut leaves the caret at the start, so it is put back at the end before
+            // ScrollToCaret. Select, not SelectionStart: Mono keeps the cut's length otherwise, and
+            // skips the next Select of that same length.
+            _logBox.Select(_logBox.TextLength, 0);
         }
         _logBox.ScrollToCaret();
     }

@@ -88,19 +88,25 @@ public class StartupTests
         try
         {
             int cap = (int)typeof(MainForm).GetField("LogMaxLines", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
-            var lines = Ui.Run(() =>
+            var (lines, belowCap, pastCap) = Ui.Run(() =>
             {
-                // A full panel, then a few more lines: each one pushes out the oldest.
+                // A panel 200 lines short of full, 200 lines up to the cap, then 200 more: each one
+                // pushes out the oldest, in a time comparable to the lines before the cap.
                 var box = Ui.Get<TextBox>(form, "_logBox");
-                box.Text = string.Concat(Enumerable.Range(0, cap).Select(i => "linea " + i + Environment.NewLine));
-                for (int i = cap; i < cap + 3; i++) Ui.Call(form, "Log", "linea " + i);
-                return box.Lines;
+                box.Text = string.Concat(Enumerable.Range(0, cap - 200).Select(i => "linea " + i + Environment.NewLine));
+                var clock = System.Diagnostics.Stopwatch.StartNew();
+                for (int i = cap - 200; i < cap; i++) Ui.Call(form, "Log", "linea " + i);
+                var below = clock.Elapsed;
+                clock.Restart();
+                for (int i = cap; i < cap + 200; i++) Ui.Call(form, "Log", "linea " + i);
+                return (box.Lines, below, clock.Elapsed);
             });
+            Assert.True(pastCap.Ticks < 5 * belowCap.Ticks, $"{pastCap} past the cap, {belowCap} before it");
             Assert.Equal("", lines[^1]);
             Assert.Equal(cap, lines.Length - 1);
             Assert.DoesNotContain("", lines.Take(cap));
-            Assert.Equal("linea 3", lines[0]);
-            Assert.EndsWith("linea " + (cap + 2), lines[cap - 1]);
+            Assert.Equal("linea 200", lines[0]);
+            Assert.EndsWith("linea " + (cap + 199), lines[cap - 1]);
 
             Ui.Run(() => Ui.Call(form, "OpenDebugLog"));
             Ui.WaitUntil(() => File.Exists(seen), 10000);

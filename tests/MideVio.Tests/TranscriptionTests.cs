@@ -102,7 +102,7 @@ public class TranscriptionTests : IDisposable
         MediaDetectionTests.AllControls(dialog).OfType<Button>().First(b => b.Text.Replace("&", "") == text).PerformClick());
 
     [Fact]
-    public void TranscribeLocalVideoOffersTheInstallFirstThenTranscribesEveryPickedFile()
+    public void TranscribeLocalVideoWithOpenRouterAsksNoInstallAndLocallyOffersTheInstallFirst()
     {
         var dir = Path.Combine(_dir, "picked");
         Directory.CreateDirectory(dir);
@@ -112,29 +112,62 @@ public class TranscriptionTests : IDisposable
         try
         {
             var button = Ui.Run(() => MediaDetectionTests.AllControls(form).OfType<Button>().First(b => b.Text == Strings.Translate("btn.transcribe_local")));
-            Ui.Run(() => form.BeginInvoke(new Action(button.PerformClick)));
-            // The file dialog: go to the folder, pick both files, open.
-            var files = Dialog("transcribe.dialog.title");
+            // Click the button, go to the folder in the file dialog, pick both files, open, OK.
+            void PickBoth()
+            {
+                Ui.Run(() => form.BeginInvoke(new Action(button.PerformClick)));
+                var files = Dialog("transcribe.dialog.title");
+                Ui.Run(() =>
+                {
+                    MediaDetectionTests.AllControls(files).OfType<ComboBox>().First(c => c.Name == "fileNameComboBox" || c.DropDownStyle == ComboBoxStyle.DropDown).Text = dir;
+                    Click(files, "Open");
+                });
+                Ui.WaitUntil(() => MediaDetectionTests.AllControls(files).OfType<ListView>().First().Items.Count == 2);
+                Ui.Run(() =>
+                {
+                    foreach (ListViewItem item in MediaDetectionTests.AllControls(files).OfType<ListView>().First().Items) item.Selected = true;
+                    Click(files, "Open");
+                });
+                Click(Dialog("transcribe.lang.title"), Strings.Translate("btn.ok"));
+            }
+            // Both rows of the round end Completed with .srt/.txt beside each file.
+            void BothTranscribed(int rowCount)
+            {
+                Ui.WaitUntil(() => Ui.Get<List<DownloadItem>>(form, "_downloads").Count(d => d.IsTranscribeOnly) == rowCount, 60000);
+                var rows = Ui.Run(() => Ui.Get<List<DownloadItem>>(form, "_downloads").Where(d => d.IsTranscribeOnly).Skip(rowCount - 2).ToList());
+                Ui.WaitUntil(() => rows.All(d => d.Status is DownloadStatus.Completed or DownloadStatus.Error), 90000);
+                Assert.All(rows, d => Assert.True(d.Status == DownloadStatus.Completed, d.ErrorMessage));
+                foreach (var name in new[] { "uno", "dos" })
+                {
+                    Assert.True(File.Exists(Path.Combine(dir, name + ".srt")) && File.Exists(Path.Combine(dir, name + ".txt")), name);
+                    File.Delete(Path.Combine(dir, name + ".srt"));
+                    File.Delete(Path.Combine(dir, name + ".txt"));
+                }
+            }
+
+            // OpenRouter runs remotely: with Whisper missing, no install is asked and both are queued.
             Ui.Run(() =>
             {
-                MediaDetectionTests.AllControls(files).OfType<ComboBox>().First(c => c.Name == "fileNameComboBox" || c.DropDownStyle == ComboBoxStyle.DropDown).Text = dir;
-                Click(files, "Open");
+                var settings = Ui.Get<AppSettings>(form, "_settings");
+                settings.TranscribeBackend = "openrouter";
+                settings.OpenRouterApiKey = "sk-or-local";
             });
-            Ui.WaitUntil(() => MediaDetectionTests.AllControls(files).OfType<ListView>().First().Items.Count == 2);
+            PickBoth();
+            Ui.WaitUntil(() => Ui.Get<List<DownloadItem>>(form, "_downloads").Count(d => d.IsTranscribeOnly) == 2
+                || Application.OpenForms.Cast<Form>().Any(f => f.Text == Strings.Translate("dlg.whisper_install.title")), 30000);
+            Assert.DoesNotContain(Strings.Translate("dlg.whisper_install.title"), Ui.Run(() => Application.OpenForms.Cast<Form>().Select(f => f.Text).ToList()));
+            BothTranscribed(2);
+            Assert.False(WhisperService.Instance.IsReady("q5_0"));
+
+            // The local backend with Whisper missing: the install is offered first.
             Ui.Run(() =>
             {
-                foreach (ListViewItem item in MediaDetectionTests.AllControls(files).OfType<ListView>().First().Items) item.Selected = true;
-                Click(files, "Open");
+                Ui.Get<AppSettings>(form, "_settings").TranscribeBackend = "local";
+                typeof(MainForm).GetField("_downloadService", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.SetValue(form, null);
             });
-            Click(Dialog("transcribe.lang.title"), Strings.Translate("btn.ok"));
-            // Whisper is missing: the install is offered first.
+            PickBoth();
             Click(Dialog("dlg.whisper_install.title"), "Yes");
-            Ui.WaitUntil(() => Ui.Get<List<DownloadItem>>(form, "_downloads").Count(d => d.IsTranscribeOnly) == 2, 60000);
-            var rows = Ui.Run(() => Ui.Get<List<DownloadItem>>(form, "_downloads").Where(d => d.IsTranscribeOnly).ToList());
-            Ui.WaitUntil(() => rows.All(d => d.Status is DownloadStatus.Completed or DownloadStatus.Error), 90000);
-            Assert.All(rows, d => Assert.True(d.Status == DownloadStatus.Completed, d.ErrorMessage));
-            foreach (var name in new[] { "uno", "dos" })
-                Assert.True(File.Exists(Path.Combine(dir, name + ".srt")) && File.Exists(Path.Combine(dir, name + ".txt")), name);
+            BothTranscribed(4);
         }
         finally { Ui.Close(form); }
     }
