@@ -296,6 +296,13 @@ public partial class MainForm
         }
     }
 
+    /// <summary>En Unix, da el permiso de ejecución a una herramienta recién escrita.</summary>
+    private static void MakeExecutable(string path)
+    {
+        if (Environment.OSVersion.Platform == PlatformID.Unix)
+            Process.Start(new ProcessStartInfo("chmod", "+x \"" + path + "\"") { UseShellExecute = false })?.WaitForExit();
+    }
+
     /// <summary>Descarga la release de Deno y la deja en tools/deno/ (progreso en el botón).</summary>
     private async Task InstallDenoAsync()
     {
@@ -307,9 +314,7 @@ public partial class MainForm
                 (done, total) => dlg.SetInstallJsProgress("Deno", total > 0 ? (int)(done * 100 / total.Value) : 0), CancellationToken.None);
             if (Directory.Exists(JsRuntime.ToolsDenoDir)) Directory.Delete(JsRuntime.ToolsDenoDir, true);
             System.IO.Compression.ZipFile.ExtractToDirectory(zip, JsRuntime.ToolsDenoDir);
-            // Un zip no guarda el permiso de ejecución de Unix.
-            if (Environment.OSVersion.Platform == PlatformID.Unix)
-                Process.Start(new ProcessStartInfo("chmod", "+x \"" + JsRuntime.AppLocalPath + "\"") { UseShellExecute = false })?.WaitForExit();
+            MakeExecutable(JsRuntime.AppLocalPath); // un zip no lo guarda
             Log("[deno] runtime JS instalado en " + JsRuntime.ToolsDenoDir);
             _toast?.ShowInfo(Strings.Translate("toast.jsruntime_ready"));
         }
@@ -351,9 +356,7 @@ public partial class MainForm
                 using (var source = File.OpenRead(part))
                     await source.CopyToAsync(target);
                 File.Delete(part);
-                // Un fichero nuevo no trae el permiso de ejecución de Unix.
-                if (Environment.OSVersion.Platform == PlatformID.Unix)
-                    Process.Start(new ProcessStartInfo("chmod", "+x \"" + exe + "\"") { UseShellExecute = false })?.WaitForExit();
+                MakeExecutable(exe); // un fichero nuevo no lo trae
                 var version = await Task.Run(() => GetYtDlpVersion(exe));
                 message = version.StartsWith("?") ? Strings.TranslateFormat("ytdlp.update_failed", version) : Strings.Translate("ytdlp.update_ok");
             }

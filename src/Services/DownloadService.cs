@@ -278,7 +278,7 @@ internal sealed class DownloadService
     {
         var prompt = "Transcribe this audio" + (lang == "auto" ? "" : " (language: " + lang + ")") +
                      ". Reply only with the transcription as SubRip (SRT) subtitles with timestamps.";
-        var json = System.Text.Json.JsonSerializer.Serialize(new
+        var content = await Translation.OpenRouterTranslator.ChatAsync(new
         {
             model = _openRouterModel,
             messages = new object[]
@@ -293,15 +293,7 @@ internal sealed class DownloadService
                     },
                 },
             },
-        });
-        var (status, body) = await HostMirror.PostJsonAsync("https://openrouter.ai/api/v1/chat/completions", json, _openRouterApiKey ?? "", ct).ConfigureAwait(false);
-        using var doc = System.Text.Json.JsonDocument.Parse(body);
-        if (status != 200)
-        {
-            var message = doc.RootElement.TryGetProperty("error", out var err) && err.TryGetProperty("message", out var m) ? m.GetString() : body;
-            throw new InvalidOperationException($"OpenRouter {status}: {message}");
-        }
-        var content = doc.RootElement.GetProperty("choices")[0].GetProperty("message").GetProperty("content").GetString() ?? "";
+        }, _openRouterApiKey ?? "", ct).ConfigureAwait(false) ?? "";
         // Algunos modelos envuelven el SRT en un bloque ```.
         return Regex.Replace(content.Trim(), @"^```[a-z]*\s*|\s*```$", "").Trim() + "\n";
     }
