@@ -132,10 +132,9 @@ public class BrowserTests : IDisposable
 
         // The dialog is modal: it is answered from the message loop once it is open.
         Ui.Run(() => _form.BeginInvoke(new Action(() => Ui.Call(_form, "ShowClearBrowserDataDialog"))));
-        Ui.WaitUntil(() => Application.OpenForms.Cast<Form>().Any(f => f.Text == MideVio.Services.Strings.Translate("browser.clear.title")));
+        var dlg = Ui.Dialog("browser.clear.title");
         Ui.Run(() =>
         {
-            var dlg = Application.OpenForms.Cast<Form>().First(f => f.Text == MideVio.Services.Strings.Translate("browser.clear.title"));
             dlg.Controls.OfType<CheckBox>().First(c => c.Text == MideVio.Services.Strings.Translate("browser.clear.storage")).Checked = true;
             ((Button)dlg.AcceptButton).PerformClick();
         });

@@ -97,12 +97,7 @@ public class DownloadTests : IDisposable
     }
 
     /// <summary>Contesta Sí o No a la pregunta abierta con ese título.</summary>
-    private static void Answer(string titleKey, bool yes)
-    {
-        Ui.WaitUntil(() => Application.OpenForms.Cast<Form>().Any(f => f.Text == Strings.Translate(titleKey)));
-        Ui.Run(() => MediaDetectionTests.AllControls(Application.OpenForms.Cast<Form>().First(f => f.Text == Strings.Translate(titleKey)))
-            .OfType<Button>().First(b => b.Text.Replace("&", "") == (yes ? "Yes" : "No")).PerformClick());
-    }
+    private static void Answer(string titleKey, bool yes) => Ui.Click(Ui.Dialog(titleKey), yes ? "Yes" : "No");
 
     /// <summary>Pulsa "Detener todo" y contesta su pregunta (Sí conserva los parciales, No los borra).</summary>
     private void StopAll(bool keep)

@@ -134,12 +134,8 @@ public class SettingsTests : IDisposable
         var restore = Ui.Run(() => MediaDetectionTests.AllControls(settings).OfType<Button>().First(b => b.Text == Strings.Translate("settings.restore_defaults")));
         Ui.Run(() => settings.BeginInvoke(new Action(restore.PerformClick)));
         // Answer the confirmation.
-        Ui.WaitUntil(() => Application.OpenForms.Cast<Form>().Any(f => f.Text == Strings.Translate("settings.restore_defaults.confirm_title")));
-        Ui.Run(() =>
-        {
-            var box = Application.OpenForms.Cast<Form>().First(f => f.Text == Strings.Translate("settings.restore_defaults.confirm_title"));
-            ((box.AcceptButton as Button) ?? MediaDetectionTests.AllControls(box).OfType<Button>().First()).PerformClick();
-        });
+        var box = Ui.Dialog("settings.restore_defaults.confirm_title");
+        Ui.Run(() => ((box.AcceptButton as Button) ?? MediaDetectionTests.AllControls(box).OfType<Button>().First()).PerformClick());
         Ui.WaitUntil(() => File.Exists(Path.Combine(Ui.DataDir, "MideVio.ini")) && new Func<bool>(() => { var l = new LayoutPersister(); l.Load(); return l.DlColTitleWidth == 360; })());
         Assert.Equal(360, Ui.Run(() => Ui.Get<DataGridView>(_form, "_downloadGrid").Columns["Title"].Width));
         Ui.Run(() => settings.Close());

@@ -91,16 +91,6 @@ public class TranscriptionTests : IDisposable
         }
     }
 
-    /// <summary>Contesta el primer diálogo abierto con ese título.</summary>
-    private static Form Dialog(string titleKey)
-    {
-        Ui.WaitUntil(() => Application.OpenForms.Cast<Form>().Any(f => f.Text == Strings.Translate(titleKey)), 30000);
-        return Ui.Run(() => Application.OpenForms.Cast<Form>().First(f => f.Text == Strings.Translate(titleKey)));
-    }
-
-    private static void Click(Form dialog, string text) => Ui.Run(() =>
-        MediaDetectionTests.AllControls(dialog).OfType<Button>().First(b => b.Text.Replace("&", "") == text).PerformClick());
-
     [Fact]
     public void TranscribeLocalVideoWithOpenRouterAsksNoInstallAndLocallyOffersTheInstallFirst()
     {
@@ -116,19 +106,19 @@ public class TranscriptionTests : IDisposable
             void PickBoth()
             {
                 Ui.Run(() => form.BeginInvoke(new Action(button.PerformClick)));
-                var files = Dialog("transcribe.dialog.title");
+                var files = Ui.Dialog("transcribe.dialog.title", 30000);
                 Ui.Run(() =>
                 {
                     MediaDetectionTests.AllControls(files).OfType<ComboBox>().First(c => c.Name == "fileNameComboBox" || c.DropDownStyle == ComboBoxStyle.DropDown).Text = dir;
-                    Click(files, "Open");
+                    Ui.Click(files, "Open");
                 });
                 Ui.WaitUntil(() => MediaDetectionTests.AllControls(files).OfType<ListView>().First().Items.Count == 2);
                 Ui.Run(() =>
                 {
                     foreach (ListViewItem item in MediaDetectionTests.AllControls(files).OfType<ListView>().First().Items) item.Selected = true;
-                    Click(files, "Open");
+                    Ui.Click(files, "Open");
                 });
-                Click(Dialog("transcribe.lang.title"), Strings.Translate("btn.ok"));
+                Ui.Click(Ui.Dialog("transcribe.lang.title", 30000), Strings.Translate("btn.ok"));
             }
             // Both rows of the round end Completed with .srt/.txt beside each file.
             void BothTranscribed(int rowCount)
@@ -166,7 +156,7 @@ public class TranscriptionTests : IDisposable
                 typeof(MainForm).GetField("_downloadService", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.SetValue(form, null);
             });
             PickBoth();
-            Click(Dialog("dlg.whisper_install.title"), "Yes");
+            Ui.Click(Ui.Dialog("dlg.whisper_install.title", 30000), "Yes");
             BothTranscribed(4);
         }
         finally { Ui.Close(form); }

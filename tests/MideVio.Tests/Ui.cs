@@ -63,6 +63,18 @@ internal static class Ui
         Call(form, "NavigateToUrl");
     });
 
+    /// <summary>Espera a la ventana abierta con ese título (p. ej. una pregunta modal) y la devuelve.</summary>
+    public static Form Dialog(string titleKey, int timeoutMs = 20000)
+    {
+        var title = MideVio.Services.Strings.Translate(titleKey);
+        WaitUntil(() => Application.OpenForms.Cast<Form>().Any(f => f.Text == title), timeoutMs);
+        return Run(() => Application.OpenForms.Cast<Form>().First(f => f.Text == title));
+    }
+
+    /// <summary>Pulsa el botón de la ventana con ese texto (sin el "&amp;" del atajo).</summary>
+    public static void Click(Form dialog, string text) => Run(() =>
+        MediaDetectionTests.AllControls(dialog).OfType<Button>().First(b => b.Text.Replace("&", "") == text).PerformClick());
+
     public static void Close(MainForm form) => Run(() => { form.Close(); form.Dispose(); });
 
     public static T Get<T>(object target, string name)
