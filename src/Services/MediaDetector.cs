@@ -184,7 +184,8 @@ internal sealed class MediaDetector
 
     /// <summary>
     /// Elige el formato de la calidad actual: "audio" el mejor sólo-audio; si no, el de mayor
-    /// altura que no pase de la pedida (o el menor que haya). Devuelve false sin formatos.
+    /// altura que no pase de la pedida (o el menor que haya). Sin alturas ni sólo-audio (una
+    /// playlist de variante HLS) queda "best" sin tamaño. Devuelve false sin formatos.
     /// </summary>
     private bool ApplyQuality(DetectedMedia media)
     {
@@ -196,7 +197,7 @@ internal sealed class MediaDetector
         var videos = formats.Where(f => !f.AudioOnly && f.Height > 0).ToList();
         if (CurrentQuality == "audio" || videos.Count == 0)
         {
-            media.Quality = "audio";
+            media.Quality = CurrentQuality == "audio" || audio != null ? "audio" : "best";
             media.FileSize = audio?.Size;
             return true;
         }

@@ -42,15 +42,26 @@ internal sealed class ChromiumBrowser
 
     public string[] Origins() { lock (_origins) return _origins.ToArray(); }
 
-    /// <summary>Las inicializaciones de pestañas terminan en el orden en que se pidieron, como en WebView2.</summary>
-    public Task<T> InOrderAsync<T>(Task<T> init)
+    /// <summary>
+    /// Las inicializaciones de pestañas vuelven al hilo que las pidió en el orden en que se pidieron,
+    /// como en WebView2 (MainForm empareja pestañas y detectores por índice): cada una espera a que
+    /// la anterior haya vuelto, y sigue en un aviso que se encola detrás.
+    /// </summary>
+    public async Task<T> InOrderAsync<T>(Task<T> init)
     {
+        var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Task previous;
         lock (_initLock)
         {
-            var inOrder = _lastInit.ContinueWith(_ => init, TaskScheduler.Default).Unwrap();
-            _lastInit = inOrder.ContinueWith(_ => { }, TaskScheduler.Default);
-            return inOrder;
+            previous = _lastInit;
+            _lastInit = done.Task;
         }
+        try
+        {
+            await previous;
+            return await init;
+        }
+        finally { done.SetResult(true); }
     }
 
     /// <summary>

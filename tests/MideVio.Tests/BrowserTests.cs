@@ -186,25 +186,33 @@ public class BrowserTests : IDisposable
     }
 
     [Fact]
-    public void OpenTabsAreRestoredAtTheNextStart()
+    public void OpenTabsAreRestoredAtTheNextStartEachWithItsOwnDetector()
     {
-        var a = _web.Page("/a", "<title>Primera</title>");
-        var b = _web.Page("/b", "<title>Segunda</title>");
-        Go(a);
-        Ui.WaitUntil(() => TabTitle(0) == "Primera");
-        Ui.Run(() => Ui.Call(_form, "AddBrowserTab", b));
-        Ui.WaitUntil(() => Ui.Get<TabControl>(_form, "_browserTabs").TabPages.Count == 2 && TabTitle(1) == "Segunda");
+        var titles = new[] { "Primera", "Segunda", "Tercera", "Cuarta" };
+        var pages = titles.Select(t => _web.Page("/" + t, $"<title>{t}</title>")).ToArray();
+        bool Restored(MainForm form) => Ui.Get<TabControl>(form, "_browserTabs").TabPages.Cast<TabPage>().Select(p => p.Text).SequenceEqual(titles);
+        Go(pages[0]);
+        Ui.WaitUntil(() => TabTitle(0) == titles[0]);
+        foreach (var page in pages.Skip(1)) Ui.Run(() => Ui.Call(_form, "AddBrowserTab", page));
+        Ui.WaitUntil(() => Restored(_form));
         Ui.Close(_form);
 
-        var again = Ui.StartMainForm();
-        try
+        // The restored tabs' inits end close together, and the order they resumed in varied between
+        // starts: each start checks that every tab's detector reads that tab's own page.
+        for (int start = 0; start < 3; start++)
         {
-            Ui.WaitUntil(() => Ui.Get<TabControl>(again, "_browserTabs").TabPages.Count == 2
-                && Ui.Get<TabControl>(again, "_browserTabs").TabPages[0].Text == "Primera"
-                && Ui.Get<TabControl>(again, "_browserTabs").TabPages[1].Text == "Segunda");
-            Assert.Equal(1, Ui.Run(() => Ui.Get<TabControl>(again, "_browserTabs").SelectedIndex));
+            var again = Ui.StartMainForm();
+            try
+            {
+                var detectors = Ui.Get<System.Collections.IList>(again, "_detectors");
+                Ui.WaitUntil(() => detectors.Count == 4 && Restored(again));
+                Assert.Equal(3, Ui.Run(() => Ui.Get<TabControl>(again, "_browserTabs").SelectedIndex));
+                var views = Ui.Get<List<WebView2>>(again, "_webViews");
+                for (int i = 0; i < 4; i++)
+                    Assert.Same(views[i].CoreWebView2, Ui.Get<CoreWebView2>(detectors[i]!, "_core"));
+            }
+            finally { Ui.Close(again); }
         }
-        finally { Ui.Close(again); }
     }
 
     private static T InvokeStatic<T>(string name, params object[] args) =>

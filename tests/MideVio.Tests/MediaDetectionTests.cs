@@ -105,20 +105,23 @@ public class MediaDetectionTests : IDisposable
             "#EXTM3U\n#EXT-X-STREAM-INF:BANDWIDTH=800000,RESOLUTION=640x360\nlow.m3u8\n#EXT-X-STREAM-INF:BANDWIDTH=2500000,RESOLUTION=1280x720\nhigh.m3u8\n"));
         foreach (var variant in new[] { "/low.m3u8", "/high.m3u8" })
             _web.Add(variant, "application/vnd.apple.mpegurl", System.Text.Encoding.ASCII.GetBytes("#EXTM3U\n#EXT-X-TARGETDURATION:10\n#EXTINF:10.0,\nseg0.ts\n#EXT-X-ENDLIST\n"));
-        var page = _web.Page("/hls", "<title>Directo</title><video src='master.m3u8'></video>");
+        var page = _web.Page("/hls", "<title>Directo</title><video src='master.m3u8'></video><video src='low.m3u8'></video>");
+        var det = Ui.Run(() => (MediaDetector)Ui.Get<System.Collections.IList>(_form, "_detectors")[0]!);
+        string? Cell(string path, int i) => List.Items.Cast<ListViewItem>().SingleOrDefault(r => r.SubItems[3].Text == _web.BaseUrl + path)?.SubItems[i].Text;
         Go(page);
-        Ui.WaitUntil(() => Rows().Length == 1 && Rows()[0].Split('|')[1] == "720p", 30000, () => string.Join(";", Rows()));
+        // A variant playlist's one format has neither a height nor audio only: it stays "best", with no size.
+        Ui.WaitUntil(() => Cell("/master.m3u8", 1) == "720p" && Ui.Get<System.Collections.IDictionary>(det, "_formats").Keys.Cast<DetectedMedia>().Any(m => m.Url.EndsWith("/low.m3u8")), 30000, () => string.Join(";", Rows()));
+        Assert.Equal("best|", Ui.Run(() => Cell("/low.m3u8", 1) + "|" + Cell("/low.m3u8", 2)));
 
         var updated = new List<DetectedMedia>();
         Ui.Run(() =>
         {
-            var det = (MediaDetector)Ui.Get<System.Collections.IList>(_form, "_detectors")[0]!;
             det.OnMediaUpdated += updated.Add;
             var combo = AllControls(_form).OfType<ComboBox>().First();
             combo.SelectedIndex = 4; // 360p
         });
-        Assert.Equal("360p", Rows()[0].Split('|')[1]);
-        Assert.Same(Ui.Run(() => List.Items[0].Tag), Assert.Single(updated));
+        Assert.Equal("360p", Ui.Run(() => Cell("/master.m3u8", 1)));
+        Assert.Contains(updated, m => m.Url.EndsWith("/master.m3u8"));
     }
 
     [Fact]
