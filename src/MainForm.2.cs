@@ -211,8 +211,8 @@ namespace MideVio
         private async void AddBrowserTab(string url = "about:blank")
         {
             // Creates the page and its WebView and selects the tab before initialising WebView2.
-            // The same index then refers to the same tab in _webViews and TabPages; _detectors
-            // gets its entry only once initialisation succeeds.
+            // The same index then refers to the same tab in _webViews, TabPages and _detectors, whose
+            // entry stays empty until initialisation succeeds.
             var tabPage = new TabPage(Strings.Translate("tab.new"))
             {
                 BorderStyle = BorderStyle.None
@@ -223,6 +223,7 @@ namespace MideVio
             _browserTabs.TabPages.Add(tabPage);
             _browserTabs.SelectedTab = tabPage;
             _webViews.Add(webView);
+            _detectors.Add(null!);
 
             try
             {
@@ -242,7 +243,7 @@ namespace MideVio
                 det.OnMediaDetected += media => BeginInvoke(new Action(() => { if (webView == CurrentWebView()) AddMediaToList(media); }));
                 det.OnMediaUpdated += media => UpdateMediaInList(media);
                 det.OnLog += Log;
-                _detectors.Add(det);
+                _detectors[_webViews.IndexOf(webView)] = det;
                 // WebRTC (WCS) streams reach the same list through this tab's detector.
                 var wcs = new WcsSniffer(webView.CoreWebView2);
                 wcs.OnWcsDetected += det.ReportStream;
@@ -511,7 +512,7 @@ namespace MideVio
             {
                 if (_webViews[0].CoreWebView2 != null)
                     _webViews[0].CoreWebView2.Navigate("about:blank");
-                if (_detectors.Count > 0) _detectors[0].Clear();
+                if (_detectors.Count > 0) _detectors[0]?.Clear();
                 ClearMediaList();
                 return;
             }
@@ -776,7 +777,7 @@ namespace MideVio
             // The list is cleared both in the UI and in this tab's detector, so a manual rescan
             // starts from empty and does not show duplicates.
             int idx = _browserTabs.SelectedIndex;
-            if (idx < 0 || idx >= _detectors.Count) return;
+            if (idx < 0 || idx >= _detectors.Count || _detectors[idx] == null) return;
 
             // The button is turned back on in finally, so a failed scan does not leave it
             // disabled.
@@ -858,7 +859,7 @@ namespace MideVio
         {
             ClearMediaList();
             int idx = _browserTabs.SelectedIndex;
-            if (idx < 0 || idx >= _detectors.Count) return;
+            if (idx < 0 || idx >= _detectors.Count || _detectors[idx] == null) return;
             var allMedia = _detectors[idx].GetAllDetected();
             foreach (var m in allMedia)
             {

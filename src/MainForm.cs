@@ -117,7 +117,7 @@ public partial class MainForm : Form
         {
             _selectedQuality = qualityCombo.SelectedIndex switch { 0 => "best", 1 => "1080p", 2 => "720p", 3 => "480p", 4 => "360p", 5 => "audio", _ => "best" };
             _layout.SelectedQuality = _selectedQuality;
-            foreach (var detector in _detectors)
+            foreach (var detector in _detectors.OfType<MideVio.Services.MediaDetector>())
             {
                 detector.CurrentQuality = _selectedQuality;
                 detector.RefreshSizesForQuality();

@@ -15,7 +15,10 @@ public class WebView2 : System.Windows.Forms.Control
     {
         if (CoreWebView2 != null) return;
         environment ??= await CoreWebView2Environment.CreateAsync();
-        CoreWebView2 = await environment.Browser.InOrderAsync(Core.CoreWebView2.CreateAsync(environment.Browser, SynchronizationContext.Current));
+        var core = await environment.Browser.InOrderAsync(Core.CoreWebView2.CreateAsync(environment.Browser, SynchronizationContext.Current));
+        // Un control cerrado mientras se abría no se queda con la pestaña de Chromium.
+        if (IsDisposed) { core.Close(); throw new ObjectDisposedException(nameof(WebView2)); }
+        CoreWebView2 = core;
     }
 
     protected override void Dispose(bool disposing)

@@ -61,7 +61,7 @@ public class BrowserTests : IDisposable
         var back = Ui.Get<Button>(_form, "_backButton");
         var forward = Ui.Get<Button>(_form, "_forwardButton");
         Ui.Run(() => Ui.Call(_form, "AddBrowserTab", one));
-        Ui.WaitUntil(() => Ui.Get<System.Collections.IList>(_form, "_detectors").Count == 2 && CurrentCore()?.Source == one);
+        Ui.WaitUntil(() => Ui.TabsReady(_form, 2) && CurrentCore()?.Source == one);
         Ui.WaitUntil(() => Eval("getComputedStyle(document.getElementById('ad')).display") == "\"none\"", state: State);
         Assert.Equal("true", Eval("!!document.getElementById('__pdh_adblock')"));
         Ui.WaitUntil(() => Ui.Get<ToolStripStatusLabel>(_form, "_statusLabel").Text == MideVio.Services.Strings.TranslateFormat("status.loaded", one));
@@ -151,8 +151,10 @@ public class BrowserTests : IDisposable
     public void TabsCloseByTheirXMiddleClickAndCtrlF4AndTheLastOneIsBlanked()
     {
         var tabs = Ui.Get<TabControl>(_form, "_browserTabs");
-        Ui.Run(() => { for (int i = 0; i < 3; i++) Ui.Call(_form, "AddBrowserTab", "about:blank"); });
-        Ui.WaitUntil(() => Ui.Get<System.Collections.IList>(_form, "_detectors").Count == 4);
+        // A tab closed before its WebView is ready takes its empty detector entry with it.
+        Ui.Run(() => { for (int i = 0; i < 4; i++) Ui.Call(_form, "AddBrowserTab", "about:blank"); Ui.Call(_form, "CloseTabAt", 4); });
+        Ui.WaitUntil(() => Ui.TabsReady(_form, 4));
+        AssertEachTabHasItsOwnDetector(_form);
 
         Ui.Run(() =>
         {
@@ -204,15 +206,21 @@ public class BrowserTests : IDisposable
             var again = Ui.StartMainForm();
             try
             {
-                var detectors = Ui.Get<System.Collections.IList>(again, "_detectors");
-                Ui.WaitUntil(() => detectors.Count == 4 && Restored(again));
+                Ui.WaitUntil(() => Ui.TabsReady(again, 4) && Restored(again));
                 Assert.Equal(3, Ui.Run(() => Ui.Get<TabControl>(again, "_browserTabs").SelectedIndex));
-                var views = Ui.Get<List<WebView2>>(again, "_webViews");
-                for (int i = 0; i < 4; i++)
-                    Assert.Same(views[i].CoreWebView2, Ui.Get<CoreWebView2>(detectors[i]!, "_core"));
+                AssertEachTabHasItsOwnDetector(again);
             }
             finally { Ui.Close(again); }
         }
+    }
+
+    private static void AssertEachTabHasItsOwnDetector(MainForm form)
+    {
+        var views = Ui.Get<List<WebView2>>(form, "_webViews");
+        var detectors = Ui.Get<System.Collections.IList>(form, "_detectors");
+        Assert.Equal(views.Count, detectors.Count);
+        for (int i = 0; i < views.Count; i++)
+            Assert.Same(views[i].CoreWebView2, Ui.Get<CoreWebView2>(detectors[i]!, "_core"));
     }
 
     private static T InvokeStatic<T>(string name, params object[] args) =>

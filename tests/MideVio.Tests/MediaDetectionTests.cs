@@ -15,7 +15,7 @@ public class MediaDetectionTests : IDisposable
     {
         File.Delete(Path.Combine(Ui.DataDir, "MideVio.ini"));
         _form = Ui.StartMainForm();
-        Ui.WaitUntil(() => Ui.Get<System.Collections.IList>(_form, "_detectors").Count == 1);
+        Ui.WaitUntil(() => Ui.TabsReady(_form, 1));
     }
 
     public void Dispose()
@@ -88,7 +88,7 @@ public class MediaDetectionTests : IDisposable
         // Tab B finds its video while tab A is shown: A's list stays as it was.
         var tabs = Ui.Get<TabControl>(_form, "_browserTabs");
         Ui.Run(() => Ui.Call(_form, "AddBrowserTab", late));
-        Ui.WaitUntil(() => Ui.Get<System.Collections.IList>(_form, "_detectors").Count == 2);
+        Ui.WaitUntil(() => Ui.TabsReady(_form, 2));
         Ui.Run(() => tabs.SelectedIndex = 0);
         var b = (MediaDetector)Ui.Get<System.Collections.IList>(_form, "_detectors")[1]!;
         Ui.WaitUntil(() => b.GetAllDetected().Any(), 15000);

@@ -56,6 +56,9 @@ internal static class Ui
         return form;
     }
 
+    /// <summary>Hay n pestañas y cada una tiene ya su detector (su WebView2 terminó de iniciarse).</summary>
+    public static bool TabsReady(MainForm form, int n) => Get<System.Collections.IList>(form, "_detectors") is var d && d.Count == n && !d.Contains(null);
+
     /// <summary>Escribe la dirección en la barra y navega, como Enter.</summary>
     public static void Navigate(MainForm form, string url) => Run(() =>
     {
