@@ -172,12 +172,14 @@ namespace MideVio
 
         private void OnStopAllDownloads(object? sender, EventArgs e)
         {
-            // F-16: collect the downloads that are queued, downloading or
-            // converting.
+            // F-16: collect the downloads that are queued, downloading,
+            // converting, transcribing or translating.
             var inFlight = _downloads
                 .Where(d => d.Status == DownloadStatus.Queuing
                          || d.Status == DownloadStatus.Downloading
-                         || d.Status == DownloadStatus.Converting)
+                         || d.Status == DownloadStatus.Converting
+                         || d.Status == DownloadStatus.Transcribing
+                         || d.Status == DownloadStatus.Translating)
                 .ToList();
 
             if (inFlight.Count == 0)

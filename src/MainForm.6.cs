@@ -246,7 +246,7 @@ namespace MideVio
                         int secs = (int)(DateTime.UtcNow - tStart).TotalSeconds;
                         item.Phase = $"{Strings.Translate("phase.translate_loading")} ({secs}s)";
                         Owner.BeginInvoke(GridRefresher ??= RefreshGrid);
-                    }, null, DownloadsMaxItems, DownloadsMaxItems);
+                    }, null, 1000, 1000);
 
                     await TranslationService.Instance.TranslateSrtAsync(
                         item.SourceLanguage, tgt, srtPath, outSrt, outTxt,
@@ -283,6 +283,7 @@ namespace MideVio
                 {
                     item.Status = DownloadStatus.Error;
                     item.ErrorMessage = ex.Message;
+                    item.StopElapsed();
                     Owner.BeginInvoke(new Action(() =>
                     {
                         Owner.UpdateDownloadInGrid(item);

@@ -9,10 +9,9 @@ namespace MideVio;
 // Partial: constructor, estado, controles y los miembros que usan las demás partes.
 public partial class MainForm
 {
-    // Tope de filas del grid; también es el ancho mínimo de la ventana y el intervalo (ms) del
-    // reloj "cargando… (Ns)" de SrtTranslationContext.
+    // Tope de filas del grid.
     private const int DownloadsMaxItems = 1000;
-    // Tope de líneas del panel de log; también los ms tras los que la barra de estado vuelve a "Listo".
+    // Tope de líneas del panel de log.
     private const int LogMaxLines = 5000;
     private const long DebugLogMaxBytes = 5L * 1024 * 1024;
 

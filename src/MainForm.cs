@@ -7,7 +7,7 @@ public partial class MainForm : Form
     {
         Text = "MideVio";
         Size = new Size(_layout.WindowWidth, _layout.WindowHeight);
-        MinimumSize = new Size(DownloadsMaxItems, 650);
+        MinimumSize = new Size(1000, 650);
 
         try
         {
@@ -85,7 +85,7 @@ public partial class MainForm : Form
 
         // Temporizador para limpiar automáticamente los mensajes temporales de la barra de estado:
         // vuelven a "Listo" una vez que dejan de actualizarse durante un rato.
-        _statusMessageClearTimer = new System.Windows.Forms.Timer { Interval = LogMaxLines };
+        _statusMessageClearTimer = new System.Windows.Forms.Timer { Interval = 5000 };
         _statusMessageClearTimer.Tick += (_, _) =>
         {
             _statusLabel.Text = MideVio.Services.Strings.Translate("status.ready");

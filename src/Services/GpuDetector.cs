@@ -256,7 +256,8 @@ internal static class GpuDetector
     /// Field order and types must match the native DXGI_ADAPTER_DESC1 exactly, because the
     /// marshaller fills it byte by byte. Description is a fixed block of 128 UTF-16 chars, and the
     /// UIntPtr fields follow pointer size, so the layout differs between 32-bit and 64-bit
-    /// processes.
+    /// processes. The LUID is two 4-byte halves, as natively, so a 32-bit process adds no padding
+    /// before it.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct DXGI_ADAPTER_DESC1
@@ -270,7 +271,8 @@ internal static class GpuDetector
         public UIntPtr DedicatedVideoMemory;
         public UIntPtr DedicatedSystemMemory;
         public UIntPtr SharedSystemMemory;
-        public long AdapterLuid;
+        public uint AdapterLuidLowPart;
+        public int AdapterLuidHighPart;
         public uint Flags;
     }
 

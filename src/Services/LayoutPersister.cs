@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace MideVio.Services;
 
@@ -273,5 +274,5 @@ public class LayoutPersister
         value.Replace("\\", "\\\\").Replace("=", "\\=").Replace("\n", "\\n");
 
     private static string UnescapeIniValue(string value) =>
-        value.Replace("\\n", "\n").Replace("\\=", "=").Replace("\\\\", "\\");
+        Regex.Replace(value, @"\\(.)", m => m.Groups[1].Value == "n" ? "\n" : m.Groups[1].Value);
 }

@@ -176,7 +176,7 @@ internal sealed class TranslationService : IAsyncDisposable
 
         // The model is downloaded and loaded before the subtitle file is parsed, so an empty or
         // missing SRT still pays the loading cost and then returns (null, null).
-        await EnsureTranslatorReady(settings, log!, ct);
+        await EnsureTranslatorReady(settings, log ?? (_ => { }), ct);
 
         var segments = ParseSrt(inSrt);
         if (segments.Count == 0) return (null, null);
@@ -210,13 +210,18 @@ internal sealed class TranslationService : IAsyncDisposable
         {
             var batchSize = Math.Max(1, settings.TranslationBatchSize);
             // Batch size is clamped to at least 1, so a zero or negative setting still makes
-            // progress.
-            translated = await _translator!.TranslateBatchAsync(
-                srcLang, tgtLang, texts,
-                genMode,
-                batchSize,
-                onProgress,
-                ct, beamWidth);
+            // progress. The lock keeps a settings restart from disposing the session in use.
+            await _lock.WaitAsync(ct);
+            try
+            {
+                translated = await _translator!.TranslateBatchAsync(
+                    srcLang, tgtLang, texts,
+                    genMode,
+                    batchSize,
+                    onProgress,
+                    ct, beamWidth);
+            }
+            finally { _lock.Release(); }
         }
 
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outSrt))!);
@@ -261,7 +266,9 @@ internal sealed class TranslationService : IAsyncDisposable
                 settings.TranslationOpenRouterModel, ct);
         }
 
-        return await _translator!.TranslateAsync(srcLang, tgtLang, text, genMode, ct);
+        await _lock.WaitAsync(ct);
+        try { return await _translator!.TranslateAsync(srcLang, tgtLang, text, genMode, ct); }
+        finally { _lock.Release(); }
     }
 
     private async Task EnsureTranslatorReady(AppSettings settings, Action<string> log, CancellationToken ct)

@@ -37,8 +37,10 @@ public sealed class ToastNotifier : IDisposable
         _onShowDetail = onShowDetail;
         // Re-anchors the stack to the bottom-right corner whenever the host resizes, so toasts
         // follow the window edge.
-        _host.SizeChanged += (_, _) => Relayout();
+        _host.SizeChanged += OnHostSizeChanged;
     }
+
+    private void OnHostSizeChanged(object? sender, EventArgs e) => Relayout();
 
     public void ShowInfo(string message) => Show(message, Severity.Info, 5000);
     public void ShowWarning(string message) => Show(message, Severity.Warn, 8000);
@@ -171,6 +173,7 @@ public sealed class ToastNotifier : IDisposable
 
     public void Dispose()
     {
+        _host.SizeChanged -= OnHostSizeChanged;
         // Copies the list first because Dismiss removes entries from _toasts while the loop runs.
         foreach (var t in _toasts.ToList()) Dismiss(t);
         if (_overflowPanel != null && !_overflowPanel.IsDisposed)
@@ -271,6 +274,14 @@ public sealed class ToastNotifier : IDisposable
                 };
                 Controls.Add(detailBtn);
             }
+        }
+
+        /// <summary>Las fuentes de las etiquetas y botones no se liberan con los controles.</summary>
+        protected override void Dispose(bool disposing)
+        {
+            var fonts = disposing ? Controls.Cast<Control>().Select(c => c.Font).ToList() : null;
+            base.Dispose(disposing);
+            fonts?.ForEach(f => f.Dispose());
         }
 
         /// <summary>Actualiza el texto del label principal. Para el overflow se usa para

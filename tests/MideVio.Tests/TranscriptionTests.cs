@@ -83,6 +83,18 @@ public class TranscriptionTests : IDisposable
             Assert.Matches(@"^1\n\d\d:\d\d:\d\d,\d{3} --> \d\d:\d\d:\d\d,\d{3}\n\w+", cues);
             Assert.NotEmpty(File.ReadAllText(Path.ChangeExtension(srt, ".txt")).Trim());
             Assert.Empty(Directory.GetFiles(Path.Combine(Path.GetTempPath(), "MideVio"), "whisper-*.wav"));
+
+            // Stop All also stops a row that is transcribing.
+            var longUrl = web.Add("/larga.wav", "audio/wav", File.ReadAllBytes(Speech(_dir, string.Join(" ", Enumerable.Repeat("hello world this is a test", 40)))));
+            var slow = Ui.Run(() =>
+            {
+                Ui.Call(form, "StartDownload", new DetectedMedia { Url = longUrl, Title = "Larga" }, false, null);
+                return Ui.Get<List<DownloadItem>>(form, "_downloads").Last();
+            });
+            Ui.WaitUntil(() => slow.Status == DownloadStatus.Transcribing, 60000);
+            Ui.Run(() => form.BeginInvoke(new Action(() => Ui.Call(form, "OnStopAllDownloads", null, EventArgs.Empty))));
+            Ui.Click(Ui.Dialog("dlg.stop_all.title"), "No");
+            Ui.WaitUntil(() => slow.Status == DownloadStatus.Cancelled, 20000);
         }
         finally
         {

@@ -119,6 +119,19 @@ public class TranslationTests : IDisposable
         Assert.Contains(DownloadStatus.Translating, states);
         Assert.Equal(Path.Combine(_dir, "clip.en.srt"), item.TranslationSrtPath);
         Assert.True(File.Exists(Path.Combine(_dir, "clip.en.txt")));
+
+        // A long translation keeps its session while a settings change reloads the model for the
+        // next one, which passes no log.
+        var longSrt = Path.Combine(_dir, "long.srt");
+        File.WriteAllText(longSrt, string.Concat(Enumerable.Repeat(Srt, 300)));
+        var first = new DownloadItem { Title = "long", OutputPath = longSrt, IsTranscribeOnly = true, SourceLanguage = "es", TargetLanguage = "en", SubtitlePath = longSrt };
+        var running = service.EnqueueTranscribeOnlyAsync(first);
+        Ui.WaitUntil(() => first.DownloadedBytes > 0, 60000);
+        UseSettings(s => s.TranslationBackend = "dml");
+        var next = TranslationService.Instance.TranslateSrtAsync("es", "en", srt, Path.Combine(_dir, "next.srt"), Path.Combine(_dir, "next.txt"), null, null, null);
+        Assert.True(running.Wait(120000) && first.Status == DownloadStatus.Completed, first.ErrorMessage);
+        Assert.Equal(900, File.ReadAllLines(Path.Combine(_dir, "long.en.txt")).Length);
+        Assert.Equal("buenos días a todos", File.ReadAllLines(next.Result.PlainText!)[2]);
     }
 
     [Fact]

@@ -47,7 +47,8 @@ internal sealed class OnnxNllbTranslator : IDisposable
         var t = new OnnxNllbTranslator(tokenizer, log);
         // Session creation can be slow, especially when DirectML compiles kernels, so it runs on
         // the thread pool. Cancellation only takes effect before the load starts.
-        await Task.Run(() => t.LoadSessions(modelDir, forceDirectMl, gpuDevice), ct);
+        try { await Task.Run(() => t.LoadSessions(modelDir, forceDirectMl, gpuDevice), ct); }
+        catch { t.Dispose(); throw; }
         return t;
     }
 
