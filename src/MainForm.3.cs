@@ -280,7 +280,7 @@ namespace MideVio
             dl.RestartElapsed();
             UpdateDownloadInGrid(dl);
             EnsureDownloadService();
-            _ = _downloadService?.EnqueueDownloadAsync(dl);
+            _ = dl.IsTranscribeOnly ? _downloadService?.EnqueueTranscribeOnlyAsync(dl) : _downloadService?.EnqueueDownloadAsync(dl);
             _toast?.ShowInfo(Strings.TranslateFormat("toast.retry_queued", Truncate(dl.Title, 40)));
             Log($"[REINTENTO] {dl.Title}");
         }

@@ -148,16 +148,20 @@ public class TranscriptionTests : IDisposable
             }
 
             // OpenRouter runs remotely: with Whisper missing, no install is asked and both are queued.
-            Ui.Run(() =>
-            {
-                var settings = Ui.Get<AppSettings>(form, "_settings");
-                settings.TranscribeBackend = "openrouter";
-                settings.OpenRouterApiKey = "sk-or-local";
-            });
+            // Without a key both fail; with the key set, Retry transcribes them again.
+            Ui.Run(() => Ui.Get<AppSettings>(form, "_settings").TranscribeBackend = "openrouter");
             PickBoth();
             Ui.WaitUntil(() => Ui.Get<List<DownloadItem>>(form, "_downloads").Count(d => d.IsTranscribeOnly) == 2
                 || Application.OpenForms.Cast<Form>().Any(f => f.Text == Strings.Translate("dlg.whisper_install.title")), 30000);
             Assert.DoesNotContain(Strings.Translate("dlg.whisper_install.title"), Ui.Run(() => Application.OpenForms.Cast<Form>().Select(f => f.Text).ToList()));
+            var failed = Ui.Run(() => Ui.Get<List<DownloadItem>>(form, "_downloads").ToList());
+            Ui.WaitUntil(() => failed.All(d => d.Status == DownloadStatus.Error), 60000);
+            Ui.Run(() =>
+            {
+                Ui.Get<AppSettings>(form, "_settings").OpenRouterApiKey = "sk-or-local";
+                typeof(MainForm).GetField("_downloadService", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.SetValue(form, null);
+                failed.ForEach(d => Ui.Call(form, "RetryDownload", d));
+            });
             BothTranscribed(2);
             Assert.False(WhisperService.Instance.IsReady("q5_0"));
 
