@@ -33,7 +33,7 @@ public class DownloadTests : IDisposable
     private void Settings(Action<AppSettings> change) => Ui.Run(() =>
     {
         change(Ui.Get<AppSettings>(_form, "_settings"));
-        typeof(MainForm).GetField("_downloadService", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.SetValue(_form, null);
+        Ui.Set(_form, "_downloadService", null);
     });
 
     private DownloadItem Start(string url, string title, string format = "mp4") => Ui.Run(() =>
@@ -100,9 +100,9 @@ public class DownloadTests : IDisposable
     private static void Answer(string titleKey, bool yes) => Ui.Click(Ui.Dialog(titleKey), yes ? "Yes" : "No");
 
     /// <summary>Pulsa "Detener todo" y contesta su pregunta (Sí conserva los parciales, No los borra).</summary>
-    private void StopAll(bool keep)
+    internal static void StopAll(MainForm form, bool keep)
     {
-        Ui.Run(() => _form.BeginInvoke(new Action(() => Ui.Call(_form, "OnStopAllDownloads", null, EventArgs.Empty))));
+        Ui.Run(() => form.BeginInvoke(new Action(() => Ui.Call(form, "OnStopAllDownloads", null, EventArgs.Empty))));
         Answer("dlg.stop_all.title", keep);
     }
 
@@ -114,13 +114,13 @@ public class DownloadTests : IDisposable
         var a = Start(_web.Add("/a.mp4", "video/mp4", Clip, bytesPerSecond: 4000), "a");
         var b = Start(_web.Add("/b.mp4", "video/mp4", Clip, bytesPerSecond: 4000), "b");
         Ui.WaitUntil(() => a.DownloadedBytes > 0 && b.DownloadedBytes > 0 && Partials().Length == 2, 30000, () => $"{a.Status} {a.DownloadedBytes} {b.Status} {b.DownloadedBytes} " + string.Join(",", Directory.GetFiles(_out)));
-        StopAll(keep: false);
+        StopAll(_form, keep: false);
         Ui.WaitUntil(() => a.Status == DownloadStatus.Cancelled && b.Status == DownloadStatus.Cancelled, 20000);
         Assert.Empty(Partials());
 
         var c = Start(_web.Add("/c.mp4", "video/mp4", Clip, bytesPerSecond: 4000), "c");
         Ui.WaitUntil(() => c.DownloadedBytes > 0 && Partials().Length == 1, 30000);
-        StopAll(keep: true);
+        StopAll(_form, keep: true);
         Ui.WaitUntil(() => c.Status == DownloadStatus.Cancelled, 20000);
         Assert.Single(Partials());
     }

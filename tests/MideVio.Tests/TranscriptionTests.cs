@@ -92,8 +92,7 @@ public class TranscriptionTests : IDisposable
                 return Ui.Get<List<DownloadItem>>(form, "_downloads").Last();
             });
             Ui.WaitUntil(() => slow.Status == DownloadStatus.Transcribing, 60000);
-            Ui.Run(() => form.BeginInvoke(new Action(() => Ui.Call(form, "OnStopAllDownloads", null, EventArgs.Empty))));
-            Ui.Click(Ui.Dialog("dlg.stop_all.title"), "No");
+            DownloadTests.StopAll(form, keep: false);
             Ui.WaitUntil(() => slow.Status == DownloadStatus.Cancelled, 20000);
         }
         finally
@@ -159,7 +158,7 @@ public class TranscriptionTests : IDisposable
             Ui.Run(() =>
             {
                 Ui.Get<AppSettings>(form, "_settings").OpenRouterApiKey = "sk-or-local";
-                typeof(MainForm).GetField("_downloadService", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.SetValue(form, null);
+                Ui.Set(form, "_downloadService", null);
                 failed.ForEach(d => Ui.Call(form, "RetryDownload", d));
             });
             BothTranscribed(2);
@@ -169,7 +168,7 @@ public class TranscriptionTests : IDisposable
             Ui.Run(() =>
             {
                 Ui.Get<AppSettings>(form, "_settings").TranscribeBackend = "local";
-                typeof(MainForm).GetField("_downloadService", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.SetValue(form, null);
+                Ui.Set(form, "_downloadService", null);
             });
             PickBoth();
             Ui.Click(Ui.Dialog("dlg.whisper_install.title", 30000), "Yes");
