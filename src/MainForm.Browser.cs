@@ -186,7 +186,7 @@ namespace MideVio
         {
             _logBox.Clear();
 
-                // Restore saved browser tabs
+            // Restore saved browser tabs
             if (_layout.TabUrls.Count > 0)
             {
                 // AddBrowserTab creates and appends its TabPage before its first await. Because of
@@ -831,10 +831,9 @@ namespace MideVio
             {
                 foreach (ListViewItem item in _mediaList.Items)
                 {
-                    var tagged = item.Tag as DetectedMedia;
                     // Matching is by object reference, so only the same DetectedMedia instance
                     // that was put in Tag gets updated. Index 1 is quality and index 2 is size.
-                    if (tagged == media)
+                    if (item.Tag == media)
                     {
                         item.SubItems[2].Text = media.FileSize.HasValue ? FormatBytes(media.FileSize.Value) : "";
                         if (!string.IsNullOrEmpty(media.Quality))
@@ -860,8 +859,7 @@ namespace MideVio
             ClearMediaList();
             int idx = _browserTabs.SelectedIndex;
             if (idx < 0 || idx >= _detectors.Count || _detectors[idx] == null) return;
-            var allMedia = _detectors[idx].GetAllDetected();
-            foreach (var m in allMedia)
+            foreach (var m in _detectors[idx].GetAllDetected())
             {
                 var item = new ListViewItem(m.Title);
                 item.SubItems.Add(m.Quality ?? "best");

@@ -17,7 +17,7 @@ namespace MideVio
             {
                 try
                 {
-                    var translator = MideVio.Services.TranslationService.Instance;
+                    var translator = TranslationService.Instance;
 
                     // The ??= caches each callback delegate on first use, so later calls reuse the
                     // same instance instead of allocating a new method-group delegate each time.
@@ -374,8 +374,7 @@ namespace MideVio
                 && !string.Equals(tgtLang, srcLang, StringComparison.OrdinalIgnoreCase)
                 && !string.Equals(tgtLang, "auto", StringComparison.OrdinalIgnoreCase))
             {
-                bool ok = await EnsureTranslatorReadyInteractiveAsync();
-                if (!ok) return; // el usuario canceló
+                if (!await EnsureTranslatorReadyInteractiveAsync()) return; // el usuario canceló
             }
 
             EnsureDownloadService();
@@ -434,13 +433,13 @@ namespace MideVio
             _ = ProcessJobObject.Instance;
             // Modo CLI (sin ventana): si hay una subcomando/flag conocido como 1.er
             // argumento, ejecutarlo y salir SIN crear el Form.
-            if (MideVio.Services.CliRunner.IsCliInvocation(args))
+            if (CliRunner.IsCliInvocation(args))
                 Environment.Exit(CliRunner.RunAsync(args).GetAwaiter().GetResult());
 
             // Cargar el idioma guardado antes de inicializar la aplicación.
             try
             {
-                var persister = new Services.LayoutPersister();
+                var persister = new LayoutPersister();
                 persister.Load();
                 Strings.SetFromString(string.IsNullOrEmpty(persister.Language) ? null : persister.Language);
             }

@@ -31,12 +31,12 @@ namespace MideVio
                 _settings.WhisperGpuDevice
             );
 
-            // F-13: wire WebView2-based WCS recorder to the download service.
+            // Wire the WebView2-based WCS recorder to the download service.
             // We hop to the UI thread because HiddenWcsRecorder uses the
             // WebView2 COM object via CoreWebView2.
             _downloadService.WcsWebrtcRecordDelegate = (handshake, output, ct, logCb, progressCb) =>
             {
-                var tcs = new System.Threading.Tasks.TaskCompletionSource<int>(System.Threading.Tasks.TaskCreationOptions.RunContinuationsAsynchronously);
+                var tcs = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
                 BeginInvoke(new Action(async () =>
                 {
                     var rec = new HiddenWcsRecorder();
@@ -172,7 +172,7 @@ namespace MideVio
 
         private void OnStopAllDownloads(object? sender, EventArgs e)
         {
-            // F-16: collect the downloads that are queued, downloading,
+            // Collect the downloads that are queued, downloading,
             // converting, transcribing or translating.
             var inFlight = _downloads
                 .Where(d => d.Status == DownloadStatus.Queuing
@@ -365,8 +365,8 @@ namespace MideVio
                     row.Cells["ETA"].Value = dl.ETA;
                     row.Cells["Size"].Value = dl.FileSizeText;
 
-                    // Update row color based on status — F-9 adds Converting/
-                    // Transcribing/Translating so the user can visually see the
+                    // Update row color based on status — Converting/
+                    // Transcribing/Translating included, so the user can visually see the
                     // row transition across the pipeline phases.
                     var style = row.DefaultCellStyle;
                     switch (dl.Status)
@@ -415,11 +415,11 @@ namespace MideVio
                 if (row.Tag is DownloadItem dl)
                 {
                     row.Cells["Status"].Value = dl.StatusText;
-                    row.Cells["Progress"].Value = ProgressCellText(dl); // F-9: spinner during transcribe/translate
+                    row.Cells["Progress"].Value = ProgressCellText(dl); // spinner during transcribe/translate
                     row.Cells["Speed"].Value = dl.SpeedText;
                     row.Cells["ETA"].Value = dl.ETA;
                     row.Cells["Size"].Value = dl.FileSizeText;
-                    // Same color logic as UpdateDownloadInGrid — F-9 phases.
+                    // Same color logic as UpdateDownloadInGrid.
                     var style = row.DefaultCellStyle;
                     switch (dl.Status)
                     {
@@ -489,7 +489,7 @@ namespace MideVio
                 }
                 else
                 {
-                    Log($"[DBLCLK] No hay ruta válida ni carpeta de salida.");
+                    Log("[DBLCLK] No hay ruta válida ni carpeta de salida.");
                 }
             }
             catch (Exception ex)
@@ -544,7 +544,7 @@ namespace MideVio
 
         private void OnRetryDownload(object? sender, EventArgs e)
         {
-            // F-20: bulk retry — apply RetryDownload to every selected row
+            // Bulk retry: apply RetryDownload to every selected row
             // that is in Error/Cancelled state, falling back to the single
             // GetSelectedDownload if nothing qualifies.
             var rows = _downloadGrid.SelectedRows.Cast<DataGridViewRow>()
@@ -566,7 +566,7 @@ namespace MideVio
             }
         }
 
-        // F-6 / F-18: one-shot re-transcribe from the context menu without
+        // One-shot re-transcribe from the context menu without
         // disturbing the global "Transcribir audio" toggle. If the selected
         // row has a local file (AudioPath, falling back to OutputPath), we
         // skip the re-download and go straight to transcription. Prompts for
@@ -587,7 +587,7 @@ namespace MideVio
             var (src, tgt) = ShowTranscribeLanguageDialog();
             if (src == null) return; // cancel
 
-            // F-7: async — guard with modal progress if the translator isn't loaded.
+            // Async: guard with modal progress if the translator isn't loaded.
             if (!string.IsNullOrEmpty(tgt) && !string.Equals(tgt, src, StringComparison.OrdinalIgnoreCase) && !string.Equals(tgt, "auto", StringComparison.OrdinalIgnoreCase))
             {
                 if (!await EnsureTranslatorReadyInteractiveAsync()) return;
@@ -611,7 +611,7 @@ namespace MideVio
             Log($"[COLA] Re-transcripción encolada: origen={src}, destino={tgt ?? "igual"}");
         }
 
-        // ----- T-32: translate an existing subtitle file -----
+        // ----- Translate an existing subtitle file -----
         // Unlike "Re-transcribe", this doesn't re-run transcription. It takes
         // the subtitle file already sitting on disk next to the selected
         // download and runs just the translation leg through DownloadService.
@@ -630,8 +630,7 @@ namespace MideVio
                 return;
             }
 
-            string basePath = audioPath ?? srcPath;
-            var srtPath = MideVio.Services.WhisperService.SanitizeWhisperBase(basePath) + ".srt";
+            var srtPath = WhisperService.SanitizeWhisperBase(srcPath) + ".srt";
             if (!File.Exists(srtPath))
             {
                 _toast?.ShowWarning(Strings.Translate("msg.no_srt"));
@@ -659,10 +658,10 @@ namespace MideVio
                 IsTranscribeOnly = true,
                 SourceLanguage = string.Equals(src, "auto", StringComparison.OrdinalIgnoreCase) ? "en" : src,
                 TargetLanguage = tgt,
-                // T-32: skip transcription entirely — translate the existing sidecar.
+                // Skip transcription entirely — translate the existing sidecar.
                 SubtitlePath = srtPath,
             };
-            newDl.Cts = new System.Threading.CancellationTokenSource();
+            newDl.Cts = new CancellationTokenSource();
             _downloads.Add(newDl);
             AddDownloadToGrid(newDl);
             var cts = newDl.Cts;

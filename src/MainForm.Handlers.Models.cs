@@ -27,7 +27,7 @@ public partial class MainForm
         try
         {
             // Use the static DebugLogPath so this doesn't depend on _settings.
-            if (!System.IO.File.Exists(DebugLogPath))
+            if (!File.Exists(DebugLogPath))
             {
                 Log($"[INFO] Log de depuración aún no existe: {DebugLogPath}");
                 return;
@@ -56,31 +56,30 @@ public partial class MainForm
             Text = Strings.Translate("browser.clear.title"),
             FormBorderStyle = FormBorderStyle.FixedDialog,
             StartPosition = FormStartPosition.CenterParent,
-            ClientSize = new System.Drawing.Size(420, 320),
+            ClientSize = new Size(420, 320),
             MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = false
-
         };
         var lbl = new Label
         {
             Text = Strings.Translate("browser.clear.select"),
-            Location = new System.Drawing.Point(15, 12), AutoSize = true
+            Location = new Point(15, 12), AutoSize = true
+        };
+        dlg.Controls.Add(lbl);
 
-        }; dlg.Controls.Add(lbl);
-
-        var chkCookies = new CheckBox { Text = Strings.Translate("browser.clear.cookies"), Location = new System.Drawing.Point(20, 38), AutoSize = true, Checked = true };
-        var chkCache = new CheckBox { Text = Strings.Translate("browser.clear.cache"), Location = new System.Drawing.Point(20, 62), AutoSize = true, Checked = true };
-        var chkHistory = new CheckBox { Text = Strings.Translate("browser.clear.history"), Location = new System.Drawing.Point(20, 86), AutoSize = true, Checked = false };
-        var chkDownloads = new CheckBox { Text = Strings.Translate("browser.clear.downloads"), Location = new System.Drawing.Point(20, 110), AutoSize = true, Checked = false };
-        var chkStorage = new CheckBox { Text = Strings.Translate("browser.clear.storage"), Location = new System.Drawing.Point(20, 134), AutoSize = true, Checked = false };
-        var chkForms = new CheckBox { Text = Strings.Translate("browser.clear.forms"), Location = new System.Drawing.Point(20, 158), AutoSize = true, Checked = false };
+        var chkCookies = new CheckBox { Text = Strings.Translate("browser.clear.cookies"), Location = new Point(20, 38), AutoSize = true, Checked = true };
+        var chkCache = new CheckBox { Text = Strings.Translate("browser.clear.cache"), Location = new Point(20, 62), AutoSize = true, Checked = true };
+        var chkHistory = new CheckBox { Text = Strings.Translate("browser.clear.history"), Location = new Point(20, 86), AutoSize = true, Checked = false };
+        var chkDownloads = new CheckBox { Text = Strings.Translate("browser.clear.downloads"), Location = new Point(20, 110), AutoSize = true, Checked = false };
+        var chkStorage = new CheckBox { Text = Strings.Translate("browser.clear.storage"), Location = new Point(20, 134), AutoSize = true, Checked = false };
+        var chkForms = new CheckBox { Text = Strings.Translate("browser.clear.forms"), Location = new Point(20, 158), AutoSize = true, Checked = false };
         // "All" overrides every individual checkbox below; it maps to AllProfile rather than
         // OR-ing the other kinds.
-        var chkAll = new CheckBox { Text = Strings.Translate("browser.clear.all"), Location = new System.Drawing.Point(20, 188), AutoSize = true, ForeColor = Color.DarkRed };
+        var chkAll = new CheckBox { Text = Strings.Translate("browser.clear.all"), Location = new Point(20, 188), AutoSize = true, ForeColor = Color.DarkRed };
 
         dlg.Controls.AddRange([chkCookies, chkCache, chkHistory, chkDownloads, chkStorage, chkForms, chkAll]);
 
-        var btnOk = new Button { Text = Strings.Translate("browser.clear.btn"), Location = new System.Drawing.Point(220, 270), Size = new System.Drawing.Size(90, 28), DialogResult = DialogResult.OK };
-        var btnCancel = new Button { Text = Strings.Translate("btn.cancel"), Location = new System.Drawing.Point(315, 270), Size = new System.Drawing.Size(90, 28), DialogResult = DialogResult.Cancel };
+        var btnOk = new Button { Text = Strings.Translate("browser.clear.btn"), Location = new Point(220, 270), Size = new Size(90, 28), DialogResult = DialogResult.OK };
+        var btnCancel = new Button { Text = Strings.Translate("btn.cancel"), Location = new Point(315, 270), Size = new Size(90, 28), DialogResult = DialogResult.Cancel };
         dlg.AcceptButton = btnOk; dlg.CancelButton = btnCancel;
         dlg.Controls.AddRange([btnOk, btnCancel]);
 
@@ -127,7 +126,7 @@ public partial class MainForm
     // Path of the persisted debug log file. Used by WriteDebugLog AND by the
     // OpenDebugLog menu handler.
     private static readonly string DebugLogPath =
-        System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                                "MideVio", "debug.log");
 
     /// <summary>
@@ -144,19 +143,19 @@ public partial class MainForm
             {
                 // Creating the folder on every write keeps logging working even if the folder is
                 // deleted while the app runs.
-                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(DebugLogPath)!);
-                var fi = new System.IO.FileInfo(DebugLogPath);
+                Directory.CreateDirectory(Path.GetDirectoryName(DebugLogPath)!);
+                var fi = new FileInfo(DebugLogPath);
                 if (fi.Exists && fi.Length > DebugLogMaxBytes)
                 {
                     var rotated = DebugLogPath + ".1";
                     // The old backup must be removed first because File.Move throws when the
                     // destination already exists.
-                    try { if (System.IO.File.Exists(rotated)) System.IO.File.Delete(rotated); } catch {}
+                    try { if (File.Exists(rotated)) File.Delete(rotated); } catch {}
                     // If the move fails, the append below keeps growing the current file rather
                     // than losing the line.
-                    try { System.IO.File.Move(DebugLogPath, rotated); } catch {}
+                    try { File.Move(DebugLogPath, rotated); } catch {}
                 }
-                System.IO.File.AppendAllText(DebugLogPath, line);
+                File.AppendAllText(DebugLogPath, line);
             }
         }
         catch { /* logging is best-effort */ }
@@ -225,9 +224,9 @@ public partial class MainForm
         var choice = ShowTranscribeLanguageDialog();
         // A null source is the dialog's cancel signal; the target is "" (not null) for "same as
         // source" on OK.
-        if (choice.Item1 is null) return; // user canceled
-        var sourceLanguage = choice.Item1!; // ISO code or "auto"
-        var targetLanguage = choice.Item2;   // "" = same as source, else ISO code
+        if (choice.source is null) return; // user canceled
+        var sourceLanguage = choice.source; // ISO code or "auto"
+        var targetLanguage = choice.target; // "" = same as source, else ISO code
 
         var item = new DownloadItem
         {
@@ -281,26 +280,26 @@ public partial class MainForm
         using var dlg = new Form
         {
             Text = Strings.Translate("transcribe.lang.title"),
-            Size = new System.Drawing.Size(420, 220),
+            Size = new Size(420, 220),
             StartPosition = FormStartPosition.CenterParent,
             FormBorderStyle = FormBorderStyle.FixedDialog,
             MinimizeBox = false, MaximizeBox = false
         };
-        dlg.Controls.Add(new Label { Text = Strings.Translate("transcribe.lang.source"), Location = new System.Drawing.Point(20, 20), AutoSize = true });
-        var combo = new ComboBox { Location = new System.Drawing.Point(20, 45), Width = 360, DropDownStyle = ComboBoxStyle.DropDownList };
-        foreach (var (code, name) in sourceLangs) combo.Items.Add($"{code} — {name}");
-        combo.SelectedIndex = 0; // default auto
-        dlg.Controls.Add(combo);
+        dlg.Controls.Add(new Label { Text = Strings.Translate("transcribe.lang.source"), Location = new Point(20, 20), AutoSize = true });
+        var sourceCombo = new ComboBox { Location = new Point(20, 45), Width = 360, DropDownStyle = ComboBoxStyle.DropDownList };
+        foreach (var (code, name) in sourceLangs) sourceCombo.Items.Add($"{code} — {name}");
+        sourceCombo.SelectedIndex = 0; // default auto
+        dlg.Controls.Add(sourceCombo);
 
-        dlg.Controls.Add(new Label { Text = Strings.Translate("transcribe.lang.target"), Location = new System.Drawing.Point(20, 80), AutoSize = true });
-        var combo2 = new ComboBox { Location = new System.Drawing.Point(20, 105), Width = 360, DropDownStyle = ComboBoxStyle.DropDownList };
+        dlg.Controls.Add(new Label { Text = Strings.Translate("transcribe.lang.target"), Location = new Point(20, 80), AutoSize = true });
+        var targetCombo = new ComboBox { Location = new Point(20, 105), Width = 360, DropDownStyle = ComboBoxStyle.DropDownList };
         foreach (var (code, name) in targetLangs)
-            combo2.Items.Add(string.IsNullOrEmpty(code) ? name : $"{code} — {name}");
-        combo2.SelectedIndex = 0; // default: same as source
-        dlg.Controls.Add(combo2);
+            targetCombo.Items.Add(string.IsNullOrEmpty(code) ? name : $"{code} — {name}");
+        targetCombo.SelectedIndex = 0; // default: same as source
+        dlg.Controls.Add(targetCombo);
 
-        var btnOk = new Button { Text = Strings.Translate("btn.ok"), Location = new System.Drawing.Point(200, 145), Width = 90, DialogResult = DialogResult.OK };
-        var btnCancel = new Button { Text = Strings.Translate("btn.cancel"), Location = new System.Drawing.Point(295, 145), Width = 90, DialogResult = DialogResult.Cancel };
+        var btnOk = new Button { Text = Strings.Translate("btn.ok"), Location = new Point(200, 145), Width = 90, DialogResult = DialogResult.OK };
+        var btnCancel = new Button { Text = Strings.Translate("btn.cancel"), Location = new Point(295, 145), Width = 90, DialogResult = DialogResult.Cancel };
         dlg.Controls.Add(btnOk);
         dlg.Controls.Add(btnCancel);
         dlg.AcceptButton = btnOk; dlg.CancelButton = btnCancel;
@@ -308,9 +307,8 @@ public partial class MainForm
         if (dlg.ShowDialog(this) != DialogResult.OK) return (null, null);
         // Indices map straight back into the arrays because each combo is filled in array order
         // and uses DropDownList, so no free text can be typed.
-        var source = sourceLangs[combo.SelectedIndex].code;
-        var targetIdx = combo2.SelectedIndex;
-        string? target = targetLangs[targetIdx].code; // "" = same as source
+        var source = sourceLangs[sourceCombo.SelectedIndex].code;
+        string? target = targetLangs[targetCombo.SelectedIndex].code; // "" = same as source
         return (source, target);
     }
 
@@ -444,15 +442,15 @@ public partial class MainForm
         var progressForm = new Form
         {
             Text = Strings.Translate("translator.download_progress.title"),
-            Size = new System.Drawing.Size(500, 175),
+            Size = new Size(500, 175),
             StartPosition = FormStartPosition.CenterParent,
             FormBorderStyle = FormBorderStyle.FixedDialog,
             MinimizeBox = false, MaximizeBox = false, ControlBox = false,
             Owner = this
         };
-        var lbl = new Label { Text = Strings.Translate("phase.nllb_model_download"), Location = new System.Drawing.Point(16, 14), Size = new System.Drawing.Size(460, 42), AutoSize = false };
-        var bar = new ProgressBar { Location = new System.Drawing.Point(16, 62), Size = new System.Drawing.Size(460, 22), Style = ProgressBarStyle.Continuous, Minimum = 0, Maximum = 100 };
-        var btnCancel = new Button { Text = Strings.Translate("btn.cancel"), Location = new System.Drawing.Point(195, 96), Size = new System.Drawing.Size(100, 28), DialogResult = DialogResult.Cancel };
+        var lbl = new Label { Text = Strings.Translate("phase.nllb_model_download"), Location = new Point(16, 14), Size = new Size(460, 42), AutoSize = false };
+        var bar = new ProgressBar { Location = new Point(16, 62), Size = new Size(460, 22), Style = ProgressBarStyle.Continuous, Minimum = 0, Maximum = 100 };
+        var btnCancel = new Button { Text = Strings.Translate("btn.cancel"), Location = new Point(195, 96), Size = new Size(100, 28), DialogResult = DialogResult.Cancel };
         // Cancel only signals the token; the dialog is closed by the finally once EnsureModelAsync
         // returns or throws.
         btnCancel.Click += (_, _) => cts.Cancel();
@@ -531,7 +529,7 @@ public partial class MainForm
             using var dlg = new Form
             {
                 Text = Strings.Translate("dlg.whisper_build.title"),
-                ClientSize = new System.Drawing.Size(520, 200),
+                ClientSize = new Size(520, 200),
                 StartPosition = FormStartPosition.CenterParent,
                 FormBorderStyle = FormBorderStyle.FixedDialog,
                 MinimizeBox = false, MaximizeBox = false,
@@ -540,12 +538,12 @@ public partial class MainForm
             var lblMsg = new Label
             {
                 Text = Strings.TranslateFormat("dlg.whisper_build.msg", gpu?.Name ?? "NVIDIA"),
-                Location = new System.Drawing.Point(20, 18),
-                Size = new System.Drawing.Size(480, 100)
+                Location = new Point(20, 18),
+                Size = new Size(480, 100)
             };
-            var btnGpu = new Button { Text = Strings.Translate("dlg.whisper_build.gpu"), Location = new System.Drawing.Point(20, 130), Size = new System.Drawing.Size(230, 36) };
-            var btnCpu = new Button { Text = Strings.Translate("dlg.whisper_build.cpu"), Location = new System.Drawing.Point(260, 130), Size = new System.Drawing.Size(140, 36) };
-            var btnCancelBuild = new Button { Text = Strings.Translate("btn.cancel"), Location = new System.Drawing.Point(410, 130), Size = new System.Drawing.Size(90, 36) };
+            var btnGpu = new Button { Text = Strings.Translate("dlg.whisper_build.gpu"), Location = new Point(20, 130), Size = new Size(230, 36) };
+            var btnCpu = new Button { Text = Strings.Translate("dlg.whisper_build.cpu"), Location = new Point(260, 130), Size = new Size(140, 36) };
+            var btnCancelBuild = new Button { Text = Strings.Translate("btn.cancel"), Location = new Point(410, 130), Size = new Size(90, 36) };
             // Starts as "cancel" so closing the dialog with the window's X counts as cancel.
             var choice = "cancel";
             btnGpu.Click += (_, _) => { choice = "cuda"; dlg.Close(); };
@@ -566,15 +564,15 @@ public partial class MainForm
         var progressForm = new Form
         {
             Text = Strings.Translate("dlg.whisper.downloading"),
-            Size = new System.Drawing.Size(520, 160),
+            Size = new Size(520, 160),
             StartPosition = FormStartPosition.CenterParent,
             FormBorderStyle = FormBorderStyle.FixedDialog,
             MinimizeBox = false, MaximizeBox = false, ControlBox = false,
             Owner = this
         };
-        var lblPhase = new Label { Text = "...", Location = new System.Drawing.Point(20, 20), Size = new System.Drawing.Size(480, 24) };
-        var bar = new ProgressBar { Location = new System.Drawing.Point(20, 50), Size = new System.Drawing.Size(480, 24), Minimum = 0, Maximum = 100 };
-        var btnCancel = new Button { Text = Strings.Translate("btn.cancel"), Location = new System.Drawing.Point(380, 85), Size = new System.Drawing.Size(120, 32) };
+        var lblPhase = new Label { Text = "...", Location = new Point(20, 20), Size = new Size(480, 24) };
+        var bar = new ProgressBar { Location = new Point(20, 50), Size = new Size(480, 24), Minimum = 0, Maximum = 100 };
+        var btnCancel = new Button { Text = Strings.Translate("btn.cancel"), Location = new Point(380, 85), Size = new Size(120, 32) };
         progressForm.Controls.AddRange([lblPhase, bar, btnCancel]);
 
         using var cts = new CancellationTokenSource();

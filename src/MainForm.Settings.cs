@@ -618,9 +618,9 @@ public partial class MainForm
         // Wire delayed button handlers
         btnRestoreDefaults.Click += async (_, _) =>
         {
-            var msg = Strings.Translate("settings.restore_defaults.confirm");
-            var t = Strings.Translate("settings.restore_defaults.confirm_title");
-            if (MessageBox.Show(form, msg, t, MessageBoxButtons.OKCancel, MessageBoxIcon.Question) == DialogResult.OK)
+            if (MessageBox.Show(form, Strings.Translate("settings.restore_defaults.confirm"),
+                    Strings.Translate("settings.restore_defaults.confirm_title"),
+                    MessageBoxButtons.OKCancel, MessageBoxIcon.Question) == DialogResult.OK)
             {
                 // The order of these steps matters. The layout is reset first, then saved, and
                 // reapplied only after that, so the stored file holds the reset layout.
@@ -678,7 +678,7 @@ public partial class MainForm
                 var oldAppLang = _settings.Language;
                 // This mirrors the mapping at load time: index 1 is "es", index 2 is "en", and
                 // anything else is "" (auto).
-                var formLang = (_comboLang.SelectedIndex switch { 1 => "es", 2 => "en", _ => "" });
+                var formLang = _comboLang.SelectedIndex switch { 1 => "es", 2 => "en", _ => "" };
                 var langChanged = !string.Equals(oldAppLang, formLang, StringComparison.OrdinalIgnoreCase);
 
                 // The window is closed before the main window's texts are reloaded.
@@ -691,8 +691,8 @@ public partial class MainForm
                         // Settings are re-read from App.Current so that Strings.ActiveLang uses
                         // the stored language.
                         _settings = App.Current!.Settings;
-                        MideVio.Services.Strings.SetFromString(_settings.Language);
-                        PohUpdateTexts();
+                        Strings.SetFromString(_settings.Language);
+                        UpdateUiTexts();
                         _status.Text = Strings.Translate("settings.lang.restart");
                         _toast?.Show(Strings.Translate("msg.config_saved") + "  (" + Strings.Translate("settings.lang.restart") + ")", UI.ToastNotifier.Severity.Info, 3000);
                     }

@@ -132,7 +132,7 @@ public partial class MainForm
     }
 
     /// <summary>Vuelve a poner los textos traducidos en la ventana principal tras cambiar de idioma.</summary>
-    private void PohUpdateTexts()
+    private void UpdateUiTexts()
     {
         _backButton.Text = Strings.Translate("btn.back");
         _forwardButton.Text = Strings.Translate("btn.forward");

@@ -15,9 +15,9 @@ internal static class GpuDetector
 {
     public sealed record GpuInfo(int Index, string Name, long DedicatedVramBytes, uint VendorId, bool IsSoftware)
     {
-        public bool IsNvidia => VendorId == 0x10DE;
-        public bool IsIntel => VendorId == 0x8086;
-        public bool IsAmd => VendorId == 0x1002 || VendorId == 0x1022;
+        public bool IsNvidia => VendorId == VendorNvidia;
+        public bool IsIntel => VendorId == VendorIntel;
+        public bool IsAmd => VendorId == VendorAmd || VendorId == VendorAmdAlt;
         /// <summary>
         /// Integer division truncates: 8589934592 bytes gives 8192 MB, and anything under 1 MiB
         /// gives 0.
@@ -25,14 +25,14 @@ internal static class GpuDetector
         public int VramMb => (int)(DedicatedVramBytes / (1024L * 1024L));
 
         /// <summary>VRAM &lt; 1 GB: tarjetas integradas o máquinas virtuales.</summary>
-        public bool IsDiscrete => !IsSoftware && VendorId != 0x1414 && DedicatedVramBytes >= 1_000_000_000;
+        public bool IsDiscrete => !IsSoftware && VendorId != VendorMicrosoft && DedicatedVramBytes >= 1_000_000_000;
 
         public string Vendor => VendorId switch
         {
-            0x10DE => "NVIDIA",
-            0x8086 => "Intel",
-            0x1002 or 0x1022 => "AMD",
-            0x1414 => "Microsoft",
+            VendorNvidia => "NVIDIA",
+            VendorIntel => "Intel",
+            VendorAmd or VendorAmdAlt => "AMD",
+            VendorMicrosoft => "Microsoft",
             _ => $"0x{VendorId:X4}",
         };
         /// <summary>

@@ -13,7 +13,7 @@ internal enum GenerationMode { Greedy, Beam }
 /// </summary>
 internal sealed class NllbTokenizer : IDisposable
 {
-    private const int Eos = 2;
+    internal const int Eos = 2;
 
     // Códigos de dos letras que usa el programa → códigos de idioma de NLLB.
     private static readonly Dictionary<string, string> LangCodes = new(StringComparer.OrdinalIgnoreCase)

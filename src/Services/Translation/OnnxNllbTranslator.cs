@@ -269,7 +269,7 @@ internal sealed class OnnxNllbTranslator : IDisposable
         int srcLen, int tgtLangId, CancellationToken ct)
     {
         // Primer paso: decoder_input_ids = [EOS, tgtLangId], 4-input mode
-        var firstTokens = new long[] { 2, tgtLangId };
+        var firstTokens = new long[] { NllbTokenizer.Eos, tgtLangId };
         // The first step feeds [2, tgtLangId] with no cache. This produces the encoder KVs that
         // every later step reuses, plus the first decoder KVs.
         var (decases, enckv) = RunDecoderStep(
@@ -279,7 +279,7 @@ internal sealed class OnnxNllbTranslator : IDisposable
             out int firstNext);
 
         // Token 2 ends generation. If it comes first, the output is empty.
-        if (firstNext == 2) return [];
+        if (firstNext == NllbTokenizer.Eos) return [];
 
         var generated = new List<int> { firstNext };
 
@@ -299,7 +299,7 @@ internal sealed class OnnxNllbTranslator : IDisposable
             decases = decasesNext;
             // The end token is not added to the output. The loop also stops after
             // DefaultMaxNewTokens tokens in total, counting the first one.
-            if (next == 2) break;
+            if (next == NllbTokenizer.Eos) break;
             generated.Add(next);
         }
 
@@ -310,7 +310,7 @@ internal sealed class OnnxNllbTranslator : IDisposable
         DenseTensor<float> encoderHidden, DenseTensor<long> encoderMask,
         int srcLen, int tgtLangId, int beamWidth, CancellationToken ct)
     {
-        var firstTokens = new long[] { 2, tgtLangId };
+        var firstTokens = new long[] { NllbTokenizer.Eos, tgtLangId };
         var (decases, encs) = RunDecoderStepFull(
             firstTokens, decSeqLen: 2, batchSize: 1, encoderHidden, encoderMask,
             useCacheBranch: false,
@@ -324,7 +324,7 @@ internal sealed class OnnxNllbTranslator : IDisposable
             // A beam that ends on its first token is kept with an empty sequence and score 0. It
             // still goes into beams, and the step loop skips it because it has no tokens, so it
             // never reaches finalBeams.
-            if (tk == 2)
+            if (tk == NllbTokenizer.Eos)
                 beams.Add(new BeamState([], 0f, IsFinished: true, decases));
             else
                 beams.Add(new BeamState([tk], score, IsFinished: false, decases));
@@ -366,7 +366,7 @@ internal sealed class OnnxNllbTranslator : IDisposable
             {
                 // A candidate ending in token 2 moves to finalBeams without the end token, and
                 // frees its slot in beams. Generation stops once no live beams remain.
-                if (tk == 2)
+                if (tk == NllbTokenizer.Eos)
                     finalBeams.Add(new BeamState(parent.Tokens, totalScore, true, parent.PastDecKv));
                 else
                     beams.Add(new BeamState([..parent.Tokens, tk], totalScore, false, parent.PastDecKv));
@@ -406,7 +406,7 @@ internal sealed class OnnxNllbTranslator : IDisposable
             // keeps one row per input. Their output is discarded and returned as an empty string
             // at the end.
             tokenized[i] = string.IsNullOrWhiteSpace(texts[i])
-                ? [_tokenizer.GetLangId(srcLang), 2]
+                ? [_tokenizer.GetLangId(srcLang), NllbTokenizer.Eos]
                 : _tokenizer.Encode(texts[i], srcLang);
             if (tokenized[i].Length > maxLen) maxLen = tokenized[i].Length;
         }
@@ -455,7 +455,7 @@ internal sealed class OnnxNllbTranslator : IDisposable
         long[] firstTokens = new long[B * 2];
         for (int i = 0; i < B; i++)
         {
-            firstTokens[i * 2]     = 2;
+            firstTokens[i * 2]     = NllbTokenizer.Eos;
             firstTokens[i * 2 + 1] = tgtLangId;
         }
 
@@ -468,7 +468,7 @@ internal sealed class OnnxNllbTranslator : IDisposable
         for (int i = 0; i < B; i++)
         {
             int tk = (int)nextTokens[i];
-            if (tk == 2)
+            if (tk == NllbTokenizer.Eos)
             {
                 finished[i] = true;
                 // Finished rows keep receiving token 1 so the batch shape stays [B, 1]. Whatever
@@ -502,7 +502,7 @@ internal sealed class OnnxNllbTranslator : IDisposable
             {
                 if (finished[i]) { lastTokens[i] = 1; continue; }
                 int tk = (int)nextTokensNext[i];
-                if (tk == 2) { finished[i] = true; lastTokens[i] = 1; continue; }
+                if (tk == NllbTokenizer.Eos) { finished[i] = true; lastTokens[i] = 1; continue; }
                 generated[i].Add(tk);
                 lastTokens[i] = tk;
             }
