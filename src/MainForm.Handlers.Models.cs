@@ -86,9 +86,9 @@ public partial class MainForm
         // Any result other than OK (Cancel button, Esc, closing the window) clears nothing.
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
 
-        // Starts at None so an all-unchecked dialog can be caught below and skipped without
+        // Starts empty so an all-unchecked dialog can be caught below and skipped without
         // calling the profile API.
-        var kinds = CoreWebView2BrowsingDataKinds.None;
+        var kinds = default(CoreWebView2BrowsingDataKinds);
         if (chkAll.Checked) kinds = CoreWebView2BrowsingDataKinds.AllProfile;
         else
         {
@@ -102,7 +102,7 @@ public partial class MainForm
             if (chkStorage.Checked) kinds |= CoreWebView2BrowsingDataKinds.LocalStorage | CoreWebView2BrowsingDataKinds.IndexedDb | CoreWebView2BrowsingDataKinds.WebSql;
             if (chkForms.Checked) kinds |= CoreWebView2BrowsingDataKinds.GeneralAutofill | CoreWebView2BrowsingDataKinds.PasswordAutosave;
         }
-        if (kinds == CoreWebView2BrowsingDataKinds.None) { Log("[INFO] Nada seleccionado para borrar."); return; }
+        if (kinds == default) { Log("[INFO] Nada seleccionado para borrar."); return; }
         // Fire-and-forget; ClearBrowsingDataAsync catches and logs its own errors, so the
         // discarded task never faults unobserved.
         _ = ClearBrowsingDataAsync(wv.CoreWebView2, kinds);

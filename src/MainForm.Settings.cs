@@ -624,7 +624,7 @@ public partial class MainForm
             {
                 // The order of these steps matters. The layout is reset first, then saved, and
                 // reapplied only after that, so the stored file holds the reset layout.
-                _layout.ResetToDefaultPreservingDockExt();
+                _layout.ResetToDefaultPreservingSession();
                 _layout.Save();
                 await _settings.SaveAsync();
 
@@ -688,7 +688,7 @@ public partial class MainForm
                 {
                     try
                     {
-                        // Settings are re-read from App.Current so that Strings.ActiveLang uses
+                        // Settings are re-read from App.Current so that Strings.Current uses
                         // the stored language.
                         _settings = App.Current!.Settings;
                         Strings.SetFromString(_settings.Language);

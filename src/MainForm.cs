@@ -184,8 +184,8 @@ public partial class MainForm : Form
         {
             if (_mediaList.SelectedItems.Count > 0)
             {
-                var det = _mediaList.SelectedItems[0].Tag as MideVio.Models.DetectedMedia;
-                SetStatusMessage(det?.Url ?? _mediaList.SelectedItems[0].SubItems[3].Text);
+                var media = _mediaList.SelectedItems[0].Tag as MideVio.Models.DetectedMedia;
+                SetStatusMessage(media?.Url ?? _mediaList.SelectedItems[0].SubItems[3].Text);
             }
             if (_downloadSelectedButton != null)
                 _downloadSelectedButton.Enabled = _mediaList.SelectedItems.Count > 0;

@@ -66,7 +66,7 @@ public class LayoutPersister
     /// Returns the window, splitters and columns to their defaults; tabs, sidebar choices and the
     /// language are kept.
     /// </summary>
-    public void ResetToDefaultPreservingDockExt()
+    public void ResetToDefaultPreservingSession()
     {
         var d = new LayoutPersister();
         WindowX = d.WindowX; WindowY = d.WindowY; WindowWidth = d.WindowWidth; WindowHeight = d.WindowHeight;

@@ -116,7 +116,7 @@ internal sealed class TranslationService : IAsyncDisposable
             if (_translator is not null && _activeBackend == desired && _activeGpuDevice == desiredDevice)
                 return false;
 
-            SidecarRestarting?.Invoke(desired);
+            BackendRestarting?.Invoke(desired);
             // The old ONNX session is disposed before the new one loads, so the two are never held
             // in memory together. If loading throws, _translator stays null and the active backend
             // keeps its previous value. The next call then sees the mismatch and tries to load
@@ -342,7 +342,7 @@ internal sealed class TranslationService : IAsyncDisposable
         _translator = null;
     }
 
-    public event Action<string>? SidecarRestarting;
+    public event Action<string>? BackendRestarting;
     public event Action<string>? BackendActive;
 
     public sealed record DeviceProbe(bool Cuda, bool DirectMl);

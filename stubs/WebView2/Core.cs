@@ -9,7 +9,6 @@ namespace Microsoft.Web.WebView2.Core;
 [Flags]
 public enum CoreWebView2BrowsingDataKinds
 {
-    None = 0,
     FileSystems = 1,
     IndexedDb = 2,
     LocalStorage = 4,

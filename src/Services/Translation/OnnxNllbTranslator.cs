@@ -272,7 +272,7 @@ internal sealed class OnnxNllbTranslator : IDisposable
         var firstTokens = new long[] { NllbTokenizer.Eos, tgtLangId };
         // The first step feeds [2, tgtLangId] with no cache. This produces the encoder KVs that
         // every later step reuses, plus the first decoder KVs.
-        var (decases, enckv) = RunDecoderStep(
+        var (decKvs, encKvs) = RunDecoderStep(
             firstTokens, encoderHidden, encoderMask,
             useCacheBranch: false,
             CreateEmptyKvList(1, 0), CreateEmptyKvList(1, 0),
@@ -289,14 +289,14 @@ internal sealed class OnnxNllbTranslator : IDisposable
             ct.ThrowIfCancellationRequested();
             var lastToken = new long[] { generated[^1] };
             // Each later step feeds only the last token. Context comes from the cached KVs, so the
-            // length of decases grows by one position per step.
-            var (decasesNext, _) = RunDecoderStep(
+            // length of decKvs grows by one position per step.
+            var (decKvsNext, _) = RunDecoderStep(
                 lastToken, encoderHidden, encoderMask,
                 useCacheBranch: true,
-                decases, enckv,
+                decKvs, encKvs,
                 out int next);
 
-            decases = decasesNext;
+            decKvs = decKvsNext;
             // The end token is not added to the output. The loop also stops after
             // DefaultMaxNewTokens tokens in total, counting the first one.
             if (next == NllbTokenizer.Eos) break;
@@ -311,7 +311,7 @@ internal sealed class OnnxNllbTranslator : IDisposable
         int srcLen, int tgtLangId, int beamWidth, CancellationToken ct)
     {
         var firstTokens = new long[] { NllbTokenizer.Eos, tgtLangId };
-        var (decases, encs) = RunDecoderStepFull(
+        var (decKvs, encKvs) = RunDecoderStepFull(
             firstTokens, decSeqLen: 2, batchSize: 1, encoderHidden, encoderMask,
             useCacheBranch: false,
             CreateEmptyKvList(1, 0), CreateEmptyKvList(1, 0),
@@ -325,15 +325,14 @@ internal sealed class OnnxNllbTranslator : IDisposable
             // still goes into beams, and the step loop skips it because it has no tokens, so it
             // never reaches finalBeams.
             if (tk == NllbTokenizer.Eos)
-                beams.Add(new BeamState([], 0f, IsFinished: true, decases));
+                beams.Add(new BeamState([], 0f, IsFinished: true, decKvs));
             else
-                beams.Add(new BeamState([tk], score, IsFinished: false, decases));
+                beams.Add(new BeamState([tk], score, IsFinished: false, decKvs));
         }
 
         var finalBeams = new List<BeamState>();
-        const int MaxSteps = DefaultMaxNewTokens;
 
-        for (int step = 1; step < MaxSteps && beams.Count > 0; step++)
+        for (int step = 1; step < DefaultMaxNewTokens && beams.Count > 0; step++)
         {
             ct.ThrowIfCancellationRequested();
             var candidates = new List<(BeamState parent, int token, float totalScore)>();
@@ -342,15 +341,15 @@ internal sealed class OnnxNllbTranslator : IDisposable
             {
                 if (beam.Tokens.Count == 0) continue;
                 var lastToken = new long[] { beam.Tokens[^1] };
-                var (decasesNext, _) = RunDecoderStepFull(
+                var (decKvsNext, _) = RunDecoderStepFull(
                     lastToken, decSeqLen: 1, batchSize: 1, encoderHidden, encoderMask,
                     useCacheBranch: true,
-                    beam.PastDecKv, encs,
+                    beam.PastDecKv, encKvs,
                     out float[] logits);
 
                 // The parent's token list is shared, not copied. Children build new lists with
                 // [..parent.Tokens, tk], so the shared list is never mutated.
-                var nextBeamState = new BeamState(beam.Tokens, beam.Score, false, decasesNext);
+                var nextBeamState = new BeamState(beam.Tokens, beam.Score, false, decKvsNext);
 
                 foreach (var (tk, score) in TopK(logits, beamWidth))
                     candidates.Add((nextBeamState, tk, beam.Score + score));
@@ -459,7 +458,7 @@ internal sealed class OnnxNllbTranslator : IDisposable
             firstTokens[i * 2 + 1] = tgtLangId;
         }
 
-        var (decases, encKvs, nextTokens) = RunDecoderStepBatched(
+        var (decKvs, encKvs, nextTokens) = RunDecoderStepBatched(
             firstTokens, decSeqLen: 2, batchSize: B, encoderHidden, attnMaskTensor,
             useCacheBranch: false,
             CreateEmptyKvList(B, 0), CreateEmptyKvList(B, 0));
@@ -492,12 +491,12 @@ internal sealed class OnnxNllbTranslator : IDisposable
             if (allDone) break;
 
             ct.ThrowIfCancellationRequested();
-            var (decasesNext, _, nextTokensNext) = RunDecoderStepBatched(
+            var (decKvsNext, _, nextTokensNext) = RunDecoderStepBatched(
                 lastTokens, decSeqLen: 1, batchSize: B, encoderHidden, attnMaskTensor,
                 useCacheBranch: true,
-                decases, encKvs);
+                decKvs, encKvs);
 
-            decases = decasesNext;
+            decKvs = decKvsNext;
             for (int i = 0; i < B; i++)
             {
                 if (finished[i]) { lastTokens[i] = 1; continue; }
@@ -514,14 +513,14 @@ internal sealed class OnnxNllbTranslator : IDisposable
         return results;
     }
 
-    private (DenseTensor<float>[][] decases, DenseTensor<float>[][] encs, long[] nextTokens)
+    private (DenseTensor<float>[][] decKvs, DenseTensor<float>[][] encKvs, long[] nextTokens)
         RunDecoderStepBatched(
             long[] decoderInputIds, int decSeqLen, int batchSize,
             DenseTensor<float> encoderHidden, DenseTensor<long> encoderMask,
             bool useCacheBranch,
             DenseTensor<float>[][] pastDecKv, DenseTensor<float>[][] pastEncKv)
     {
-        var (decases, encs) = RunDecoderStepFull(
+        var (decKvs, encKvs) = RunDecoderStepFull(
             decoderInputIds, decSeqLen, batchSize, encoderHidden, encoderMask,
             useCacheBranch, pastDecKv, pastEncKv, out float[] logitsBuf);
 
@@ -532,24 +531,24 @@ internal sealed class OnnxNllbTranslator : IDisposable
         for (int i = 0; i < batchSize; i++)
             nextTokens[i] = ArgMax(logitsBuf, i * VocabSize, VocabSize);
 
-        return (decases, encs, nextTokens);
+        return (decKvs, encKvs, nextTokens);
     }
 
     /// <summary>
     /// Una pasada del decoder con batch=1. Devuelve los KVs actualizados y el
     /// siguiente token (argmax de la última posición).
     /// </summary>
-    private (DenseTensor<float>[][] decases, DenseTensor<float>[][] encs) RunDecoderStep(
+    private (DenseTensor<float>[][] decKvs, DenseTensor<float>[][] encKvs) RunDecoderStep(
         long[] decoderInputIds, DenseTensor<float> encoderHidden, DenseTensor<long> encoderMask,
         bool useCacheBranch,
         DenseTensor<float>[][] pastDecKv, DenseTensor<float>[][] pastEncKv,
         out int nextToken)
     {
-        var (decases, encs) = RunDecoderStepFull(
+        var (decKvs, encKvs) = RunDecoderStepFull(
             decoderInputIds, decoderInputIds.Length, batchSize: 1, encoderHidden, encoderMask,
             useCacheBranch, pastDecKv, pastEncKv, out float[] lastLogits);
         nextToken = ArgMax(lastLogits, 0, VocabSize);
-        return (decases, encs);
+        return (decKvs, encKvs);
     }
 
     /// <summary>
@@ -557,7 +556,7 @@ internal sealed class OnnxNllbTranslator : IDisposable
     /// devuelve los KVs + los logits de la última posición para cada segmento del batch.
     /// Sólo se copian los logits de la última posición, no el tensor entero.
     /// </summary>
-    private (DenseTensor<float>[][] decases, DenseTensor<float>[][] encs)
+    private (DenseTensor<float>[][] decKvs, DenseTensor<float>[][] encKvs)
         RunDecoderStepFull(
             long[] decoderInputIds, int decSeqLen, int batchSize,
             DenseTensor<float> encoderHidden, DenseTensor<long> encoderMask,
@@ -630,29 +629,29 @@ internal sealed class OnnxNllbTranslator : IDisposable
                      .CopyTo(lastLogits.AsSpan(dstOffset, vocabToCopy));
         }
 
-        var decases = new DenseTensor<float>[_numLayers][];
+        var decKvs = new DenseTensor<float>[_numLayers][];
         // On the cache branch the decoder does not emit encoder KVs, so the incoming ones are
         // returned unchanged. They are computed once, on the first step, and reused for every
         // later step.
-        var encs    = useCacheBranch ? pastEncKv : new DenseTensor<float>[_numLayers][];
+        var encKvs = useCacheBranch ? pastEncKv : new DenseTensor<float>[_numLayers][];
         for (int i = 0; i < _numLayers; i++)
         {
             // Present KVs are cloned because decOut is disposed when this method returns, and the
             // next step feeds these tensors back as past_key_values.
-            decases[i] = [
+            decKvs[i] = [
                 (DenseTensor<float>)dict[$"present.{i}.decoder.key"].AsTensor<float>().Clone(),
                 (DenseTensor<float>)dict[$"present.{i}.decoder.value"].AsTensor<float>().Clone(),
             ];
             if (!useCacheBranch)
             {
-                encs[i] = [
+                encKvs[i] = [
                     (DenseTensor<float>)dict[$"present.{i}.encoder.key"].AsTensor<float>().Clone(),
                     (DenseTensor<float>)dict[$"present.{i}.encoder.value"].AsTensor<float>().Clone(),
                 ];
             }
         }
 
-        return (decases, encs);
+        return (decKvs, encKvs);
     }
 
     /// <summary>
