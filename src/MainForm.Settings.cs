@@ -364,7 +364,7 @@ public partial class MainForm
         // The id lookup ignores case, so "CPU" and "cpu" select the same item. An unknown id gives
         // -1 and falls back to index 0 (auto).
         var bidx = Array.FindIndex(_backendOptions, o =>
-            string.Equals(o.Item1, _settings.TranslationBackend, StringComparison.OrdinalIgnoreCase));
+            string.Equals(o.Id, _settings.TranslationBackend, StringComparison.OrdinalIgnoreCase));
         _comboTrBackend.SelectedIndex = bidx >= 0 ? bidx : 0;
         grpEngine.Controls.Add(_comboTrBackend);
         grpEngine.Controls.Add(CreateHintLabel(Strings.Translate("settings.translation_backend.hint"), uiValX, 51));

@@ -112,7 +112,7 @@ public partial class MainForm : Form
         public ComboBox comboWhLang;
         public CheckBox chkTranslate;
         public ComboBox comboTrLang;
-        public (string, string)[] backendOptions;
+        public (string Id, string LabelKey)[] backendOptions;
         public Panel bottomPanel;
         public Button btnCancel;
         public Button btnSave;
@@ -262,9 +262,9 @@ public partial class MainForm : Form
                 : Strings.TranslateFormat("translator.status.model_missing_onnx", translator.ApproxModelSizeMb);
         }
 
-        internal bool MatchesTranslationBackend((string, string) option)
+        internal bool MatchesTranslationBackend((string Id, string LabelKey) option)
         {
-            return option.Item1 == Owner._settings.TranslationBackend;
+            return option.Id == Owner._settings.TranslationBackend;
         }
 
         internal void UpdateGenModeVisibility()
@@ -526,7 +526,7 @@ public partial class MainForm : Form
                 comboTrLang.SelectedIndex = 0;
             }
             // An unknown backend id leaves the backend combo on its current selection.
-            int backendIndex = Array.FindIndex(backendOptions, option => option.Item1 == src.TranslationBackend);
+            int backendIndex = Array.FindIndex(backendOptions, option => option.Id == src.TranslationBackend);
             if (backendIndex >= 0)
             {
                 comboTrBackend.SelectedIndex = backendIndex;

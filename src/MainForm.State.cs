@@ -239,7 +239,7 @@ public partial class MainForm
     private NumericUpDown _numBatchSize { get => _dlg.numBatchSize; set => _dlg.numBatchSize = value; }
     private ListBox _lstGpus { get => _dlg.lstGpus; set => _dlg.lstGpus = value; }
     private Action _refreshHardwareTab { get => _dlg.refreshHardwareTab; set => _dlg.refreshHardwareTab = value; }
-    private (string, string)[] _backendOptions { get => _dlg.backendOptions; set => _dlg.backendOptions = value; }
+    private (string Id, string LabelKey)[] _backendOptions { get => _dlg.backendOptions; set => _dlg.backendOptions = value; }
     private string _ytdlpExePath { get => _dlg.ytdlpExePath; set => _dlg.ytdlpExePath = value; }
     private string? _mcpScriptPath { get => _dlg.mcpScriptPath; set => _dlg.mcpScriptPath = value!; }
     private string _mcpInstallCmd { get => _dlg.mcpInstallCmd; set => _dlg.mcpInstallCmd = value; }
